@@ -1,0 +1,16 @@
+using BoplFixedMath;
+
+namespace BoplAnimePack.Abilities
+{
+    public class KillerQueenAbility : CustomInstantAbility
+    {
+        /// <summary>
+        /// The base cooldown is 11. This ability passes itself along with the player info.
+        /// </summary>
+        protected override Fix GetCustomCooldown() => (Fix)11.0;
+        protected override void OnAbilityCast(PlayerInfo info)
+        {
+            JoJoPack2Manager.EnsureInstance().CastKillerQueen(info, this);
+        }
+    }
+}
