@@ -135,6 +135,7 @@ public static class AbilityConfigs
 /// </summary>
 public enum AchievementRarity
 {
+    Undefined = -1,
     Easy = 0,
     Normal = 1,
     Hard = 2,

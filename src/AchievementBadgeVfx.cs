@@ -59,7 +59,7 @@ namespace BoplAnimePack
             _rarityRingImg = rarityRingImg;
             _rarity = rarity;
             _isPlatinum = isPlatinum;
-            _palette = ModAchievementVfx.GetPalette(rarity, ignoreCompletion: false, platinum: isPlatinum);
+            _palette = ModAchievementVfx.GetPalette(rarity, false, isPlatinum);
 
             // Register the pill for dynamic tag color sync
             if (pillLabelTxt != null && pillLabelTxt.transform.parent != null)

@@ -22,6 +22,7 @@ namespace BoplAnimePack
         {
             GameObject go = ExtractOtherGo(collision);
             ModAchievementsPack2.SetActiveCollidingGo(go != null ? go.GetInstanceID() : 0);
+            ModAchievements.ActiveArrowInstanceId = go != null && go.GetComponent<Arrow>() != null ? go.GetInstanceID() : 0;
         }
 
         /// <summary>
@@ -31,6 +32,7 @@ namespace BoplAnimePack
         static void Finalizer()
         {
             ModAchievementsPack2.SetActiveCollidingGo(0);
+            ModAchievements.ActiveArrowInstanceId = 0;
         }
 
         private static GameObject ExtractOtherGo(object colInfo)

@@ -141,6 +141,7 @@ namespace BoplAnimePack
             // Pack 2 must register its ids before LoadFromDisk runs, because the loader drops any
             // unlock or progress line whose id FindById cannot find.
             ModAchievementsPack2.EnsureRegistered();
+            SpecialRounds.SpecialRoundAchievements.EnsureRegistered();
 
             try
             {

@@ -840,6 +840,7 @@ namespace BoplAnimePack
         {
             // A false result means no kill was registered, so nothing is recorded.
             if (!__result || __instance == null) return;
+            ModAchievements.OnPlayerKilled(__instance.GetPlayerId(), killerId);
             ModAchievementsPack2.OnPlayerKilled(__instance, killerId, causeOfDeath);
         }
     }

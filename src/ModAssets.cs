@@ -450,7 +450,7 @@ public static class ModAssets
         src.volume = 1f;
         // The scaled volume goes in as PlayOneShot's volumeScale with src.volume at 1, so scaling
         // is applied once.
-        src.PlayOneShot(clip, GetUnifiedVolume(volume));
+        src.PlayOneShot(clip, GetUnifiedVolume(volume * Enhancements.EnhancementsConfig.VolumeFor(clip)));
     }
 
     /// <summary>

@@ -1515,7 +1515,7 @@ namespace BoplAnimePack.Abilities
             }
         }
 
-        private Fix GetCurrentWaterLevel()
+        internal Fix GetCurrentWaterLevel()
         {
             // The scene is searched once per round. ResetRound clears the flag.
             if (!_killZoneSearched)

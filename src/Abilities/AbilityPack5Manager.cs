@@ -678,7 +678,7 @@ namespace BoplAnimePack.Abilities
                 info, ability,
                 (Fix)10.0, (Fix)4.5,
                 holdData,
-                onHoldUpdate: (s, sc, pl, dt) =>
+                onTick: (s, sc, pl, dt) =>
                 {
                     var d = (SoftWetHoldData)s.UserData;
                     Vec2 origin = VfxHelper.GetSlimePosition(sc);
@@ -731,7 +731,7 @@ namespace BoplAnimePack.Abilities
                     FireSoftWetBubble(sc, pl, info, GetSoftWetMode(s.CasterId), s.AimDir);
                     return HoldReleaseDecision.Consume((Fix)10.0);
                 },
-                onCancel: (s) =>
+                onAbort: (s) =>
                 {
                     RadialVariationWheel.Hide(s.CasterId);
                     SoftWetSensoryUi.EnsureInstance().HideModePreview(s.CasterId);

@@ -250,20 +250,20 @@ namespace BoplAnimePack.Abilities
                 Vec2 kp = VfxHelper.GetSlimePosition(king);
                 // The size is a diameter, hence twice the cast range.
                 hd.RangeRing = VfxHelper.CreateCircleVisual("RoyalHoldRange", kp, (float)RoyalCastRange * 2f,
-                    new Color(0.75f, 0.35f, 1f, 0.24f), 255, soft: true);
+                    new Color(0.75f, 0.35f, 1f, 0.24f), 255, softGlow: true);
                 hd.AimLine = VfxHelper.CreateLineVisual("RoyalHoldAim", 0.18f, new Color(1f, 0.84f, 0.16f, 0.9f), 266, 2);
                 hd.SelectedRing = VfxHelper.CreateCircleVisual("RoyalHoldSelected", kp, 3f,
-                    new Color(1f, 0.86f, 0.16f, 0.96f), 267, soft: true);
+                    new Color(1f, 0.86f, 0.16f, 0.96f), 267, softGlow: true);
                 hd.SelectedRing.gameObject.SetActive(false);
             }
 
             AbilityHoldController.EnsureInstance().BeginHold(
                 info, ability,
-                holdTimeout: (FP)12, onMissCooldown: (FP)5,
+                (FP)12, (FP)12,
                 userData: hd,
-                onHoldTick: OnRoyalHoldTick,
+                onTick: OnRoyalHoldTick,
                 onRelease: OnRoyalHoldRelease,
-                onCancel: s => { CleanupRoyalHoldVisuals((RoyalHoldData)s.UserData); });
+                onAbort: s => { CleanupRoyalHoldVisuals((RoyalHoldData)s.UserData); });
         }
 
         private List<SlimeController> GetValidRoyalTargets(int kingId, Vec2 kPos)
@@ -335,7 +335,7 @@ namespace BoplAnimePack.Abilities
             // below.
             while (hd.CandidateRings.Count < cands.Count)
                 hd.CandidateRings.Add(VfxHelper.CreateCircleVisual("RoyalHoldCand", kp, 2.4f,
-                    new Color(0.62f, 0.2f, 0.96f, 0.55f), 264, soft: true));
+                    new Color(0.62f, 0.2f, 0.96f, 0.55f), 264, softGlow: true));
 
             float pulse = 1f + 0.08f * Mathf.Sin((float)s.Elapsed * 12f);
             for (int i = 0; i < hd.CandidateRings.Count; i++)
@@ -756,7 +756,7 @@ namespace BoplAnimePack.Abilities
             VfxHelper.CreateCircleVisual("VesselSilhouette", pos, 1.85f,
                 new Color(0.05f, 0.02f, 0.05f, 0.9f), 252).transform.SetParent(root.transform, true);
             VfxHelper.CreateCircleVisual("VesselSlowZone", pos, 6.8f,
-                new Color(0.1f, 0.02f, 0.06f, 0.28f), 251, soft: true).transform.SetParent(root.transform, true);
+                new Color(0.1f, 0.02f, 0.06f, 0.28f), 251, softGlow: true).transform.SetParent(root.transform, true);
             CreateShadowEyesVisual(root.transform);
             _vessels.Add(new LordXVessel
             {

@@ -479,7 +479,7 @@ namespace BoplAnimePack.Abilities
 
             SpriteRenderer ring = VfxHelper.CreateCircleVisual(
                 "MandomRing", anchorPos, 5.2f,
-                new Color(0.12f, 0.55f, 1f, 0.88f), sortingOrder: 38, fill: true);
+                new Color(0.12f, 0.55f, 1f, 0.88f), sortingOrder: 38, ring: true);
             ring.transform.SetParent(clockRoot.transform, true);
 
             LineRenderer[] ticks = new LineRenderer[12];
@@ -498,12 +498,12 @@ namespace BoplAnimePack.Abilities
 
             SpriteRenderer redFlashOverlay = VfxHelper.CreateScreenOverlay(
                 "MandomRedFlash", new Color(0.75f, 0.02f, 0.02f, 0.45f),
-                    fill: false, sortingOrder: 300);
+                    vignette: false, sortingOrder: 300);
             SpriteRenderer darkCrimsonVignette = VfxHelper.CreateScreenOverlay(
-                "MandomDarkCrimsonVignette", new Color(0.12f, 0.0f, 0.0f, 0.92f), fill: true, sortingOrder: 301);
+                "MandomDarkCrimsonVignette", new Color(0.12f, 0.0f, 0.0f, 0.92f), vignette: true, sortingOrder: 301);
 
             SpawnRingPulse(anchorPos, 16f, 0.6f, new Color(0.95f, 0.08f, 0.08f, 0.95f),
-                    0.45, offsetHoleRadius: true, frontSortingOrder: 37);
+                    0.45, order: 37);
 
             _mandomClocks.Add(new MandomClockVfx
             {

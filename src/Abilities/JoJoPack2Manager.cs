@@ -551,7 +551,7 @@ namespace BoplAnimePack.Abilities
 
             AbilityHoldController.EnsureInstance().BeginHold(
                 info, ability, (Fix)15.0, (Fix)4.5, data,
-                update: (s, sc, pl, dt) =>
+                onTick: (s, sc, pl, dt) =>
                 {
                     CMoonHoldData d = (CMoonHoldData)s.UserData;
                     Vec2 slimePos = VfxHelper.GetSlimePosition(sc);
@@ -602,7 +602,7 @@ namespace BoplAnimePack.Abilities
                         JoJoPack2Vfx.EnsureInstance().HideCMoonArrow(s.CasterId);
                     }
                 },
-                resolve: (s, sc, pl, releasedByPlayer) =>
+                onRelease: (s, sc, pl, releasedByPlayer) =>
                 {
                     JoJoPack2Vfx.EnsureInstance().HideCMoonArrow(s.CasterId);
                     CMoonHoldData d = (CMoonHoldData)s.UserData;
@@ -612,7 +612,7 @@ namespace BoplAnimePack.Abilities
                     ActivateCMoonGravity(sc, s.CasterId, d.SelectedMode);
                     return HoldReleaseDecision.Consume((Fix)15.0);
                 },
-                cleanup: (s) =>
+                onAbort: (s) =>
                 {
                     JoJoPack2Vfx.EnsureInstance().HideCMoonArrow(s.CasterId);
                 }
@@ -971,7 +971,7 @@ namespace BoplAnimePack.Abilities
 
             AbilityHoldController.EnsureInstance().BeginHold(
                 info, ability, (Fix)0.45, (Fix)4.5, data,
-                update: (s, sc, pl, dt) =>
+                onTick: (s, sc, pl, dt) =>
                 {
                     KqHoldData d = (KqHoldData)s.UserData;
                     Vec2 slimePos = VfxHelper.GetSlimePosition(sc);
@@ -1015,7 +1015,7 @@ namespace BoplAnimePack.Abilities
                         }
                     }
                 },
-                resolve: (s, sc, pl, releasedByPlayer) =>
+                onRelease: (s, sc, pl, releasedByPlayer) =>
                 {
                     RadialVariationWheel.Hide(s.CasterId);
                     JoJoPack2Vfx.EnsureInstance().HideKqModePreview(s.CasterId);
@@ -1042,7 +1042,7 @@ namespace BoplAnimePack.Abilities
 
                     return HoldReleaseDecision.Cancel((Fix)0.45);
                 },
-                cleanup: (s) =>
+                onAbort: (s) =>
                 {
                     RadialVariationWheel.Hide(s.CasterId);
                     JoJoPack2Vfx.EnsureInstance().HideKqModePreview(s.CasterId);
@@ -1459,7 +1459,7 @@ namespace BoplAnimePack.Abilities
             if (!spawned)
             {
                 Fix radius = (Fix)7.0;
-                VfxHelper.ApplyRadialBlast(pos, radius, (Fix)38.0, ownerId, true, true, true);
+                VfxHelper.ApplyRadialBlast(pos, radius, (Fix)38.0, ownerId, true, true, true, CauseOfDeath.Blast);
 
                 JoJoPack2Vfx.EnsureInstance().PlayKqDetonation(pos, (float)radius);
             }

@@ -121,8 +121,7 @@ namespace BoplAnimePack.Abilities
                 5.4f,
                 new Color(0.12f, 0.65f, 1.0f, 0.92f),
                 282,
-                fill: true,
-                ringRotate: false);
+                ring: true);
             _ring.transform.SetParent(_clockRoot.transform, true);
 
             _ticks = new LineRenderer[12];
@@ -148,14 +147,14 @@ namespace BoplAnimePack.Abilities
             _redOverlay = VfxHelper.CreateScreenOverlay(
                 "MandomRedOverlay",
                 new Color(0.75f, 0.04f, 0.06f, 0.36f),
-                fitNow: false,
+                vignette: false,
                 sortingOrder: 290);
             _redOverlay.transform.SetParent(_clockRoot.transform, true);
 
             _vignette = VfxHelper.CreateScreenOverlay(
                 "MandomVignette",
                 new Color(0.10f, 0f, 0.02f, 0.88f),
-                fitNow: true,
+                vignette: true,
                 sortingOrder: 291);
             _vignette.transform.SetParent(_clockRoot.transform, true);
 

@@ -11,5 +11,7 @@ namespace BoplAnimePack.Abilities
         protected override void OnAbilityCast(PlayerInfo info)
         {
         }
+
+        public override void Init() { base.Init(); AbilityPack5Manager.EnsureInstance(); }
     }
 }

@@ -61,14 +61,14 @@ namespace BoplAnimePack.Abilities
 
         private static readonly string[] ModVfxHostNames =
         {
-            "BoplAnimePack_JoJoPack3Vfx",
-            "BoplAnimePack_JoJoPack2Vfx",
-            "BoplAnimePack_AbilityPack4Vfx",
-            "BoplAnimePack_AbilityPack5Vfx",
+            "JoJoPack3_VfxRoot",
+            "JoJoPack2_VfxRoot",
+            "AbilityPack4_VfxRoot",
+            "AbilityPack5_VfxRoot",
             "BoplAnimePack_AbilityPack6Vfx",
-            "BoplAnimePack_SecretModesVfx",
-            "BoplAnimePack_AnimePackManager",
-            "BoplAnimePack_LordXRework"
+            "SecretModes_VfxRoot",
+            "BoplAnimePack_MatchManager",
+            "LordX_WorldVfxRoot"
         };
 
         private static readonly string[] GlobalKeywords =

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BoplAnimePack.Utils;
 using UnityEngine;
 
 namespace BoplAnimePack.Abilities

@@ -1,20 +1,5 @@
 namespace BoplAnimePack.Bots
 {
-    public enum BotBehaviorMode
-    {
-        Idle       = 0,
-        TrainDummy = 1,
-        Walk       = 2,
-        Idk        = 3,
-    }
-
-    public enum BotAimTargetMode
-    {
-        Legacy = 0,
-        C      = 1,
-        Higher = 2,
-    }
-
     public sealed class BotSlotConfig
     {
         public bool Enabled;

@@ -6,8 +6,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.InputSystem;
 using BoplAnimePack;
-using BoplAnimePack.Patches;
-using BoplAnimePack.Network;
 
 namespace BoplAnimePack.Enhancements
 {

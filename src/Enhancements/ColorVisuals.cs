@@ -17,7 +17,9 @@ public enum ColorVisualKind
     Neon,
     Gradient,
     NeonGradient,
-    Rainbow
+    Rainbow,
+    None = Vanilla,
+    Flat = Vanilla
 }
 
 public enum TrailStyleId

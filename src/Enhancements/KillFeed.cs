@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
 using BoplAnimePack;
-using BoplAnimePack.Patches;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -5,11 +5,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using BoplAnimePack.Abilities;
-using BoplAnimePack.Characters.Ilya;
 using BoplAnimePack.SpecialRounds;
 using UnityEngine;
 using System.Reflection;
-using BoplAnimePack.Characters.Superfamiglia;
 using UnityEngine.Networking;
 
 
@@ -511,12 +509,12 @@ namespace BoplAnimePack.Enhancements
         {
             if (st.NeonGlowGo == null)
             {
-                st.NeonGlowSr = VfxHelper.CreateCircleVisual("BAP_NeonGlow", Vec2.zero, 3.1f, Color.cyan, 10, filled: false, softGlow: true);
+                st.NeonGlowSr = VfxHelper.CreateCircleVisual("BAP_NeonGlow", Vec2.zero, 3.1f, Color.cyan, 10, softGlow: true);
                 st.NeonGlowGo = st.NeonGlowSr.gameObject;
             }
             if (st.NeonRimGo == null)
             {
-                st.NeonRimSr = VfxHelper.CreateCircleVisual("BAP_NeonRim", Vec2.zero, 2.2f, Color.cyan, 11, filled: true, softGlow: false);
+                st.NeonRimSr = VfxHelper.CreateCircleVisual("BAP_NeonRim", Vec2.zero, 2.2f, Color.cyan, 11, softGlow: false);
                 st.NeonRimGo = st.NeonRimSr.gameObject;
             }
         }

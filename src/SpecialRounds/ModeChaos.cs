@@ -554,7 +554,7 @@ namespace BoplAnimePack.SpecialRounds
                     if (proj.Lethal)
                     {
                         var pc = sc.GetActivePlayerCollision() ?? sc.GetPlayerCollision();
-                        pc?.killPlayer(sc.GetPlayerId(), doVisuals: true, fallLongDistance: false, cause: CauseOfDeath.Player);
+                        pc?.killPlayer(sc.GetPlayerId(), true, false, CauseOfDeath.Player);
                         SpawnRingFx(proj.Pos, 1f, 5.2f, new Color(1f, 0.42f, 0.08f, 0.95f), 0.28f);
                     }
                     else

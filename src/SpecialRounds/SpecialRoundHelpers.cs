@@ -135,6 +135,51 @@ namespace BoplAnimePack.SpecialRounds
             _arenaProbeTime = -10f;
         }
 
+        /// <summary>
+        /// A standing point 1 above the top of a platform whose top clears the water, picked with
+        /// two draws: the platform, then x within 80% of its half-width. Platforms come in the
+        /// session's grounds order, else sorted by x and y. With none, (0, water + 8).
+        /// </summary>
+        public static Vec2 FindSafePlatformPoint(ref DeterministicRng rng)
+        {
+            Fix water = ModStats.GetCurrentWaterLevel();
+            List<StickyRoundedRectangle> plats = new List<StickyRoundedRectangle>();
+            GameSessionHandler gsh = GetSessionHandler();
+            if (gsh != null && SessionGroundsField?.GetValue(gsh) is IEnumerable grounds)
+            {
+                foreach (object g in grounds)
+                {
+                    StickyRoundedRectangle r = g as StickyRoundedRectangle ?? (g as Component)?.GetComponent<StickyRoundedRectangle>() ?? (g as GameObject)?.GetComponent<StickyRoundedRectangle>();
+                    if (r != null) plats.Add(r);
+                }
+            }
+            if (plats.Count == 0)
+            {
+                plats.AddRange(UnityEngine.Object.FindObjectsOfType<StickyRoundedRectangle>());
+                plats.Sort((a, b) => a.transform.position.x != b.transform.position.x
+                    ? a.transform.position.x.CompareTo(b.transform.position.x)
+                    : a.transform.position.y.CompareTo(b.transform.position.y));
+            }
+            List<Vec2> tops = new List<Vec2>(plats.Count);
+            List<Fix> halfWidths = new List<Fix>(plats.Count);
+            for (int i = 0; i < plats.Count; i++)
+            {
+                StickyRoundedRectangle r = plats[i];
+                if (r == null || r.IsDestroyed || !r.gameObject.activeInHierarchy) continue;
+                FixTransform ft = r.GetComponent<FixTransform>();
+                Vec2 c = ft != null ? ft.position : new Vec2((Fix)r.transform.position.x, (Fix)r.transform.position.y);
+                Fix half = StickyTotalHeightMethod?.Invoke(r, null) is Fix h ? h / (Fix)2 : Fix.One;
+                Fix halfW = StickyExtentsField?.GetValue(r) is Vec2 e ? e.x : Fix.One;
+                if (c.y + half < water + (Fix)1.5) continue;
+                tops.Add(new Vec2(c.x, c.y + half + Fix.One));
+                halfWidths.Add(halfW);
+            }
+            if (tops.Count == 0) return new Vec2(Fix.Zero, water + (Fix)8);
+            int idx = rng.NextInt(0, tops.Count);
+            Fix dx = halfWidths[idx] * (Fix)(rng.NextFloat() * 1.6f - 0.8f);
+            return new Vec2(tops[idx].x + dx, tops[idx].y);
+        }
+
         public static void ApplySuddenDeathSeconds(int seconds)
         {
             GameSessionHandler gsh = GetSessionHandler();

@@ -6,8 +6,6 @@ using System.Text;
 using BepInEx.Logging;
 using BoplFixedMath;
 using BoplAnimePack;
-using BoplAnimePack.SpecialRounds.Arena;
-using BoplAnimePack.SpecialRounds.Conspiracy;
 using BoplAnimePack.SpecialRounds.Mercenaries;
 using HarmonyLib;
 using UnityEngine;

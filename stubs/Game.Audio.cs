@@ -1,0 +1,49 @@
+// Stand-in for the game's sound manager (AudioManager), written from the plug-in's calls; it records what was played.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class AudioManager : MonoBehaviour
+{
+    private static AudioManager instance;
+
+    public float originalMasterVolume = 1f;
+    public float currentMasterVolume = 1f;
+    public float currentMusicVolume = 1f;
+    private AudioSource musicPlayer;
+    private AudioSource introMusicPlayer;
+    public readonly List<string> played = new List<string>();
+
+    public static AudioManager Get() => instance;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake()
+    {
+        instance = this;
+        musicPlayer = gameObject.AddComponent<AudioSource>();
+        introMusicPlayer = gameObject.AddComponent<AudioSource>();
+        musicPlayer.loop = true;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Play(string soundName)
+    {
+        played.Add(soundName);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnEnteredMenus()
+    {
+        musicPlayer.volume = currentMusicVolume * currentMasterVolume;
+        musicPlayer.Play();
+    }
+
+    public void PauseMusic() => musicPlayer.Pause();
+
+    public void UnPauseMusic() => musicPlayer.Play();
+}
