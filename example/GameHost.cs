@@ -6,6 +6,7 @@ using System.Text;
 using BepInEx;
 using BoplAnimePack;
 using HarmonyLib;
+using Steamworks;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
@@ -63,7 +64,7 @@ namespace Example
             {
                 GameObject prefab = new GameObject(name);
                 prefab.transform.SetParent(prefabRoot.transform, false);
-                prefab.AddComponent<InstantAbility>();
+                prefab.AddComponent(name == "Dash" ? typeof(Dash) : typeof(InstantAbility));
                 Sprite icon = Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f));
                 icon.name = name;
                 AbilityList.sprites.Add(new NamedSprite(name, icon, prefab, true));
@@ -238,6 +239,21 @@ namespace Example
                 Step();
             }
             return GameSessionHandler.HasGameEnded();
+        }
+
+        /// <summary>Hosts an online lobby through Steam and shows a SteamFrame for each member, as the game's lobby does.</summary>
+        public List<SteamFrame> HostOnlineLobby()
+        {
+            SteamManager.instance.HostGame();
+            Step();
+            List<SteamFrame> frames = new[] { SteamClient.SteamId }.Concat(SteamManager.instance.connectedPlayers.Select(c => c.id)).Select(id =>
+            {
+                SteamFrame f = new GameObject("SteamFrame").AddComponent<SteamFrame>();
+                f.friend = new Friend(id);
+                return f;
+            }).ToList();
+            Step();
+            return frames;
         }
 
         public List<string> OpenModObjects() =>

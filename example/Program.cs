@@ -39,6 +39,7 @@ namespace Example
             {
                 case "menu": host.OpenMainMenu(); break;
                 case "lobby": host.OpenLobby(); break;
+                case "online": host.HostOnlineLobby(); break;
                 case "players": host.SetPlayers(int.Parse(w[1])); break;
                 case "ability":
                     host.SetAbilities(int.Parse(w[1]), string.Join(" ", w.Skip(2)).Split(',').Select(s => s.Trim()).ToArray());
@@ -67,6 +68,14 @@ namespace Example
                     break;
                 case "click":
                     if (!host.Click(string.Join(" ", w.Skip(1)))) Console.WriteLine("no button named " + string.Join(" ", w.Skip(1)));
+                    break;
+                case "specialround":
+                    // Turns on the special rounds' own switches (off by default) and forces the next round's mode.
+                    BoplAnimePack.SpecialRounds.SpecialRoundManager.FeatureEnabled = true;
+                    BoplAnimePack.SpecialRounds.SpecialRoundManager.EnsureInitialized();
+                    BoplAnimePack.SpecialRounds.SpecialRoundManager.Config.Enabled = true;
+                    BoplAnimePack.SpecialRounds.SpecialRoundManager.Config.EnabledMask = BoplAnimePack.SpecialRounds.SpecialRoundCatalog.AllSpecialModesMask;
+                    BoplAnimePack.SpecialRounds.SpecialRoundManager.ForceNextMode(Enum.Parse<BoplAnimePack.SpecialRounds.SpecialRoundType>(w[1], true));
                     break;
                 case "summary": Console.Write(host.Summary()); break;
                 default: throw new ArgumentException("unknown action " + w[0]);

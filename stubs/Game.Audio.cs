@@ -23,6 +23,7 @@ public class AudioManager : MonoBehaviour
         musicPlayer = gameObject.AddComponent<AudioSource>();
         introMusicPlayer = gameObject.AddComponent<AudioSource>();
         musicPlayer.loop = true;
+        musicPlayer.clip = AudioClip.Create("Music", 44100, 1, 44100, false);
     }
 
     private void OnDestroy()

@@ -169,12 +169,10 @@ public class DynamicAbilityPickup : MonoUpdatable
     Fix swapTimer;
     Fix age;
 
-    public void InitPickup(GameObject ability, Sprite sprite, Vec2 pos)
+    public void InitPickup(GameObject ability, Sprite sprite, Vec2 velocity)
     {
         abilityPrefab = ability;
         currentSprite = sprite;
-        FixTransform ft = GetComponent<FixTransform>();
-        if (ft != null) ft.position = pos;
         if (abilityIcons == null) abilityIcons = SteamManager.instance?.abilityIcons;
     }
 

@@ -214,12 +214,21 @@ public class ThrowItem2 : MonoUpdatable
     }
 }
 
-public class Dash : MonoUpdatable
+public class Dash : InstantAbility
 {
-    public PlayerInfo playerInfo;
+    public override void EnterAbility(PlayerInfo info, System.Action<AbilityExitInfo> onExitAbility)
+    {
+        playerInfo = info;
+        performDash();
+        base.EnterAbility(info, onExitAbility);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void performDash() { }
+    public void performDash()
+    {
+        Player p = PlayerHandler.Get().GetPlayer(playerInfo.playerId);
+        if (p?.Slime != null) p.Slime.body.externalVelocity = p.AimVector() * (Fix)30;
+    }
 }
 
 public class Arrow : MonoUpdatable

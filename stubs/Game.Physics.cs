@@ -132,8 +132,6 @@ public class StickyRoundedRectangle : MonoUpdatable
 public struct RaycastInformation
 {
     public Vec2 nearPos;
-    public Vec2 farPos;
-    public Vec2 normal;
     public Fix nearDist;
     public StickyRoundedRectangle pp;
     public bool HitSomething() => pp != null;
@@ -165,15 +163,13 @@ public class DetPhysics
             best.pp = p;
             best.nearDist = tMin;
             best.nearPos = origin + dir * tMin;
-            best.farPos = origin + dir * tMax;
-            best.normal = p.currentNormal(best.nearPos);
         }
         return best;
     }
 
     static bool Slab(Fix o, Fix d, Fix min, Fix max, ref Fix tMin, ref Fix tMax)
     {
-        if (d == Fix.Zero) return o >= min && o <= max;
+        if (Fix.Abs(d) < (Fix)0.0001) return o >= min && o <= max;
         Fix t1 = (min - o) / d, t2 = (max - o) / d;
         if (t1 > t2) { Fix t = t1; t1 = t2; t2 = t; }
         tMin = Fix.Max(tMin, t1);
@@ -186,8 +182,6 @@ public class CollisionInformation
 {
     public PhysicsParent colliderPP;
     public IPhysicsCollider collider;
-    public Vec2 contactPoint;
-    public int layer;
 }
 
 public class PhysicsParent

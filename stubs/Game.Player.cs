@@ -34,7 +34,6 @@ public class PlayerInfo
     public int AbilityButtonUsedIndex012;
     public bool isFacingRight;
     public Vec2 position;
-    public SlimeController slimeController;
 }
 
 public class Player
@@ -61,7 +60,6 @@ public class Player
     public Vec2 SpawnPosition;
     public List<Vec2> RespawnPositions = new List<Vec2>();
     public CauseOfDeath CauseOfDeath = CauseOfDeath.StillAlive;
-    public int KilledBy = -1;
     public long TimestampWhenKilled { get; private set; }
     public ExtraLife ExtraLife { get; set; }
     public InputProfile inputProfile;
@@ -77,7 +75,6 @@ public class Player
     {
         if (playersAndClonesStillAlive > 0) playersAndClonesStillAlive--;
         stillAliveThisRound = playersAndClonesStillAlive > 0;
-        KilledBy = killerId;
         TimestampWhenKilled = simulationTick;
     }
 

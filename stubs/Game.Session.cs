@@ -37,7 +37,22 @@ public class GameSession
     public static int CurrentLevel;
     public static readonly List<string> DeathLog = new List<string>();
 
+    static DynamicAbilityPickup pickupPrefab;
+
     public static bool IsInitialized() => initialized;
+
+    internal static DynamicAbilityPickup PickupPrefab()
+    {
+        if (pickupPrefab != null) return pickupPrefab;
+        GameObject root = new GameObject("Prefabs");
+        root.SetActive(false);
+        Object.DontDestroyOnLoad(root);
+        GameObject go = new GameObject("AbilityPickup", typeof(FixTransform), typeof(SpriteRenderer));
+        go.transform.SetParent(root.transform, false);
+        pickupPrefab = go.AddComponent<DynamicAbilityPickup>();
+        pickupPrefab.abilityIcons = SteamManager.instance?.abilityIcons;
+        return pickupPrefab;
+    }
     public static bool IsInAbilitySelect() => inAbilitySelect;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -83,6 +98,7 @@ public class GameSession
         inAbilitySelect = false;
         CurrentLevel = 0;
         DeathLog.Clear();
+        pickupPrefab = null;
         Updater.ResetState();
         PlayerHandler.ResetState();
         Settings.ResetState();
@@ -159,6 +175,7 @@ public class GameSessionHandler : MonoBehaviour
         sc.playerPhysics = physics;
         sc.playerCollision = col;
         col.slime = sc;
+        sc.abilityPickupPrefab = GameSession.PickupPrefab();
         sc.abilityIcons = sc.abilityIconsFull = sc.abilityIconsDemo = SteamManager.instance?.abilityIcons;
         ft.position = pos;
         body.prevPosition = pos;

@@ -144,7 +144,11 @@ public class PlayerCollision : MonoUpdatable, IPlayerIdHolder
     public bool KillPlayerOnCollision(int killerId, CauseOfDeath causeOfDeath) => killPlayer(killerId, false, false, causeOfDeath);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnCollide(CollisionInformation collision) { }
+    public void OnCollide(CollisionInformation collision)
+    {
+        MonoBehaviour other = collision?.colliderPP?.monobehaviourCollider;
+        if (other != null && other.GetComponent<Arrow>() != null) KillPlayerOnCollision(other.GetComponent<Item>()?.OwnerId ?? -1, CauseOfDeath.Other);
+    }
 }
 
 public class SlimeController : MonoUpdatable, IPlayerIdHolder
@@ -220,7 +224,7 @@ public class SlimeController : MonoUpdatable, IPlayerIdHolder
         PlayerInfo info = new PlayerInfo
         {
             playerId = GetPlayerId(), AbilityButtonUsedIndex012 = abilityIndex, isFacingRight = facingRight,
-            position = body.position, slimeController = this
+            position = body.position
         };
         ab.gameObject.SetActive(true);
         ab.EnterAbility(info, ExitAbility);
@@ -272,14 +276,15 @@ public class SlimeController : MonoUpdatable, IPlayerIdHolder
     public override void UpdateSim(Fix simDeltaTime)
     {
         if (!hasSpawned || player == null) return;
-        for (int i = 0; i < abilityCooldownTimers.Length; i++) abilityCooldownTimers[i] += simDeltaTime * GameTime.PlayerTimeScale;
+        Fix timeScale = player.isProtectedFromTimeStop ? Fix.One : GameTime.PlayerTimeScale;
+        for (int i = 0; i < abilityCooldownTimers.Length; i++) abilityCooldownTimers[i] += simDeltaTime * timeScale;
         Fix h = player.HorizontalAxis();
         if (h > Fix.Zero) facingRight = true;
         else if (h < Fix.Zero) facingRight = false;
         if (!suppressInput)
             for (int i = 0; i < abilities.Count && i < 3; i++)
                 if (player.AbilityButtonIsDown(i) && isAbilityCastable(i)) { EnterAbility(i, false); break; }
-        playerPhysics.Simulate(this, simDeltaTime * GameTime.PlayerTimeScale);
+        playerPhysics.Simulate(this, simDeltaTime * timeScale);
         if (body.position.y < SceneBounds.waterHeight || (KillZone.instance != null && (float)body.position.y < KillZone.instance.WaterHeight))
             playerCollision.killPlayer(GetPlayerId(), true, true, CauseOfDeath.Drowned);
     }

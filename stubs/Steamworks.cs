@@ -20,7 +20,7 @@ namespace Steamworks
 
     public struct Friend
     {
-        public SteamId Id;
+        public SteamId Id { get; }
 
         public Friend(SteamId steamid) { Id = steamid; }
 

@@ -140,7 +140,8 @@ namespace BoplAnimePack.Enhancements
         {
             bool inProgress = false;
             float remaining = 0f;
-            bool show = inArena && !GameSessionHandler.HasGameEnded()
+            // With classic overtime the water never comes, so there is no water time to show.
+            bool show = inArena && !GameSessionHandler.HasGameEnded() && !OvertimeManager.ShouldBlockVanillaSuddenDeath()
                 && BattleHudTracker.TryGetSuddenDeathState(out inProgress, out remaining, out _);
             if (_clockRoot.activeSelf != show) _clockRoot.SetActive(show);
             if (!show) return;

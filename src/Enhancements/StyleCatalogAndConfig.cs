@@ -271,6 +271,8 @@ namespace BoplAnimePack.Enhancements
     [HarmonyPatch(typeof(SteamManager), "OnChatMessageCallback")]
     internal static class Patch_Style_LobbyChat
     {
+        /// <summary>First, as the badge prefix consumes the badge request and later prefixes are skipped.</summary>
+        [HarmonyPriority(Priority.First)]
         private static bool Prefix(object sender, string msg) => !StyleCatalogAndConfig.HandleSteamChatMessage(sender, msg);
     }
 }

@@ -76,7 +76,8 @@ namespace BoplAnimePack.SpecialRounds.Mercenaries
             }
 
             Fix water = ModStats.GetCurrentWaterLevel();
-            foreach (MercState st in _states.Values)
+            // A copy, since a failed contract's kill may end the round and clean up mid-loop.
+            foreach (MercState st in new List<MercState>(_states.Values))
             {
                 SlimeController sc = VfxHelper.FindSlimeByPlayerId(st.PlayerId);
                 if (!VfxHelper.IsSlimeValidAndAlive(sc)) continue;
