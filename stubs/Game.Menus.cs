@@ -192,8 +192,10 @@ public class CharacterSelectHandler : MonoBehaviour
             box.abilityGrid.csb = box;
             characterSelectBoxes[i] = box;
         }
+        GameObject buttons = new GameObject("LobbyButtons");
+        buttons.transform.SetParent(transform, false);
         GameObject start = new GameObject("StartButton");
-        start.transform.SetParent(transform, false);
+        start.transform.SetParent(buttons.transform, false);
         startBorder = start.AddComponent<Image>();
         startButton = start.AddComponent<Button>();
         startButton.onClick.AddListener(TryStartGame);

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx.Logging;
 using BoplAnimePack.Bots;
 using Example;
@@ -86,7 +87,8 @@ namespace Tests
             Assert.Equal(new[] { "The Hando", "Dash", "Bow" }, P(2).Abilities.Select(a => a.name));
             Assert.Equal("PlayerColor2", P(2).Color.name);
             Assert.True(host.RunUntilRoundEnds(2400));
-            Assert.Contains(GameSession.DeathLog, d => d.Contains("killed by 2") || d.Contains("killed by 3"));
+            // A bot killed someone other than itself (e.g. "player 3 killed by 2").
+            Assert.Contains(GameSession.DeathLog, d => Regex.Match(d, @"player (\d) killed by ([23]) ") is var m && m.Success && m.Groups[1].Value != m.Groups[2].Value);
             Assert.Empty(host.Errors);
         }
 
@@ -105,7 +107,20 @@ namespace Tests
             Assert.InRange(X(1), 10f, 14f);
             Assert.Empty(host.Errors);
         }
-            // ---- J46 rules: start gate, player cap, modes, aim, teams ----
+
+        // ---- J46 rules: start gate, player cap, modes, aim, teams ----
+
+        [Fact]
+        public void AbilityArrowsStepThroughTheCatalogAndRandomPicksThreeDistinct()
+        {
+            // Bot 1 starts on Grenade, Bow, Smoke; catalog entry 0 (Dash) is never a random pick.
+            var host = Match(Plain, new[] { "Next_0", "Next_0", "Prev_1" }, new[] { "RandBtn" });
+
+            Assert.Equal(new[] { "Smoke", "Grenade", "Smoke" }, P(2).Abilities.Select(a => a.name));
+            string[] random = P(3).Abilities.Select(a => a.name).ToArray();
+            Assert.Equal(3, random.Distinct().Count());
+            Assert.DoesNotContain("Dash", random);
+        }
 
         [Fact]
         public void StartWaitsWhileABoxIsStillSelectingAndCapsTheMatchAtFourPlayers()
@@ -241,7 +256,7 @@ namespace Tests
             host.Press(1, "left", host.Tick, 10);
             host.Step(15);
             Assert.True(X(1) < -13f);
-            Assert.DoesNotContain("BotsTakeoverBanner", host.OpenModObjects());
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<RectTransform>(), r => r.name == "BotsTakeoverBanner" && r.gameObject.activeInHierarchy);
         }
 
         [Fact]

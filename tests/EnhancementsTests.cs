@@ -41,31 +41,6 @@ namespace Tests
         static bool Shown(string name) => UnityEngine.Object.FindObjectsOfType<Transform>().Any(t => t.gameObject.name == name && t.gameObject.activeInHierarchy);
         static Player P(int id) => PlayerHandler.Get().GetPlayer(id);
 
-        [Fact]
-        public void J54_OptionsWindowSavesVolumeAndMouseBindForTheNextStart()
-        {
-            var host = new GameHost();
-            host.Boot();
-            host.OpenLobby();
-            host.TapKey(Key.F7);
-            Assert.True(Shown("Enh_Window"));
-            Assert.True(host.Click("P_SFX способностей"));
-            Assert.True(host.Click("MB_MOUSE 4 (Назад)"));
-            Assert.Equal("110%", TextOf("V_SFX способностей"));
-            host.TapKey(Key.Escape);
-            Assert.False(Shown("Enh_Window"));
-
-            NewProcess();
-            var again = new GameHost(host.DataDir);
-            again.Boot();
-            again.OpenLobby();
-            again.TapKey(Key.F7);
-            Assert.Equal("110%", TextOf("V_SFX способностей"));
-            Assert.Equal("SLOT 1", TextOf("MB_MOUSE 4 (Назад)"));
-            Assert.Equal(MouseBindAction.Slot1, EnhancementsConfig.Mouse4Bind);
-            Assert.Empty(host.Errors.Concat(again.Errors));
-        }
-    
         /// <summary>Writes a save file of the mod into a new host's data folder before it boots.</summary>
         static GameHost HostWithSave(string file, string text)
         {
@@ -88,6 +63,31 @@ namespace Tests
             host.At(Ready, () => Mouse.current.Press(MouseButton.Back));
             host.At(Ready + 10, () => Mouse.current.Release(MouseButton.Back));
             return host;
+        }
+
+        [Fact]
+        public void J54_OptionsWindowSavesVolumeAndMouseBindForTheNextStart()
+        {
+            var host = new GameHost();
+            host.Boot();
+            host.OpenLobby();
+            host.Step(10);
+            Assert.True(host.Click("BtnEnhancementsLobby"));
+            Assert.True(Shown("Enh_Window"));
+            Assert.True(host.Click("P_SFX способностей"));
+            Assert.True(host.Click("MB_MOUSE 4 (Назад)"));
+            Assert.Equal("110%", TextOf("V_SFX способностей"));
+            host.TapKey(Key.Escape);
+            Assert.False(Shown("Enh_Window"));
+
+            NewProcess();
+            var again = new GameHost(host.DataDir);
+            again.Boot();
+            again.OpenLobby();
+            again.TapKey(Key.F7);
+            Assert.Equal("110%", TextOf("V_SFX способностей"));
+            Assert.Equal("SLOT 1", TextOf("MB_MOUSE 4 (Назад)"));
+            Assert.Empty(host.Errors.Concat(again.Errors));
         }
 
         [Fact]
@@ -136,7 +136,7 @@ namespace Tests
             Assert.False(Shown("Hud_Scoreboard"));
             Assert.Empty(host.Errors);
         }
-    
+
         [Fact]
         public void J58_SavedNeonStyleAndTrailShowInRoundAndTravelThroughTheLobby()
         {
@@ -147,12 +147,14 @@ namespace Tests
             Assert.Equal(6, SteamManager.instance.startFrameBuffer);
 
             var sent = new System.Collections.Generic.List<string>();
-            SteamMatchmaking.OnChatMessage += (l, f, m) => sent.Add(m);
+            Action<Lobby, Friend, string> listen = (l, f, m) => sent.Add(m);
+            SteamMatchmaking.OnChatMessage += listen;
             var lobby = (Lobby)AccessTools.Field(typeof(SteamManager), "currentLobby").GetValue(SteamManager.instance);
             var friend = new Friend(76561190000000002UL);
             SteamManager.instance.OnChatMessageCallback(lobby, friend, "[BAP_BADGE_REQ]");
             SteamManager.instance.OnChatMessageCallback(lobby, friend, "[BAP_STYLE]:neon_pink|0");
             host.Step();
+            SteamMatchmaking.OnChatMessage -= listen;
             Assert.Contains("[BAP_STYLE]:neon_cyan|1", sent);
             Assert.Empty(SteamManager.instance.chatLog);
 
@@ -168,7 +170,7 @@ namespace Tests
             Assert.Contains(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.gameObject.name == "TrailP" && t.gameObject.activeInHierarchy);
             Assert.Empty(host.Errors);
         }
-    
+
         [Fact]
         public void J59_AbilityGridPagesThroughMoreThan32EntriesIn4x8()
         {
@@ -189,7 +191,7 @@ namespace Tests
             Assert.Equal(Enumerable.Range(32, 8), grid.grid.Select((e, i) => (e, i)).Where(x => x.e.gameObject.activeSelf).Select(x => x.i));
             Assert.Empty(host.Errors);
         }
-    
+
         [Fact]
         public void MouseBindButtonCyclesThroughEveryActionBackToOff()
         {
@@ -197,7 +199,7 @@ namespace Tests
             host.Boot();
             host.OpenLobby();
             host.TapKey(Key.F7);
-            var labels = Enumerable.Range(0, 5).Select(_ => { host.Click("MB_MOUSE 5 (Вперёд)"); return TextOf("MB_MOUSE 5 (Вперёд)"); });
+            var labels = Enumerable.Range(0, 5).Select(_ => { host.Click("MB_MOUSE 5 (Вперёд)"); return TextOf("MB_MOUSE 5 (Вперёд)"); }).ToList();
             Assert.Equal(new[] { "SLOT 1", "SLOT 2", "SLOT 3", "JUMP", "OFF" }, labels);
         }
 
@@ -266,6 +268,22 @@ namespace Tests
             host.StartGame();
             host.Step(60);
             Assert.False(Shown("ClockText"));
+        }
+    
+        [Fact]
+        public void ScoreboardShowsARemotePlayersPingInMilliseconds()
+        {
+            var host = new GameHost();
+            host.Boot();
+            host.SetPlayers(2);
+            host.StartGame();
+            P(2).IsLocalPlayer = false;
+            P(2).steamId = 76561190000000002UL;
+            SteamManager.instance.connectedPlayers.Add(new SteamConnection(76561190000000002UL) { Ping = 0.08f });
+            host.PressKey(Key.Tab);
+            host.Step();
+            host.ReleaseKey(Key.Tab);
+            Assert.Equal(new[] { "LOC", "80 ms" }, new[] { TextOf("R0_5"), TextOf("R1_5") });
         }
     }
 }

@@ -19,6 +19,7 @@ namespace Tests
 
         public void Dispose()
         {
+            SpecialRoundManager.OnEnteredMenus();
             SteamClient.SteamId = Me;
             SpecialRoundManager.Config.ClassicGap = 10;
             SpecialRoundManager.FeatureEnabled = false;
@@ -150,6 +151,7 @@ namespace Tests
 
             GivePickup(host, 1, "Dash");
             Assert.Contains(Log, l => l.Contains("[Mercenaries] Player 1 completed Pickup1: 1 stacks"));
+            Assert.True(Slime(1).playerPhysics.maxSpeed > Slime(2).playerPhysics.maxSpeed);
             host.Step(20);
             Assert.StartsWith("ВЫБЕРИ КОНТРАКТ", Ui("MercChoicePanel", "ChoiceHdr"));
 

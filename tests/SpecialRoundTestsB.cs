@@ -25,17 +25,13 @@ namespace Tests
             EnhancementsConfig.ClassicOvertimeEnabled = true;
         }
 
-        /// <summary>Boots the host and starts a two-player match whose first round is the given mode, with the special-round switches on and a fixed seed.</summary>
+        /// <summary>Boots the host and starts a two-player match whose first round is the given mode (the host script's "specialround" action), with a fixed seed.</summary>
         static GameHost Match(SpecialRoundType mode, int seed = 1)
         {
             var host = new GameHost();
             host.Boot();
-            SpecialRoundManager.FeatureEnabled = true;
-            SpecialRoundManager.EnsureInitialized();
-            SpecialRoundManager.Config.Enabled = true;
-            SpecialRoundManager.Config.EnabledMask = SpecialRoundCatalog.AllSpecialModesMask;
-            SpecialRoundManager.ForceNextMode(mode);
             host.SetPlayers(2);
+            Program.Run(host, "specialround " + mode);
             SpecialRoundManager.Config.MasterSeed = seed;
             host.StartGame();
             host.Step(5);
