@@ -44,11 +44,27 @@ public static class EnhancementsConfig
         EnhancementsUi.EnsureInstance();
     }
 
-    private static string ConfigPath()
+    private static string ConfigPath() => SettingsPath("enhancements.cfg");
+
+    /// <summary>A settings file beside the mod's other save files.</summary>
+    internal static string SettingsPath(string fileName)
     {
         string dir = Path.Combine(Application.persistentDataPath, "BoplAnimePack", "save");
         Directory.CreateDirectory(dir);
-        return Path.Combine(dir, "enhancements.cfg");
+        return Path.Combine(dir, fileName);
+    }
+
+    /// <summary>The key=value lines of a settings file; blank lines, '#' comments and lines without a key are skipped.</summary>
+    internal static IEnumerable<(string Key, string Value)> ReadSettings(string path)
+    {
+        foreach (string raw in File.ReadAllLines(path, Encoding.UTF8))
+        {
+            string line = raw?.Trim();
+            if (string.IsNullOrEmpty(line) || line.StartsWith("#", StringComparison.Ordinal)) continue;
+            int eq = line.IndexOf('=');
+            if (eq <= 0) continue;
+            yield return (line.Substring(0, eq).Trim(), line.Substring(eq + 1).Trim());
+        }
     }
 
     private static void Load()
@@ -57,14 +73,8 @@ public static class EnhancementsConfig
         {
             string path = ConfigPath();
             if (!File.Exists(path)) return;
-            foreach (string raw in File.ReadAllLines(path, Encoding.UTF8))
+            foreach ((string key, string val) in ReadSettings(path))
             {
-                string line = raw?.Trim();
-                if (string.IsNullOrEmpty(line) || line.StartsWith("#", StringComparison.Ordinal)) continue;
-                int eq = line.IndexOf('=');
-                if (eq <= 0) continue;
-                string key = line.Substring(0, eq).Trim();
-                string val = line.Substring(eq + 1).Trim();
                 switch (key)
                 {
                     case "sfx_volume": SfxVolume = ParseVolume(val, SfxVolume); break;

@@ -120,12 +120,7 @@ namespace BoplAnimePack.Enhancements
             StyleAndNetUi.EnsureInstance();
         }
 
-        private static string ConfigPath()
-        {
-            string dir = Path.Combine(Application.persistentDataPath, "BoplAnimePack", "save");
-            Directory.CreateDirectory(dir);
-            return Path.Combine(dir, "style.cfg");
-        }
+        private static string ConfigPath() => EnhancementsConfig.SettingsPath("style.cfg");
 
         private static void Load()
         {
@@ -133,14 +128,8 @@ namespace BoplAnimePack.Enhancements
             {
                 string path = ConfigPath();
                 if (!File.Exists(path)) return;
-                foreach (string raw in File.ReadAllLines(path, Encoding.UTF8))
+                foreach ((string key, string val) in EnhancementsConfig.ReadSettings(path))
                 {
-                    string line = raw?.Trim();
-                    if (string.IsNullOrEmpty(line) || line.StartsWith("#", StringComparison.Ordinal)) continue;
-                    int eq = line.IndexOf('=');
-                    if (eq <= 0) continue;
-                    string key = line.Substring(0, eq).Trim();
-                    string val = line.Substring(eq + 1).Trim();
                     switch (key)
                     {
                         case "color": LocalColorId = FindColor(val).Id; break;
