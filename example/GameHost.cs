@@ -92,7 +92,7 @@ namespace Example
 
         public CharacterSelectHandler OpenLobby()
         {
-            if (Menu == null || !Menu) OpenMainMenu();
+            if (Menu == null) OpenMainMenu();
             Menu.selected = Array.IndexOf(MainMenu.Options, "Local");
             Menu.Select();
             Lobby = CharacterSelectHandler.selfRef;
@@ -102,7 +102,7 @@ namespace Example
 
         public void SetPlayers(int count)
         {
-            if (Lobby == null || !Lobby) OpenLobby();
+            if (Lobby == null) OpenLobby();
             for (int i = 0; i < Lobby.characterSelectBoxes.Length; i++)
             {
                 CharacterSelectBox box = Lobby.characterSelectBoxes[i];
@@ -122,7 +122,7 @@ namespace Example
         /// <summary>Sets a lobby player's (1-based) abilities, in slot order, by name.</summary>
         public void SetAbilities(int player, params string[] names)
         {
-            if (Lobby == null || !Lobby) OpenLobby();
+            if (Lobby == null) OpenLobby();
             CharacterSelectBox box = Lobby.characterSelectBoxes[player - 1];
             int[] idx = names.Select(n => FindAbility(n)).ToArray();
             for (int i = 0; i < idx.Length; i++) if (idx[i] < 0) throw new ArgumentException("unknown ability: " + names[i]);
@@ -131,7 +131,7 @@ namespace Example
 
         public void StartGame()
         {
-            if (Lobby == null || !Lobby) SetPlayers(2);
+            if (Lobby == null) SetPlayers(2);
             Step();
             Lobby.TryStartGame();
             Tick = 0;
