@@ -78,6 +78,10 @@ namespace Example
                     BoplAnimePack.SpecialRounds.SpecialRoundManager.ForceNextMode(Enum.Parse<BoplAnimePack.SpecialRounds.SpecialRoundType>(w[1], true));
                     break;
                 case "summary": Console.Write(host.Summary()); break;
+                case "sounds":
+                    foreach (AudioSource s in UnityEngine.Object.FindObjectsOfType<AudioSource>().Where(s => s.isPlaying))
+                        Console.WriteLine($"sound {s.clip.name}{(s.loop ? " (loop)" : "")}, volume {s.volume}");
+                    break;
                 default: throw new ArgumentException("unknown action " + w[0]);
             }
         }

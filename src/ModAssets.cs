@@ -478,7 +478,7 @@ public static class ModAssets
         src.loop = loop;
         // The volume is fixed when the clip starts, so later master-volume changes reach a channel
         // only when it is played again.
-        src.volume = GetUnifiedVolume(volume);
+        src.volume = GetUnifiedVolume(Enhancements.EnhancementsConfig.IsMusicClipOrChannel(channelKey, clip) ? volume : volume * Enhancements.EnhancementsConfig.VolumeFor(clip));
         src.Play();
     }
 

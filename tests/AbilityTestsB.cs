@@ -66,7 +66,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J19_BlackSunPullsTheTargetIntoItsDimensionAndTheSurvivorCounts()
+        public void J19_BlackSunPullsTheTargetIntoItsDimensionTheSurvivorCountsAndTheCasterIsSlowed()
         {
             var host = Match(A("Black Sun"), A("Dash"));
             int survived = ModStats.GetLocalProfile().BlackSunSurvived;
@@ -78,10 +78,13 @@ namespace Tests
             host.Step(360);
             Assert.Equal(0, DimensionIsolation.GetPlayerDimension(2));
             Assert.Equal(survived + 1, ModStats.GetLocalProfile().BlackSunSurvived);
+            Assert.True(Phys(1).maxSpeed < Phys(2).maxSpeed, host.Summary());
+            host.Step(300);
+            Assert.Equal(Phys(2).maxSpeed, Phys(1).maxSpeed);
         }
 
         [Fact]
-        public void J20_TuskNailSpinsAndSlowsTheEnemy()
+        public void J20_TuskNailSpinsSlowsAndSilencesTheEnemyFor3s()
         {
             var host = Match(A("Tusk Act 4"), A("Dash"));
             host.Press(2, "left", 0, 40);
@@ -89,6 +92,8 @@ namespace Tests
             host.Press(1, "ability0", 300);
             host.Step(400);
             Assert.True(Phys(2).maxSpeed < (Fix)14, host.Summary());
+            host.Step(200);
+            Assert.True(P(2).Slime.isAbilityCastable(0));
         }
 
         [Fact]

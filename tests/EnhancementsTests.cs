@@ -66,7 +66,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J54_OptionsWindowSavesVolumeAndMouseBindForTheNextStart()
+        public void J54_OptionsWindowSavesVolumeAndMouseBindForTheNextStartAndSfxAtZeroSilencesLoops()
         {
             var host = new GameHost();
             host.Boot();
@@ -74,9 +74,9 @@ namespace Tests
             host.Step(10);
             Assert.True(host.Click("BtnEnhancementsLobby"));
             Assert.True(Shown("Enh_Window"));
-            Assert.True(host.Click("P_SFX способностей"));
+            for (int i = 0; i < 10; i++) Assert.True(host.Click("M_SFX способностей"));
             Assert.True(host.Click("MB_MOUSE 4 (Назад)"));
-            Assert.Equal("110%", TextOf("V_SFX способностей"));
+            Assert.Equal("0%", TextOf("V_SFX способностей"));
             host.TapKey(Key.Escape);
             Assert.False(Shown("Enh_Window"));
 
@@ -85,8 +85,17 @@ namespace Tests
             again.Boot();
             again.OpenLobby();
             again.TapKey(Key.F7);
-            Assert.Equal("110%", TextOf("V_SFX способностей"));
+            Assert.Equal("0%", TextOf("V_SFX способностей"));
             Assert.Equal("SLOT 1", TextOf("MB_MOUSE 4 (Назад)"));
+            again.TapKey(Key.Escape);
+            again.SetPlayers(2);
+            again.SetAbilities(1, "Flamethrower");
+            again.StartGame();
+            again.Press(1, "ability0", Ready + 20, 60);
+            again.Step(Ready + 40);
+            AudioSource loop = ((System.Collections.Generic.Dictionary<string, AudioSource>)AccessTools.Field(typeof(BoplAnimePack.ModAssets), "ManagedChannels").GetValue(null))["flame_1"];
+            Assert.True(loop.isPlaying && loop.loop);
+            Assert.Equal(0f, loop.volume);
             Assert.Empty(host.Errors.Concat(again.Errors));
         }
 

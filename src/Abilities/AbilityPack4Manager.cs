@@ -1145,6 +1145,7 @@ namespace BoplAnimePack.Abilities
             Player victimPlayer = PlayerHandler.Get()?.GetPlayer(dim.VictimId);
             AbilityPack6Manager.Instance?.OnExitBlackSun(casterId, dim.VictimId);
             Player casterPlayer = PlayerHandler.Get()?.GetPlayer(casterId);
+            Vec2 exitPos = RestoreBlackSunDimension(dim);
             // Both still alive at exit means the dimension ended without the victim being eaten,
             // whether by timeout, manual exit or a bite that did not kill.
             if (casterPlayer != null && casterPlayer.IsAlive && victimPlayer != null && victimPlayer.IsAlive)
@@ -1157,7 +1158,6 @@ namespace BoplAnimePack.Abilities
                 ModStats.NotifyBlackSunSurvived(dim.VictimId);
             }
 
-            Vec2 exitPos = RestoreBlackSunDimension(dim);
             AbilityPack4Vfx.EnsureInstance().EndBlackSunDimension(casterId, exitPos);
             if (dim.LocalInDimension)
             {

@@ -512,7 +512,7 @@ namespace BoplAnimePack.Abilities
                 }
             }
 
-            if (_tuskDebuffs.Count == 0)
+            if (_tuskDebuffs.Count == 0 && _tuskSilences.Count == 0)
                 return;
 
             // Keys are copied because entries are removed while looping, and a Dictionary cannot
