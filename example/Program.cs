@@ -77,6 +77,16 @@ namespace Example
                     BoplAnimePack.SpecialRounds.SpecialRoundManager.Config.EnabledMask = BoplAnimePack.SpecialRounds.SpecialRoundCatalog.AllSpecialModesMask;
                     BoplAnimePack.SpecialRounds.SpecialRoundManager.ForceNextMode(Enum.Parse<BoplAnimePack.SpecialRounds.SpecialRoundType>(w[1], true));
                     break;
+                case "scroll":
+                    // One wheel notch a frame: down (next) for N > 0, up for N < 0.
+                    for (int i = 0, n = int.Parse(w[1]); i < Math.Abs(n); i++) { Mouse.current.Scroll(new Vector2(0f, -Math.Sign(n))); host.Step(); }
+                    break;
+                case "texts":
+                    string name = string.Join(" ", w.Skip(1));
+                    foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.gameObject.name == name && t.gameObject.activeInHierarchy))
+                        foreach (UnityEngine.UI.Text x in t.GetComponentsInChildren<UnityEngine.UI.Text>().Where(x => x.gameObject.activeInHierarchy && x.text != ""))
+                            Console.WriteLine($"[{name}] {x.gameObject.name}: {x.text}");
+                    break;
                 case "summary": Console.Write(host.Summary()); break;
                 default: throw new ArgumentException("unknown action " + w[0]);
             }

@@ -842,6 +842,7 @@ namespace BoplAnimePack
             if (!__result || __instance == null) return;
             ModAchievements.OnPlayerKilled(__instance.GetPlayerId(), killerId);
             ModAchievementsPack2.OnPlayerKilled(__instance, killerId, causeOfDeath);
+            ModStats.OnPlayerKilled(__instance, killerId, causeOfDeath);
         }
     }
 }

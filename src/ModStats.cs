@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using BoplAnimePack.Abilities;
 using BoplFixedMath;
 using HarmonyLib;
@@ -15,6 +16,8 @@ namespace BoplAnimePack
         private static readonly PlayerStatProfile Local = new PlayerStatProfile();
         private static float _otherDimSeconds;
         private static bool _roundResultCounted;
+        private static int _killsThisRound;
+        private static readonly Dictionary<string, int> CastsByAbility = new Dictionary<string, int>();
 
         public static PlayerStatProfile GetLocalProfile()
         {
@@ -72,7 +75,44 @@ namespace BoplAnimePack
             }
         }
 
-        internal static void OnRoundStart() => _roundResultCounted = false;
+        internal static void OnRoundStart()
+        {
+            _roundResultCounted = false;
+            _killsThisRound = 0;
+        }
+
+        /// <summary>
+        /// A death from the kill hook: the local victim's death (a suicide when no other player
+        /// killed, as ModAchievements.OnPlayerKilled reads the killer) and the local killer's kill.
+        /// </summary>
+        public static void OnPlayerKilled(PlayerCollision victim, int killerId, CauseOfDeath cause)
+        {
+            int victimId = victim.GetPlayerId();
+            bool byOther = killerId > 0 && killerId < 100 && killerId != victimId;
+            if (DimensionIsolation.IsPlayerLocalReliable(victimId))
+            {
+                Local.Deaths++;
+                if (!byOther) Local.Suicides++;
+                if (IsDeathInWater(victim, cause)) Local.WaterDeaths++;
+            }
+            if (!byOther || !DimensionIsolation.IsPlayerLocalReliable(killerId)) return;
+            Local.Kills++;
+            if (++_killsThisRound > Local.MaxKillsInRound) Local.MaxKillsInRound = _killsThisRound;
+        }
+
+        /// <summary>A cast of a mod ability by the local player; keeps the three most cast.</summary>
+        public static void NotifyLocalCast(string ability)
+        {
+            CastsByAbility.TryGetValue(ability, out int n);
+            CastsByAbility[ability] = n + 1;
+            Local.Top3Abilities.Clear();
+            Local.Top3Abilities.AddRange(CastsByAbility.OrderByDescending(kv => kv.Value).Take(3));
+        }
+
+        public static void NotifyTimeStop(int casterId)
+        {
+            if (DimensionIsolation.IsPlayerLocalReliable(casterId)) Local.TimeStops++;
+        }
 
         public static void AddOtherDimTime(int playerId, float seconds)
         {

@@ -49,6 +49,9 @@ namespace BoplAnimePack
                 }
             }
 
+            // Every cast counts for the profile; the spam guard below is the achievement's alone.
+            ModStats.NotifyLocalCast(__instance.name.Replace("(Clone)", string.Empty));
+
             // 2. УЛЬТРА-ЗАЩИТА (СТОП СПАМ SECRET)
             float now = Time.unscaledTime;
 

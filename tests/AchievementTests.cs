@@ -80,6 +80,8 @@ namespace Tests
             host.Step();
             Assert.Contains(L($"ДОСТИЖЕНИЯ (0/{ModAchievements.All.Count})"), Texts("AchievementsBtn"));
             host.Click("ChangelogBtn");
+            for (int i = 0; i < 10; i++) { Mouse.current.Scroll(new Vector2(0f, -1f)); host.Step(); }
+            Assert.Contains(Texts("ModMenuWindow"), t => t.StartsWith(L("BOPL ANIME PACK v2.2 — «КОРОЛЬ, ТЕНЬ И СИНХРОНИЗАЦИЯ»") + "\n"));
             for (int i = 0; i < 9; i++) host.Click("CalamityQuote");
             Assert.False(ModAchievements.IsUnlocked("secret_calamity_seeker"));
             host.Click("CalamityQuote");
@@ -239,19 +241,37 @@ namespace Tests
         public void StatsWindowShowsTheLocalProfile()
         {
             GameHost host = Boot();
+            ((IDictionary)typeof(ModStats).GetField("CastsByAbility", Static).GetValue(null)).Clear();
+            PlayerStatProfile p = ModStats.GetLocalProfile();
+            (int kills, int deaths, int water, int suicides, int stops) = (p.Kills, p.Deaths, p.WaterDeaths, p.Suicides, p.TimeStops);
             host.SetPlayers(2);
+            host.SetAbilities(1, "Fuga", "ZA WARUDO!");
             host.StartGame();
-            host.Press(2, "right", 30, 150);
+            PlayerHandler.Get().GetPlayer(2).IsLocalPlayer = false;
+            Mouse.current.SetPosition(new Vector2(1600, 900));
+            host.Press(1, "ability0", 240, 200);
             Assert.True(host.RunUntilRoundEnds(1200));
+            host.Step(100);
+            host.Press(1, "ability1", host.Tick + 260, 10);
+            host.Press(1, "left", host.Tick + 360, 150);
+            Assert.True(host.RunUntilRoundEnds(1200));
+            Assert.Equal(CauseOfDeath.Drowned, PlayerHandler.Get().GetPlayer(1).CauseOfDeath);
             host.OpenMainMenu();
             host.Step();
             host.Click("StatsBtn");
 
-            PlayerStatProfile p = ModStats.GetLocalProfile();
-            Assert.True(p.Wins >= 1);
+            Assert.Equal((kills + 1, deaths + 1, water + 1, suicides + 1, stops + 1), (p.Kills, p.Deaths, p.WaterDeaths, p.Suicides, p.TimeStops));
+            Assert.True(p.Wins >= 1 && p.MaxKillsInRound >= 1);
             Assert.Contains(p.Wins.ToString(), Texts("Stat_0"));
             Assert.Contains(p.Losses.ToString(), Texts("Stat_1"));
-            Assert.Contains(L(p.Name), Texts("ModMenuWindow"));
+            Assert.Contains(p.Kills.ToString(), Texts("Stat_4"));
+            Assert.Contains(p.Deaths.ToString(), Texts("Stat_5"));
+            Assert.Contains(p.MaxKillsInRound.ToString(), Texts("Stat_6"));
+            List<string> shown = Texts("ModMenuWindow");
+            Assert.Contains(L(p.Name), shown);
+            Assert.Equal(new[] { "1.  Fuga", "2.  ZA WARUDO!" }, shown.Where(t => t.StartsWith("1.  ") || t.StartsWith("2.  ")));
+            Assert.Equal(2, shown.Count(t => t == L("1 кастов")));
+            Assert.Contains(shown, t => t.Contains(L($"•  Смертей в воде: {p.WaterDeaths}\n")));
         }
 
         [Fact]

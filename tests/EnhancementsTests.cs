@@ -130,8 +130,8 @@ namespace Tests
             host.Step();
             host.ReleaseKey(Key.Tab);
             Assert.Matches("Игрок 2</color> KILLED <.*>Игрок 3</color>$", TextOf("Feed0"));
-            Assert.Equal(new[] { "Player 2", "ALIVE", "1", "0", "1", "LOC" }, Enumerable.Range(0, 6).Select(c => TextOf("R0_" + c)));
-            Assert.Equal(new[] { "Player 3", "OUT", "0", "1", "0", "LOC" }, Enumerable.Range(0, 6).Select(c => TextOf("R1_" + c)));
+            Assert.Equal(new[] { "Player 2", "ALIVE", "Fuga, Bow, Smoke", "1", "LOC" }, Enumerable.Range(0, 5).Select(c => TextOf("R0_" + c)));
+            Assert.Equal(new[] { "Player 3", "OUT", "Grenade, Bow, Smoke", "0", "LOC" }, Enumerable.Range(0, 5).Select(c => TextOf("R1_" + c)));
             host.Step();
             Assert.False(Shown("Hud_Scoreboard"));
             Assert.Empty(host.Errors);
@@ -283,7 +283,7 @@ namespace Tests
             host.PressKey(Key.Tab);
             host.Step();
             host.ReleaseKey(Key.Tab);
-            Assert.Equal(new[] { "LOC", "80 ms" }, new[] { TextOf("R0_5"), TextOf("R1_5") });
+            Assert.Equal(new[] { "LOC", "80 ms" }, new[] { TextOf("R0_4"), TextOf("R1_4") });
         }
     }
 }

@@ -123,6 +123,7 @@ namespace BoplAnimePack.Abilities
             IsZaWarudoActive = true;
             ZaWarudoCasterId = casterId;
             _zaWarudoOrigin = origin;
+            ModStats.NotifyTimeStop(casterId);
             _zaWarudoRemaining = (Fix)durationSec;
             _zaWarudoCounterWindows.Clear();
 

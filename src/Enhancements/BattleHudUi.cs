@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using BoplAnimePack.SpecialRounds;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -14,8 +15,8 @@ namespace BoplAnimePack.Enhancements
 
     /// <summary>
     /// Draws what BattleHudTracker collects: the kill feed (top right), the time left before the
-    /// water rises (top centre) and, while TAB is held, the match scoreboard with ping. Only in an
-    /// active arena.
+    /// water rises (top centre) and, while TAB is held, the match scoreboard with each player's
+    /// abilities and ping. Only in an active arena.
     /// </summary>
     public sealed class BattleHudUi : MonoBehaviour
     {
@@ -24,9 +25,9 @@ namespace BoplAnimePack.Enhancements
 
         private static BattleHudUi _instance;
 
-        private static readonly string[] Columns = { "ИГРОК", "СТАТУС", "УБИЙСТВА", "СМЕРТИ", "ПОБЕДЫ", "ПИНГ" };
-        private static readonly float[] ColumnX = { 24f, 300f, 430f, 560f, 690f, 800f };
-        private static readonly float[] ColumnW = { 260f, 120f, 120f, 120f, 100f, 110f };
+        private static readonly string[] Columns = { "ИГРОК", "СТАТУС", "СПОСОБНОСТИ", "ПОБЕДЫ", "ПИНГ" };
+        private static readonly float[] ColumnX = { 24f, 300f, 430f, 690f, 800f };
+        private static readonly float[] ColumnW = { 260f, 120f, 250f, 100f, 110f };
 
         private Font _font;
         private GameObject _feedRoot;
@@ -166,10 +167,9 @@ namespace BoplAnimePack.Enhancements
                 SetText(cells[0], BattleHudTracker.ShortName(SpecialRoundHelpers.GetPlayerLabel(p.Id)));
                 cells[0].color = BattleHudTracker.GetPlayerDisplayColor(p.Id);
                 SetText(cells[1], p.IsAlive ? "ЖИВ" : "ВЫБЫЛ");
-                SetText(cells[2], (rec?.Kills ?? 0).ToString());
-                SetText(cells[3], (rec?.Deaths ?? 0).ToString());
-                SetText(cells[4], (rec?.Wins ?? 0).ToString());
-                SetText(cells[5], ping == 0 ? "ЛОК" : ping < 0 ? "—" : ping + " мс");
+                SetText(cells[2], string.Join(", ", p.Abilities.Where(a => a != null).Select(a => a.name)));
+                SetText(cells[3], (rec?.Wins ?? 0).ToString());
+                SetText(cells[4], ping == 0 ? "ЛОК" : ping < 0 ? "—" : ping + " мс");
             }
         }
 
