@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using BepInEx;
 using BoplAnimePack;
+using BoplFixedMath;
 using HarmonyLib;
 using Steamworks;
 using UnityEngine;
@@ -21,7 +22,7 @@ namespace Example
     public class GameHost
     {
         public const float TickSeconds = 1f / 60f;
-        static readonly string[] VanillaAbilities = { "Dash", "Grenade", "Bow", "Smoke", "Rock" };
+        static readonly string[] VanillaAbilities = { "Dash", "Grenade", "Bow", "Smoke", "Rock", "Blink", "Mine", "Missile", "Spike" };
 
         readonly List<(int tick, Action action)> scheduled = new List<(int, Action)>();
         readonly List<(int tick, Action action)> pending = new List<(int, Action)>();
@@ -64,7 +65,32 @@ namespace Example
             {
                 GameObject prefab = new GameObject(name);
                 prefab.transform.SetParent(prefabRoot.transform, false);
-                prefab.AddComponent(name == "Dash" ? typeof(Dash) : typeof(InstantAbility));
+                prefab.AddComponent<Ability>();
+                switch (name)
+                {
+                    case "Dash": prefab.AddComponent<Dash>(); break;
+                    case "Grenade": prefab.AddComponent<ThrowItem2>().ItemPrefab = Body(prefabRoot, "Grenade", typeof(Grenade)); break;
+                    case "Smoke":
+                        BoplBody grenade = Body(prefabRoot, "SmokeGrenade", typeof(Grenade));
+                        SmokeGrenadeExplode2 explode = grenade.gameObject.AddComponent<SmokeGrenadeExplode2>();
+                        explode.idHolder = grenade.GetComponent<Grenade>().item = grenade.GetComponent<Item>();
+                        GameObject cloud = new GameObject("SmokeCloud");
+                        cloud.transform.SetParent(prefabRoot.transform, false);
+                        cloud.AddComponent<FixTransform>();
+                        cloud.AddComponent<Item>();
+                        explode.Smoke = cloud.AddComponent<FlammableSmoke>();
+                        GameObject puff = new GameObject("Puff");
+                        puff.transform.SetParent(cloud.transform, false);
+                        explode.Smoke.childSpriteRen = puff.AddComponent<SpriteRenderer>();
+                        prefab.AddComponent<ThrowItem2>().ItemPrefab = grenade;
+                        break;
+                    case "Bow":
+                        BoplBody arrow = Body(prefabRoot, "Arrow", typeof(Arrow));
+                        arrow.gravityScale = (Fix)0.25;
+                        prefab.AddComponent<Bow>().ArrowPrefab = arrow;
+                        break;
+                    default: prefab.AddComponent<InstantAbility>(); break;
+                }
                 Sprite icon = Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f));
                 icon.name = name;
                 AbilityList.sprites.Add(new NamedSprite(name, icon, prefab, true));
@@ -80,6 +106,18 @@ namespace Example
             UnityEngine.Object.DontDestroyOnLoad(audio);
 
             Step();
+        }
+
+        /// <summary>A thrown or shot body of the game (a FixTransform, sprite and owner Item, then the given parts and its BoplBody).</summary>
+        static BoplBody Body(GameObject prefabRoot, string name, params Type[] parts)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(prefabRoot.transform, false);
+            go.AddComponent<FixTransform>();
+            go.AddComponent<SpriteRenderer>();
+            go.AddComponent<Item>();
+            foreach (Type t in parts) go.AddComponent(t);
+            return go.AddComponent<BoplBody>();
         }
 
         public MainMenu OpenMainMenu()
@@ -270,6 +308,13 @@ namespace Example
             {
                 string abilities = string.Join(", ", p.Abilities.Select(a => a != null ? a.name : "-"));
                 sb.AppendLine($"player {p.Id} team {p.Team}: {(p.IsAlive ? "alive" : "dead (" + p.CauseOfDeath + ")")} at {p.Position}, score {p.GamesWon}, abilities [{abilities}]");
+            }
+            AbilityGrid grid = GameSession.IsInAbilitySelect() && Lobby != null ? Lobby.characterSelectBoxes[0].abilityGrid : null;
+            Text page = grid?.GetComponentsInChildren<Text>().FirstOrDefault(t => t.gameObject.name == "PageNumber");
+            if (page != null)
+            {
+                List<string> shown = grid.grid.Where(e => e.gameObject.activeSelf).Select(e => e.gameObject.name).ToList();
+                sb.AppendLine($"player 1's ability grid: page {page.text}, {shown.Count} shown ({shown.First()} .. {shown.Last()}), selected {AbilityList.sprites[grid.SelectedIcon].name}");
             }
             foreach (string d in GameSession.DeathLog) sb.AppendLine("death: " + d);
             sb.AppendLine("mod objects open: " + string.Join(", ", OpenModObjects()));

@@ -88,7 +88,11 @@ public class AbilityMonoBehaviour : MonoUpdatable
     protected PlayerInfo playerInfo;
     protected Action<AbilityExitInfo> onExit;
 
-    public virtual Fix GetCooldown() => Cooldown;
+    public virtual Fix GetCooldown()
+    {
+        Ability ability = GetComponent<Ability>();
+        return ability != null ? ability.Cooldown : Cooldown;
+    }
     public void SetCoolDown(Fix cooldown) { Cooldown = cooldown; }
     public int GetPlayerId() => playerInfo != null ? playerInfo.playerId : -1;
 
@@ -118,7 +122,7 @@ public class InstantAbility : AbilityMonoBehaviour
 
 public class Ability : MonoUpdatable
 {
-    public Fix Cooldown = Fix.One;
+    public Fix Cooldown = Fix.One * 3;
     public int GetPlayerId() => GetComponent<AbilityMonoBehaviour>()?.GetPlayerId() ?? -1;
 }
 
@@ -219,6 +223,8 @@ public class AbilitySpawner : MonoUpdatable
     public DynamicAbilityPickup pickupPrefab;
     Fix timer;
     int spawned;
+
+    private void Awake() => Updater.RegisterUpdatable(this);
 
     public override void UpdateSim(Fix simDeltaTime)
     {

@@ -166,7 +166,7 @@ public class Grenade : MonoUpdatable
     }
 }
 
-public class ThrowItem2 : MonoUpdatable
+public class ThrowItem2 : AbilityMonoBehaviour
 {
     public BoplBody ItemPrefab;
     public Fix minThrowForce = (Fix)10;
@@ -179,7 +179,11 @@ public class ThrowItem2 : MonoUpdatable
     private Fix throwForce;
     private bool charging;
 
-    private void Awake() => Updater.RegisterUpdatable(this);
+    public override void EnterAbility(PlayerInfo info, System.Action<AbilityExitInfo> onExitAbility)
+    {
+        base.EnterAbility(info, onExitAbility);
+        OnEnterAbility();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnEnterAbility()
@@ -189,28 +193,35 @@ public class ThrowItem2 : MonoUpdatable
         SpawnGrenade();
     }
 
+    /// <summary>Charges while the ability button is held, holding the grenade at the thrower; throws on release or at full force.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void UpdateSim(Fix simDeltaTime)
     {
         if (!charging) return;
+        Player p = PlayerHandler.Get().GetPlayer(GetPlayerId());
+        if (grenadeBody != null && p != null) { grenadeBody.position = p.Position; grenadeBody.velocity = Vec2.zero; }
         throwForce = Fix.Min(maxThrowForce, throwForce + ThrowForceGainSpeed * simDeltaTime);
-        if (throwForce >= maxThrowForce) Fire();
+        if (throwForce >= maxThrowForce || p == null || !p.AbilityButtonIsDown(playerInfo.AbilityButtonUsedIndex012)) Fire();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnGrenade()
     {
         if (ItemPrefab == null) return;
-        FixTransform ft = GetComponent<FixTransform>();
-        grenadeBody = FixTransform.InstantiateFixed(ItemPrefab, ft != null ? ft.position : (Vec2)transform.position);
-        grenade = grenadeBody != null ? grenadeBody.GetComponent<Grenade>() : null;
+        Player p = PlayerHandler.Get().GetPlayer(GetPlayerId());
+        grenadeBody = FixTransform.InstantiateFixed(ItemPrefab, p != null ? p.Position : GetComponent<FixTransform>().position);
+        Item item = grenadeBody.GetComponent<Item>();
+        if (item != null) item.OwnerId = GetPlayerId();
+        grenade = grenadeBody.GetComponent<Grenade>();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Fire()
     {
         charging = false;
-        if (grenadeBody != null) grenadeBody.AddForce(Vec2.NormalizedSafe(new Vec2(Fix.One, Fix.One)) * throwForce, ForceMode2D.Impulse);
+        Player p = PlayerHandler.Get().GetPlayer(GetPlayerId());
+        if (grenadeBody != null) grenadeBody.AddForce((p != null ? p.AimVector() : Vec2.right) * throwForce, ForceMode2D.Impulse);
+        ExitAbility();
     }
 }
 
@@ -231,9 +242,40 @@ public class Dash : InstantAbility
     }
 }
 
+/// <summary>Shoots an Arrow body along the player's aim.</summary>
+public class Bow : InstantAbility
+{
+    public BoplBody ArrowPrefab;
+    public Fix ArrowSpeed = (Fix)60;
+
+    public override void EnterAbility(PlayerInfo info, System.Action<AbilityExitInfo> onExitAbility)
+    {
+        Player p = PlayerHandler.Get().GetPlayer(info.playerId);
+        if (ArrowPrefab != null && p != null)
+        {
+            Vec2 aim = p.AimVector();
+            BoplBody arrow = FixTransform.InstantiateFixed(ArrowPrefab, p.Position + aim * (Fix)1.5);
+            arrow.GetComponent<Item>().OwnerId = info.playerId;
+            arrow.velocity = aim * ArrowSpeed;
+        }
+        base.EnterAbility(info, onExitAbility);
+    }
+}
+
+/// <summary>Flies until it comes to rest (hasLanded), colliding with every player it passes.</summary>
 public class Arrow : MonoUpdatable
 {
     public bool hasLanded;
+
+    public override void UpdateSim(Fix simDeltaTime)
+    {
+        BoplBody body = GetComponent<BoplBody>();
+        if (hasLanded || body == null) return;
+        if (body.velocity == Vec2.zero) { hasLanded = true; return; }
+        CollisionInformation hit = new CollisionInformation { colliderPP = new PhysicsParent { monobehaviourCollider = this, fixTrans = body.GetFixTransform() } };
+        foreach (SlimeController sc in FindObjectsOfType<SlimeController>())
+            if (sc.hasSpawned && Vec2.Distance(sc.body.position, body.position) <= sc.player.Scale / 2 + Fix.One / 2) sc.playerCollision.OnCollide(hit);
+    }
 }
 
 public class Boulder : MonoUpdatable { }

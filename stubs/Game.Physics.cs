@@ -62,7 +62,15 @@ public class BoplBody : MonoUpdatable
     public override void UpdateSim(Fix simDeltaTime)
     {
         velocity += new Vec2(Fix.Zero, -(Fix)30 * gravityScale * simDeltaTime);
-        position += velocity * simDeltaTime;
+        Vec2 next = position + velocity * simDeltaTime;
+        foreach (StickyRoundedRectangle r in DetPhysics.Get().Platforms())
+            if (velocity.y < Fix.Zero && position.y >= r.Top() && next.y <= r.Top() && Fix.Abs(next.x - r.Center.x) <= r.extents.x + r.radius)
+            {
+                next.y = r.Top();
+                velocity = Vec2.zero;
+                break;
+            }
+        position = next;
     }
 }
 

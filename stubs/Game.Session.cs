@@ -78,6 +78,10 @@ public class GameSession
         AddPlatform(level, new Vec2(Fix.Zero, (Fix)(-2)), new Vec2((Fix)16, Fix.One));
         AddPlatform(level, new Vec2((Fix)(-20), (Fix)6), new Vec2((Fix)4, Fix.One / 2));
         AddPlatform(level, new Vec2((Fix)20, (Fix)6), new Vec2((Fix)4, Fix.One / 2));
+        GameObject spawner = new GameObject("AbilitySpawner");
+        spawner.transform.SetParent(level.transform, false);
+        spawner.AddComponent<FixTransform>().position = new Vec2(Fix.Zero, (Fix)4);
+        spawner.AddComponent<AbilitySpawner>().pickupPrefab = PickupPrefab();
         GameSessionHandler gsh = level.AddComponent<GameSessionHandler>();
         gsh.levelType = (LevelType)((CurrentLevel - 1) % 3);
         gsh.Init();

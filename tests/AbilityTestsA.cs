@@ -1,3 +1,4 @@
+using System.Linq;
 using BoplAnimePack.Abilities;
 using BoplFixedMath;
 using Example;
@@ -110,14 +111,18 @@ namespace Tests
         }
 
         [Fact]
-        public void J08_ConfusionCloudReversesTheEnemysControls()
+        public void J08_ConfusionIsThrownAsPurpleSmokeThatReversesTheEnemysControls()
         {
             var host = Match("Confusion");
-            AimAt(0, -0.5f);
-            host.Press(1, "ability0", Ready);
-            host.Press(2, "left", Ready + 30, 200);
-            host.Step(Ready + 120);
+            AimAt(0, 12);
+            host.Press(1, "ability0", 490, 18);
+            host.Press(2, "left", 580, 100);
+            host.Step(640);
 
+            Assert.NotNull(P(1).Slime.abilities[0].GetComponent<ConfusionSmokeCloneMarker>());
+            FlammableSmoke cloud = Object.FindObjectsOfType<FlammableSmoke>().Single();
+            Assert.True(AnimePackManager.IsConfusionSmoke(cloud));
+            Assert.Equal(new Color(0.74f, 0.24f, 1f, 0.94f), cloud.childSpriteRen.color);
             Assert.True(AnimePackManager.Instance.IsPlayerConfused(2));
             Assert.False(AnimePackManager.Instance.IsPlayerConfused(1));
             Assert.Equal(Fix.One, P(2).HorizontalAxis());

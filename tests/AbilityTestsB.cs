@@ -200,11 +200,12 @@ namespace Tests
         {
             var host = new GameHost();
             host.Boot();
-            var mod = host.AbilityList.sprites.Where(n => n.associatedGameObject.GetComponent<CustomInstantAbility>() != null).ToList();
-            Assert.Equal(26, mod.Count);
+            var mod = host.AbilityList.sprites.Skip(9).ToList();
+            Assert.Equal(25, mod.Count(n => n.associatedGameObject.GetComponent<CustomInstantAbility>() != null));
+            Assert.NotNull(mod.Single(n => n.name == "Confusion").associatedGameObject.GetComponent<ThrowItem2>());
             Assert.All(mod, n => Assert.NotNull(n.sprite));
             AbilityRegistry.InjectInto(host.AbilityList);
-            Assert.Equal(31, host.AbilityList.sprites.Count);
+            Assert.Equal(35, host.AbilityList.sprites.Count);
             host.SetPlayers(2);
             host.StartGame();
             Assert.Same(host.AbilityList, P(1).Slime.abilityPickupPrefab.abilityIcons);

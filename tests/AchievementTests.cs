@@ -175,16 +175,13 @@ namespace Tests
             GameHost host = Boot();
             host.SetPlayers(4);
             host.StartGame();
+            Mouse.current.SetPosition(Camera.main.WorldToScreenPoint(new Vector3(12f, 1f, 0f)));
+            host.Press(1, "ability1", 200);
+            host.Step(212);
+            Assert.False(ModAchievements.IsUnlocked("triple_arrow_shot"));
             host.Step(30);
-            GameObject arrow = new GameObject("Arrow");
-            arrow.AddComponent<Item>().OwnerId = 1;
-            CollisionInformation hit = new CollisionInformation { colliderPP = new PhysicsParent { monobehaviourCollider = arrow.AddComponent<Arrow>() } };
-            for (int victim = 2; victim <= 4; victim++)
-            {
-                Assert.False(ModAchievements.IsUnlocked("triple_arrow_shot"));
-                PlayerHandler.Get().GetPlayer(victim).Slime.playerCollision.OnCollide(hit);
-                Assert.False(PlayerHandler.Get().GetPlayer(victim).IsAlive);
-            }
+
+            Assert.All(new[] { 2, 3, 4 }, id => Assert.Contains(GameSession.DeathLog, d => d.Contains($"player {id} killed by 1 (Other)")));
             Assert.True(ModAchievements.IsUnlocked("triple_arrow_shot"));
             Assert.True(ModAchievements.IsUnlocked("triple_kill"));
         }

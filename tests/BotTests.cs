@@ -305,11 +305,11 @@ namespace Tests
             host.Step(150);
             Assert.True(X(2) < -8f, "at " + X(2));
 
-            string label = TextOf("Spam_1");
-            Click(host, "Spam_1");
-            Assert.NotEqual(label, TextOf("Spam_1"));
+            string label = TextOf("Spam_2");
+            Click(host, "Spam_2");
+            Assert.NotEqual(label, TextOf("Spam_2"));
             host.Step(400);
-            Assert.True(P(2).Slime.abilityCooldownTimers[1] < 3.05f);
+            Assert.True(P(2).Slime.abilityCooldownTimers[2] < 3.05f);
             Assert.True(P(2).Slime.abilityCooldownTimers[0] > 6f);
 
             // The cursor is on the button when it is clicked, so the bot lands at the button's world point.

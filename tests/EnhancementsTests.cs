@@ -176,7 +176,6 @@ namespace Tests
         {
             var host = new GameHost();
             host.Boot();
-            while (host.AbilityList.sprites.Count < 40) host.AbilityList.sprites.Add(host.AbilityList.sprites[0]);
             host.OpenLobby();
             AbilityGrid grid = host.Lobby.characterSelectBoxes[0].abilityGrid;
             Text page = grid.GetComponentsInChildren<Text>().Single(t => t.gameObject.name == "PageNumber");
@@ -188,7 +187,7 @@ namespace Tests
             Assert.True(host.Click("NextPageBtn"));
             Assert.Equal("2 / 2", page.text);
             Assert.Equal(32, grid.SelectedIcon);
-            Assert.Equal(Enumerable.Range(32, 8), grid.grid.Select((e, i) => (e, i)).Where(x => x.e.gameObject.activeSelf).Select(x => x.i));
+            Assert.Equal(Enumerable.Range(32, 3), grid.grid.Select((e, i) => (e, i)).Where(x => x.e.gameObject.activeSelf).Select(x => x.i));
             Assert.Empty(host.Errors);
         }
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using BepInEx.Logging;
 using BoplAnimePack.SpecialRounds;
+using BoplFixedMath;
 using Example;
 using Steamworks;
 using UnityEngine;
@@ -71,15 +72,18 @@ namespace Tests
 
         static void AimAt(float x, float y) => Mouse.current.SetPosition(Camera.main.WorldToScreenPoint(new Vector3(x, y, 0f)));
 
-        /// <summary>Drops an ability pickup on the player, who takes it as in the game.</summary>
-        static void GivePickup(GameHost host, int id, string ability)
+        /// <summary>The player walks under the level's spawner and jumps into the pickup it drops over the middle; returns the pickup's ability.</summary>
+        static string TakeLevelPickup(GameHost host, int id)
         {
-            NamedSprite a = host.AbilityList.sprites[host.FindAbility(ability)];
-            SlimeController sc = Slime(id);
-            DynamicAbilityPickup pickup = FixTransform.InstantiateFixed(sc.abilityPickupPrefab, sc.body.position);
-            pickup.gameObject.SetActive(true);
-            pickup.InitPickup(a.associatedGameObject, a.sprite, sc.body.position);
+            string dir = P(id).Position.x < Fix.Zero ? "right" : "left";
+            host.SetButton(id, dir, true);
+            while (Math.Abs((float)P(id).Position.x) > 1f) host.Step();
+            host.SetButton(id, dir, false);
+            while (UnityEngine.Object.FindObjectsOfType<DynamicAbilityPickup>().Length == 0) host.Step();
+            string ability = UnityEngine.Object.FindObjectOfType<DynamicAbilityPickup>().abilityPrefab.name;
+            host.Press(id, "jump", host.Tick, 10);
             host.Step(40);
+            return ability;
         }
 
         [Fact]
@@ -115,8 +119,7 @@ namespace Tests
             host.Step(30);
             Assert.InRange((float)P(1).Position.x, 10f, 14f);
 
-            GivePickup(host, 1, "Dash");
-            Assert.Equal("Dash", P(1).Abilities[0].name);
+            Assert.Equal(TakeLevelPickup(host, 1), P(1).Abilities[0].name);
             Assert.Equal("The Hando", P(1).Abilities[1].name);
 
             WalkOff(host, 2);
@@ -149,7 +152,7 @@ namespace Tests
             host.Step(2);
             Assert.Equal("КОНТРАКТ: Подбери способность", Ui("MercActivePanel", "ActTitle"));
 
-            GivePickup(host, 1, "Dash");
+            TakeLevelPickup(host, 1);
             Assert.Contains(Log, l => l.Contains("[Mercenaries] Player 1 completed Pickup1: 1 stacks"));
             Assert.True(Slime(1).playerPhysics.maxSpeed > Slime(2).playerPhysics.maxSpeed);
             host.Step(20);

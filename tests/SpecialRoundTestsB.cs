@@ -189,7 +189,7 @@ namespace Tests
             host.Step(500);
             Assert.Equal(OvertimePhase.Active, OvertimeManager.Phase);
             Assert.Equal((Fix)14 * (Fix)1.2, Slime(1).playerPhysics.maxSpeed);
-            Assert.Equal(3, UnityEngine.Object.FindObjectsOfType<DynamicAbilityPickup>().Length);
+            Assert.Equal(3, UnityEngine.Object.FindObjectsOfType<DynamicAbilityPickup>().Count(OvertimeDrops.IsProtectedOvertimeDrop));
 
             host.Step(9010 - host.Tick);
             Assert.Equal(OvertimePhase.Detonated, OvertimeManager.Phase);
