@@ -1,4 +1,4 @@
-// Stand-in for the game's ability objects and items (time stop, explosions, black hole, smoke, grenades, dash, revive, ...), written from the plug-in's calls.
+// Stand-in for the game's ability objects and items (time stop, explosions, black hole, smoke, grenade throws, bow and arrows, dash, revive, ...), written from the plug-in's calls.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using BoplFixedMath;

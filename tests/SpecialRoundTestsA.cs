@@ -134,8 +134,10 @@ namespace Tests
             string first = Ui("ChaosBar", "EvTitle");
             host.Step(620);
             string ev = Ui("ChaosBar", "EvTitle");
-            Assert.StartsWith("ХАОС: ", ev);
             Assert.NotEqual(first, ev);
+            // Seed 7's first event is the pickup shower: six drops from the level's spawner besides its own.
+            Assert.Equal("ХАОС: ЗВЕЗДОПАД ДРОПОВ", ev);
+            Assert.Equal(7, UnityEngine.Object.FindObjectsOfType<DynamicAbilityPickup>().Length);
 
             WalkOff(host, 2);
             Assert.Equal(1, Winner(host));

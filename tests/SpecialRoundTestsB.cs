@@ -104,6 +104,8 @@ namespace Tests
             Assert.Equal(a, b);
             Assert.NotEqual(new[] { "Grenade", "Bow", "Smoke" }, a);
             Assert.Contains("BoplAnimePack_MirrorHud", host.OpenModObjects());
+            host.Step(600);
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<DynamicAbilityPickup>());
             Player1DrownsAndPlayer2Wins(host);
         }
 
