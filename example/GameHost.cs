@@ -26,6 +26,7 @@ namespace Example
         readonly List<(int tick, Action action)> scheduled = new List<(int, Action)>();
         readonly List<(int tick, Action action)> pending = new List<(int, Action)>();
         public string DataDir { get; }
+        readonly bool freshDataDir;
         public Plugin Plugin { get; private set; }
         public NamedSpriteList AbilityList { get; private set; }
         public MainMenu Menu { get; private set; }
@@ -38,10 +39,16 @@ namespace Example
         public GameHost(string dataDir = null)
         {
             DataDir = dataDir ?? Path.Combine(Path.GetTempPath(), "bap-host-" + Guid.NewGuid().ToString("N"));
+            freshDataDir = dataDir == null;
+            // A data folder made here is this run's own: it goes when the process ends.
+            if (freshDataDir) AppDomain.CurrentDomain.ProcessExit += (s, e) => { if (Directory.Exists(DataDir)) Directory.Delete(DataDir, true); };
         }
 
         public void Boot()
         {
+            // A fresh data folder is a fresh start: the save files that src keeps beside its own assembly go too.
+            string save = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "save");
+            if (freshDataDir && Directory.Exists(save)) foreach (string file in Directory.GetFiles(save)) File.Delete(file);
             Directory.CreateDirectory(DataDir);
             EngineLoop.Reset(Path.Combine(DataDir, "persistent"));
             GameSession.ResetState();

@@ -1,5 +1,4 @@
-// Stand-in for the game's sound manager (AudioManager), written from the plug-in's calls; it records what was played.
-using System.Collections.Generic;
+// Stand-in for the game's sound manager (AudioManager), written from the plug-in's calls.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -12,7 +11,6 @@ public class AudioManager : MonoBehaviour
     public float currentMusicVolume = 1f;
     private AudioSource musicPlayer;
     private AudioSource introMusicPlayer;
-    public readonly List<string> played = new List<string>();
 
     public static AudioManager Get() => instance;
 
@@ -34,7 +32,6 @@ public class AudioManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Play(string soundName)
     {
-        played.Add(soundName);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

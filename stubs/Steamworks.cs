@@ -35,8 +35,6 @@ namespace Steamworks
 
         public static SteamId SteamId { get; set; } = 76561190000000001UL;
         public static string Name { get; set; } = "LocalPlayer";
-        public static bool IsValid => true;
-        public static bool IsLoggedOn => true;
 
         internal static void Post(Action callback) { lock (Pending) Pending.Enqueue(callback); }
 
@@ -53,12 +51,6 @@ namespace Steamworks
                 next();
             }
         }
-
-        public static void Reset()
-        {
-            lock (Pending) Pending.Clear();
-            SteamMatchmaking.Lobbies.Clear();
-        }
     }
 
     public static class SteamMatchmaking
@@ -67,8 +59,6 @@ namespace Steamworks
         {
             public SteamId Owner;
             public readonly List<SteamId> Members = new List<SteamId>();
-            public readonly Dictionary<string, string> Data = new Dictionary<string, string>();
-            public int MaxMembers;
         }
 
         internal static readonly Dictionary<ulong, LobbyState> Lobbies = new Dictionary<ulong, LobbyState>();
@@ -79,7 +69,7 @@ namespace Steamworks
 
         public static Lobby CreateLobby(int maxMembers)
         {
-            var state = new LobbyState { Owner = SteamClient.SteamId, MaxMembers = maxMembers };
+            var state = new LobbyState { Owner = SteamClient.SteamId };
             state.Members.Add(SteamClient.SteamId);
             var lobby = new Lobby(_nextLobbyId++);
             Lobbies[lobby.Id.Value] = state;
@@ -99,8 +89,6 @@ namespace Steamworks
         private SteamMatchmaking.LobbyState State => SteamMatchmaking.Lobbies.TryGetValue(Id.Value, out var s) ? s : null;
 
         public Friend Owner => new Friend(State?.Owner ?? default);
-        public int MemberCount => State?.Members.Count ?? 0;
-        public int MaxMembers => State?.MaxMembers ?? 0;
 
         public IEnumerable<Friend> Members
         {
@@ -116,15 +104,6 @@ namespace Steamworks
         {
             if (State == null || !State.Members.Contains(SteamClient.SteamId)) return false;
             SteamMatchmaking.PostChat(this, new Friend(SteamClient.SteamId), message);
-            return true;
-        }
-
-        public string GetData(string key) => State != null && State.Data.TryGetValue(key, out var v) ? v : string.Empty;
-
-        public bool SetData(string key, string value)
-        {
-            if (State == null || State.Owner != SteamClient.SteamId) return false;
-            State.Data[key] = value;
             return true;
         }
 

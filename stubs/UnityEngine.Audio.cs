@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN = 0, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
+    public enum AudioType { MPEG, OGGVORBIS, WAV }
 
     public class AudioClip : Object
     {
@@ -68,5 +68,6 @@ namespace UnityEngine
 
 namespace UnityEngine.Audio
 {
-    public class AudioMixerGroup : Object { }
+    // src only imports this namespace; a type must exist for the namespace to be seen, and an internal one can't be named.
+    internal static class ImportedNamespace { }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's core object model (UnityEngine: Object, GameObject, Component, MonoBehaviour, Transform, Time, coroutines), written from the plug-in's calls.
+// Stand-in for the Unity engine's core object model (UnityEngine: Object, GameObject, Component, MonoBehaviour, Transform, Time), written from the plug-in's calls.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None, HideAndDontSave }
 
     public class Object
     {
@@ -46,15 +46,8 @@ namespace UnityEngine
             if (go != null) go.transform.root.gameObject.dontDestroyOnLoad = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
+        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)Clone(original, parent, null, null, instantiateInWorldSpace);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
-        public static Object Instantiate(Object original) => Clone(original, null, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Clone(original, parent, position, rotation);
 
         static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation, bool worldSpace = false)
         {
@@ -170,95 +163,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool started;
-        internal List<Coroutine> coroutines = new List<Coroutine>();
-        internal void ResetLife() { awoken = false; started = false; coroutines = new List<Coroutine>(); }
-
-        public Coroutine StartCoroutine(IEnumerator routine)
-        {
-            if (routine == null) throw new NullReferenceException("routine is null");
-            if (!gameObject.activeInHierarchy)
-            {
-                Console.Error.WriteLine($"Coroutine couldn't be started because the the game object '{name}' is inactive!");
-                return null;
-            }
-            var co = new Coroutine(this, routine);
-            coroutines.Add(co);
-            co.Resume();
-            return co;
-        }
-        public void StopCoroutine(Coroutine routine) { routine?.Stop(); }
-        public void StopCoroutine(IEnumerator routine) { foreach (Coroutine c in coroutines.ToArray()) if (c.routine == routine) c.Stop(); }
-        public void StopAllCoroutines() { foreach (Coroutine c in coroutines.ToArray()) c.Stop(); }
-    }
-
-    public class YieldInstruction { }
-
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone { get; set; } = true;
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        float until;
-        public WaitForSecondsRealtime(float time) { until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < until;
-    }
-
-    public sealed class Coroutine : YieldInstruction
-    {
-        readonly MonoBehaviour owner;
-        internal readonly IEnumerator routine;
-        object waitOn;
-        float waitUntil;
-        int yieldFrame;
-        internal bool done;
-
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; this.routine = routine; }
-
-        internal void Stop() { done = true; owner.coroutines.Remove(this); }
-
-        internal bool Ready()
-        {
-            if (done) return false;
-            switch (waitOn)
-            {
-                case null: return Time.frameCount > yieldFrame;
-                case WaitForSeconds: return Time.time >= waitUntil;
-                case Coroutine c: return c.done;
-                case AsyncOperation op: return op.isDone;
-                case IEnumerator e: return !e.MoveNext();
-                default: return Time.frameCount > yieldFrame;
-            }
-        }
-
-        internal void Resume()
-        {
-            if (done) return;
-            bool more;
-            try { more = routine.MoveNext(); }
-            catch (Exception e) { EngineLoop.Report(e); more = false; }
-            if (!more) { Stop(); return; }
-            waitOn = routine.Current;
-            yieldFrame = Time.frameCount;
-            if (waitOn is WaitForSeconds w) waitUntil = Time.time + w.seconds;
-            else if (waitOn is IEnumerator nested && waitOn is not CustomYieldInstruction)
-                waitOn = owner.StartCoroutine(nested);
-        }
+        internal void ResetLife() { awoken = false; started = false; }
     }
 
     public static class Time
@@ -320,7 +225,7 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(string sceneName)
         {
             foreach (GameObject go in EngineLoop.objects.ToArray())
-                if (!go.destroyed && go.transform.parent == null && !go.dontDestroyOnLoad && !go.prefab && (go.hideFlags & HideFlags.DontSave) != HideFlags.DontSave)
+                if (!go.destroyed && go.transform.parent == null && !go.dontDestroyOnLoad && go.hideFlags != HideFlags.HideAndDontSave)
                     EngineLoop.DestroyNow(go);
             active = new Scene { name = sceneName };
             sceneLoaded?.Invoke(active, LoadSceneMode.Single);
@@ -340,8 +245,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (UnityAction a in listeners.ToArray()) a(); }
     }
 
@@ -349,8 +252,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in listeners.ToArray()) a(arg0); }
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in-only entry point that runs the stand-in Unity engine's frames (no Unity counterpart): object registry, life cycle, destroy queue.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine.InputSystem;
@@ -14,7 +13,7 @@ namespace UnityEngine
         static readonly List<(Object obj, float due)> destroyQueue = new List<(Object, float)>();
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
 
-        // Exceptions thrown by life-cycle methods and coroutines; the engine logs them and goes on, as Unity does.
+        // Exceptions thrown by life-cycle methods; the engine logs them and goes on, as Unity does.
         public static readonly List<Exception> Errors = new List<Exception>();
 
         public static void Reset(string dataDir = null)
@@ -33,14 +32,6 @@ namespace UnityEngine
             if (dataDir != null) Application.persistentDataPath = dataDir;
         }
 
-        // Turns a root object into a prefab asset: out of the scene, never active, found only by Resources.FindObjectsOfTypeAll; Instantiate makes live copies.
-        public static void MakePrefab(GameObject root)
-        {
-            var before = ActiveStates(root);
-            root.prefab = true;
-            root.RefreshActivation(before);
-        }
-
         public static void Step(float deltaTime)
         {
             Time.unscaledDeltaTime = deltaTime;
@@ -54,10 +45,9 @@ namespace UnityEngine
                 if (!mb.started && Runs(mb))
                 {
                     mb.started = true;
-                    if (Call(mb, "Start") is IEnumerator routine) mb.StartCoroutine(routine);
+                    Call(mb, "Start");
                 }
             foreach (MonoBehaviour mb in Behaviours()) if (mb.started && Runs(mb)) Call(mb, "Update");
-            RunCoroutines();
             foreach (MonoBehaviour mb in Behaviours()) if (mb.started && Runs(mb)) Call(mb, "LateUpdate");
 
             for (bool any = true; any;)
@@ -78,13 +68,6 @@ namespace UnityEngine
             foreach (GameObject go in objects.ToArray())
                 foreach (Component c in go.components) if (c is MonoBehaviour mb) r.Add(mb);
             return r;
-        }
-
-        static void RunCoroutines()
-        {
-            foreach (MonoBehaviour mb in Behaviours())
-                foreach (Coroutine co in mb.coroutines.ToArray())
-                    if (!mb.destroyed && co.Ready()) co.Resume();
         }
 
         internal static object Call(Component c, string method)
@@ -142,7 +125,6 @@ namespace UnityEngine
             if (c.destroyed) return;
             if (c.awoken && active && c is Behaviour b && b.enabled) Call(c, "OnDisable");
             if (c.awoken) Call(c, "OnDestroy");
-            if (c is MonoBehaviour mb) mb.StopAllCoroutines();
             c.destroyed = true;
         }
 

@@ -7,7 +7,7 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
-        internal bool activeSelfField = true, prefab;
+        internal bool activeSelfField = true;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
@@ -23,10 +23,10 @@ namespace UnityEngine
         public Transform transform { get; internal set; }
         public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
-        public SceneManagement.Scene scene => transform.root.gameObject.prefab ? default : SceneManagement.SceneManager.GetActiveScene();
+        public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
 
         public bool activeSelf { get => activeSelfField; internal set => activeSelfField = value; }
-        public bool activeInHierarchy => activeSelfField && !prefab && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => activeSelfField && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
         {
@@ -51,11 +51,7 @@ namespace UnityEngine
                         if (!c.awoken) { c.awoken = true; EngineLoop.Call(c, "Awake"); }
                         if (c is Behaviour b && b.enabled && g.activeInHierarchy) EngineLoop.Call(c, "OnEnable");
                     }
-                    else if (c.awoken && c is Behaviour b && b.enabled)
-                    {
-                        EngineLoop.Call(c, "OnDisable");
-                        if (c is MonoBehaviour mb) mb.StopAllCoroutines();
-                    }
+                    else if (c.awoken && c is Behaviour b && b.enabled) EngineLoop.Call(c, "OnDisable");
                 }
             }
         }

@@ -18,14 +18,12 @@ namespace UnityEngine.InputSystem
     {
         public bool isPressed { get; private set; }
         public bool wasPressedThisFrame { get; private set; }
-        public bool wasReleasedThisFrame { get; private set; }
         internal void Set(bool down)
         {
             if (down && !isPressed) wasPressedThisFrame = true;
-            if (!down && isPressed) wasReleasedThisFrame = true;
             isPressed = down;
         }
-        internal void EndFrame() { wasPressedThisFrame = wasReleasedThisFrame = false; }
+        internal void EndFrame() { wasPressedThisFrame = false; }
     }
 
     public class KeyControl : ButtonControl { }
@@ -104,5 +102,6 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.InputSystem.UI
 {
-    public class InputSystemUIInputModule : MonoBehaviour { }
+    // src only imports this namespace; a type must exist for the namespace to be seen, and an internal one can't be named.
+    internal static class ImportedNamespace { }
 }

@@ -4,29 +4,28 @@ using System.IO;
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequestAsyncOperation : AsyncOperation { }
+    public class UnityWebRequestAsyncOperation { }
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError }
 
-        private readonly string url;
+        internal readonly string url;
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        internal AudioType audioType;
+        internal byte[] data;
 
         public UnityWebRequest(string url) { this.url = url; }
 
-        // Reads a file:// URL at once; the stand-in has no compressed-audio decoder, so audio bodies end in a processing error and GetContent gives no clip.
+        // Reads a file:// URL at once; there is no network, so any other URL fails to connect.
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             try
             {
                 var uri = new Uri(url);
-                if (!uri.IsFile) throw new IOException("only file:// URLs are reachable");
-                byte[] data = File.ReadAllBytes(uri.LocalPath);
-                result = Result.DataProcessingError;
-                error = "no decoder for " + audioType + " data (" + data.Length + " bytes read)";
+                if (!uri.IsFile) throw new IOException("Cannot connect to destination host");
+                data = File.ReadAllBytes(uri.LocalPath);
+                result = Result.Success;
             }
             catch (Exception e)
             {
@@ -41,12 +40,13 @@ namespace UnityEngine.Networking
 
     public static class UnityWebRequestMultimedia
     {
-        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) =>
-            new UnityWebRequest(uri) { audioType = audioType };
+        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) => new UnityWebRequest(uri);
     }
 
     public static class DownloadHandlerAudioClip
     {
-        public static AudioClip GetContent(UnityWebRequest www) => null;
+        // The stand-in decodes no compressed audio: a fetched body gives a clip of no samples, named after its file.
+        public static AudioClip GetContent(UnityWebRequest www) =>
+            www.data == null ? null : AudioClip.Create(Path.GetFileNameWithoutExtension(new Uri(www.url).LocalPath), 0, 0, 0, false);
     }
 }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureFormat { RGBA32 }
     public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum SpriteMeshType { FullRect, Tight }
@@ -76,13 +76,14 @@ namespace UnityEngine
 
     public class Shader : Object
     {
-        private readonly List<string> _colorProps = new List<string> { "_Color" };
+        // The colour properties set on the materials of this shader: the only kind of property the stand-in holds.
+        internal readonly List<string> colorProperties = new List<string>();
 
         public static Shader Find(string name) => new Shader { name = name };
         public static void SetGlobalFloat(string name, float value) { }
 
-        public int GetPropertyCount() => _colorProps.Count;
-        public string GetPropertyName(int index) => _colorProps[index];
+        public int GetPropertyCount() => colorProperties.Count;
+        public string GetPropertyName(int index) => colorProperties[index];
         public Rendering.ShaderPropertyType GetPropertyType(int index) => Rendering.ShaderPropertyType.Color;
     }
 
@@ -91,7 +92,7 @@ namespace UnityEngine
         private readonly Dictionary<string, Color> _colors = new Dictionary<string, Color>();
         public Shader shader { get; set; }
 
-        public Material(Shader shader) { this.shader = shader; _colors["_Color"] = Color.white; }
+        public Material(Shader shader) { this.shader = shader; SetColor("_Color", Color.white); }
         public Material(Material source)
         {
             shader = source.shader;
@@ -101,7 +102,11 @@ namespace UnityEngine
 
         public bool HasProperty(string name) => _colors.ContainsKey(name);
         public Color GetColor(string name) => _colors.TryGetValue(name, out var c) ? c : default;
-        public void SetColor(string name, Color value) => _colors[name] = value;
+        public void SetColor(string name, Color value)
+        {
+            _colors[name] = value;
+            if (shader != null && !shader.colorProperties.Contains(name)) shader.colorProperties.Add(name);
+        }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
     }
 
@@ -200,5 +205,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture }
+    public enum ShaderPropertyType { Color }
 }
