@@ -277,8 +277,6 @@ namespace UnityEngine
     {
         readonly System.Collections.Generic.List<Keyframe> list = new System.Collections.Generic.List<Keyframe>();
         public AnimationCurve(params Keyframe[] keys) { foreach (Keyframe k in keys) AddKey(k.time, k.value); }
-        public Keyframe[] keys => list.ToArray();
-        public int length => list.Count;
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
         public int AddKey(float time, float value)
         {

@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 }
     public enum FilterMode { Point, Bilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureWrapMode { Clamp }
     public enum SpriteMeshType { FullRect, Tight }
     public enum ForceMode2D { Force, Impulse }
 
