@@ -137,7 +137,7 @@ public static class EnhancementsConfig
     }
 
     /// <summary>
-    /// The mixer multiplier for a one-shot: achievement jingles and unlock stings follow the UI
+    /// The mixer multiplier for a sound effect (one-shot or channel): achievement jingles and unlock stings follow the UI
     /// slider, everything else the SFX slider.
     /// </summary>
     public static float VolumeFor(AudioClip clip)
