@@ -137,8 +137,8 @@ public static class EnhancementsConfig
     }
 
     /// <summary>
-    /// The mixer multiplier for a sound effect (one-shot or channel): achievement jingles and unlock stings follow the UI
-    /// slider, everything else the SFX slider.
+    /// The mixer multiplier for a sound effect, one-shot or channel: achievement jingles and
+    /// unlock stings follow the UI slider, everything else the SFX slider.
     /// </summary>
     public static float VolumeFor(AudioClip clip)
     {
