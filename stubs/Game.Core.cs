@@ -178,6 +178,10 @@ public class DynamicAbilityPickup : MonoUpdatable
         abilityPrefab = ability;
         currentSprite = sprite;
         if (abilityIcons == null) abilityIcons = SteamManager.instance?.abilityIcons;
+        // The pickup leaves with the given velocity and falls like a thrown body.
+        BoplBody body = GetComponent<BoplBody>() ?? gameObject.AddComponent<BoplBody>();
+        body.velocity = velocity;
+        Updater.RegisterUpdatable(body);
     }
 
     public override void UpdateSim(Fix simDeltaTime)

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using BoplAnimePack;
 using BoplAnimePack.Enhancements;
 using BoplAnimePack.SpecialRounds;
 using BoplFixedMath;
@@ -181,22 +182,27 @@ namespace Tests
         {
             var host = new GameHost();
             host.Boot();
-            host.SetPlayers(2);
+            host.SetPlayers(3);
             host.StartGame();
             host.Step(5200);
             Assert.Equal(OvertimePhase.Intro, OvertimeManager.Phase);
             Assert.Equal("OVERTIME...", Ui("OT_CinemaText", "CinemaMain"));
             Assert.False(GameSessionHandler.SuddenDeathInProgress);
 
-            host.Step(500);
+            host.Step(400);
             Assert.Equal(OvertimePhase.Active, OvertimeManager.Phase);
             Assert.Equal((Fix)14 * (Fix)1.2, Slime(1).playerPhysics.maxSpeed);
             Assert.Equal(3, UnityEngine.Object.FindObjectsOfType<DynamicAbilityPickup>().Count(OvertimeDrops.IsProtectedOvertimeDrop));
+            // The middle drop falls onto player 2, who stands still under it.
+            var grenade = Slime(2).abilities[0];
+            host.Step(200);
+            Assert.NotSame(grenade, Slime(2).abilities[0]);
+            Assert.True(ModAchievements.IsUnlocked("od_overtime_drop"));
 
             host.Step(9010 - host.Tick);
             Assert.Equal(OvertimePhase.Detonated, OvertimeManager.Phase);
             Assert.True(GameSessionHandler.HasGameEnded());
-            Assert.False(P(1).IsAlive || P(2).IsAlive);
+            Assert.False(P(1).IsAlive || P(2).IsAlive || P(3).IsAlive);
             host.Step(100);
             Assert.Equal(1, GameSession.CurrentLevel);
             host.Step(300);
