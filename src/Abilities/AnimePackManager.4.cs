@@ -14,6 +14,7 @@ namespace BoplAnimePack.Abilities
             DestroySafe(m.FillDisc?.gameObject);
             DestroySafe(m.CrossA?.gameObject);
             DestroySafe(m.CrossB?.gameObject);
+            DestroySafe(m.RollHint?.gameObject);
         }
 
         private void UpdateMeteorites(BoplFixedMath.Fix rawDt)
