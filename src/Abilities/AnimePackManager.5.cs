@@ -300,8 +300,9 @@ namespace BoplAnimePack.Abilities
                 // This value runs from 16 to 38 and is also the launch speed below. At half charge
                 // it is 27.
                 Fix radius = Fix.Lerp((Fix)16, (Fix)38, normalized);
-                FugaVfx.EnsureInstance().SyncCharge(charge.CasterId, caster.body.position, charge.AimDir, normFloat, (float)radius, (float)Gravity);
-                VfxHelper.IgniteSmokeInRadius(caster.body.position, (Fix)3.8);
+                Vec2 casterPos = VfxHelper.GetSlimePosition(caster);
+                FugaVfx.EnsureInstance().SyncCharge(charge.CasterId, casterPos, charge.AimDir, normFloat, (float)radius, (float)Gravity);
+                VfxHelper.IgniteSmokeInRadius(casterPos, (Fix)3.8);
 
                 bool releaseByPlayer = !player.AbilityButtonIsDown(charge.ButtonIndex);
                 bool autoRelease = charge.ChargeTime >= (Fix)MaxChargeSeconds;
@@ -313,7 +314,7 @@ namespace BoplAnimePack.Abilities
                     
                     // The blast radius runs from 3.8 to 12.5. At half charge it is 8.15.
                     Fix blast = Fix.Lerp((Fix)3.8, (Fix)12.5, normalized);
-                    Vec2 spawnPos = caster.body.position + charge.AimDir * (Fix)1.8;
+                    Vec2 spawnPos = casterPos + charge.AimDir * (Fix)1.8;
                     ModAssets.PlaySound(ModAssets.SfxFugaShot, new Vector3((float)spawnPos.x, (float)spawnPos.y, 0f), 1f);
 
                     var projectile = new FugaProjectile
