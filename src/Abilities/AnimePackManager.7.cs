@@ -164,6 +164,13 @@ namespace BoplAnimePack.Abilities
 
             IsZaWarudoActive = false;
             ZaWarudoCasterId = -1;
+            PlayerHandler handler = PlayerHandler.Get();
+            foreach (KeyValuePair<int, Fix> kv in _zaWarudoCounterWindows)
+            {
+                if (kv.Value <= Fix.Zero) continue;
+                Player p = handler?.GetPlayer(kv.Key);
+                if (p != null) p.isProtectedFromTimeStop = false;
+            }
             _zaWarudoCounterWindows.Clear();
 
             if (_vanillaTimeStop != null)
