@@ -89,7 +89,7 @@ namespace BoplAnimePack.Abilities
                 // The ambush is one-shot per hunt. Every later recast is a plain claw strike on a
                 // 1.45s cooldown.
                 ExecuteClawStrike(casterId, caster, aimDir, existing, false);
-                ability?.SetRuntimeCooldown((BoplFixedMath.Fix)1.45);
+                if (_hunts.ContainsKey(casterId)) ability?.SetRuntimeCooldown((BoplFixedMath.Fix)1.45);
                 AbilityHoldController.SetSlotTimer(caster, slotIdx, BoplFixedMath.Fix.Zero);
                 return;
             }
