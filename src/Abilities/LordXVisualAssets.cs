@@ -288,7 +288,7 @@ namespace BoplAnimePack.Abilities
                     float d = Mathf.Sqrt(nx * nx + ny * ny);
                     // Transparent inside radius 0.3, fully opaque beyond 0.92; white, so the
                     // displayed colour comes from tinting.
-                    float a = Mathf.SmoothStep(0.3f, 0.92f, d);
+                    float a = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.3f, 0.92f, d));
                     tex.SetPixel(x, y, new Color(1f, 1f, 1f, a));
                 }
             }
