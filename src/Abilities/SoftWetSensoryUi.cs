@@ -242,7 +242,7 @@ namespace BoplAnimePack.Abilities
                     float d = Mathf.Sqrt(dx * dx + dy * dy);
                     // Alpha stays 0.32 inside d 0.14 and reaches 0.985 by d 0.42. For example, d
                     // 0.28 gives smoothstep 0.5 and an alpha of about 0.65.
-                    float visible = Mathf.SmoothStep(0.14f, 0.42f, d);
+                    float visible = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.14f, 0.42f, d));
                     float dark = Mathf.Lerp(0.32f, 0.985f, visible);
                     // The pixels are white, so Image.color alone sets the hue. The two alphas
                     // multiply.
