@@ -703,6 +703,12 @@ namespace BoplAnimePack.Abilities
                     box.UpdatePhysicsPositions();
                 }
 
+                DPhysicsRoundedRect round = go.GetComponent<DPhysicsRoundedRect>();
+                if (round != null && round.initHasBeenCalled && round.enabled && !round.IsDestroyed)
+                {
+                    round.velocity = vel;
+                }
+
                 var collider = go.GetComponent<IPhysicsCollider>();
                 if (collider != null && collider.enabled)
                 {
