@@ -292,6 +292,11 @@ namespace Tests
             host.Step(120);
             Assert.True(Math.Abs(X(2) - x2) > 1f && Math.Abs(X(3) - x3) > 1f);
             Assert.Equal(BotBehaviorMode.CombatAI, BotManager.Configs[1].Mode);
+
+            // Leaving for the menus while frozen gives the slots back their modes.
+            host.TapKey(Key.F10);
+            host.OpenMainMenu();
+            Assert.Equal(BotBehaviorMode.CombatAI, BotManager.Configs[0].Mode);
         }
 
         [Fact]

@@ -202,6 +202,7 @@ namespace BoplAnimePack.Bots
         // =============================================================
         public static void OnLocalGameSessionInit()
         {
+            if (FreezeAllDummyToggle) ToggleFreezeAllBots();
             ControlledBotPlayerId = -1;
             FreezeAllDummyToggle = false;
             _botsByPlayerId.Clear();
@@ -312,6 +313,7 @@ namespace BoplAnimePack.Bots
 
         public static void OnEnteredMenus()
         {
+            if (FreezeAllDummyToggle) ToggleFreezeAllBots();
             ControlledBotPlayerId = -1;
             FreezeAllDummyToggle = false;
             _botsByPlayerId.Clear();
