@@ -18,12 +18,14 @@ namespace UnityEngine.InputSystem
     {
         public bool isPressed { get; private set; }
         public bool wasPressedThisFrame { get; private set; }
+        public bool wasReleasedThisFrame { get; private set; }
         internal void Set(bool down)
         {
             if (down && !isPressed) wasPressedThisFrame = true;
+            if (!down && isPressed) wasReleasedThisFrame = true;
             isPressed = down;
         }
-        internal void EndFrame() { wasPressedThisFrame = false; }
+        internal void EndFrame() { wasPressedThisFrame = wasReleasedThisFrame = false; }
     }
 
     public class KeyControl : ButtonControl { }

@@ -488,9 +488,9 @@ namespace BoplAnimePack.Enhancements
                 _rightBtnRt.localScale = new Vector3(dirX * sRight, sRight, 1f);
             }
 
-            // Checks the frame stamp so a press already handled by Button.onClick this frame isn't
-            // applied twice.
-            if (Mouse.current != null && Mouse.current.leftButton.wasPressedThisFrame &&
+            // Acts on release, the same frame Button.onClick fires, and checks the frame stamp so a
+            // click already handled by Button.onClick this frame isn't applied twice.
+            if (Mouse.current != null && Mouse.current.leftButton.wasReleasedThisFrame &&
                 _lastClickFrame != Time.frameCount)
             {
                 if (overLeft)
