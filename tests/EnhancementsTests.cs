@@ -147,6 +147,21 @@ namespace Tests
         }
 
         [Fact]
+        public void HudClockStandsStillThroughATimeStop()
+        {
+            var host = HostWithSave("enhancements.cfg", "classic_overtime=0\n");
+            host.SetPlayers(2);
+            host.SetAbilities(1, "ZA WARUDO!");
+            host.StartGame();
+            host.Press(1, "ability0", Ready, 200);
+            host.Step(Ready + 140);
+            string atStart = TextOf("ClockText");
+            host.Step(180);
+            Assert.True(BoplAnimePack.Abilities.AnimePackManager.Instance.IsZaWarudoActive);
+            Assert.Equal(atStart, TextOf("ClockText"));
+        }
+
+        [Fact]
         public void J58_SavedNeonStyleAndTrailShowInRoundAndTravelThroughTheLobby()
         {
             var host = HostWithSave("style.cfg", "color=neon_cyan\ntrail=NeonRibbon\nlockstep=6\n");

@@ -21,6 +21,7 @@ namespace BoplAnimePack.Enhancements
         private static bool _roundEndedRecorded;
         private static bool _spawnTimerStarted;
         private static bool _sceneHooked;
+        private static Fix _suddenDeathShiftSim;
 
         private static readonly FieldInfo SessionGameInProgressField =
             AccessTools.Field(typeof(GameSessionHandler), "gameInProgress");
@@ -94,6 +95,7 @@ namespace BoplAnimePack.Enhancements
             // These reset per level. SessionRecords survive level loads and are cleared only by
             // ResetSession.
             RoundElapsedSim = Fix.Zero;
+            _suddenDeathShiftSim = Fix.Zero;
             _roundEndedRecorded = false;
             _spawnTimerStarted = false;
             KillFeed.Clear();
@@ -151,6 +153,7 @@ namespace BoplAnimePack.Enhancements
                             // death starts, and a reflection failure leaves the threshold
                             // unchanged.
                             SpecialRoundHelpers.SessionSuddenDeathField.SetValue(session, sd + dt);
+                            _suddenDeathShiftSim += dt;
                         }
                         catch { }
                     }
@@ -185,7 +188,7 @@ namespace BoplAnimePack.Enhancements
 
             // Remaining time is 0 once sudden death is running, and never negative. For example, a
             // threshold of 90 and 30.5 elapsed gives 59.5.
-            remainingSeconds = inProgress ? 0f : Mathf.Max(0f, totalSeconds - (float)RoundElapsedSim);
+            remainingSeconds = inProgress ? 0f : Mathf.Max(0f, totalSeconds - (float)(RoundElapsedSim + _suddenDeathShiftSim));
             return true;
         }
 
