@@ -153,6 +153,7 @@ namespace BoplAnimePack
             }
             catch (Exception ex)
             {
+                _saveFilePath = null;
                 Plugin.Log?.LogWarning("[Achievements] Failed to init save dir: " + ex.Message);
             }
 

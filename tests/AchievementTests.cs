@@ -73,6 +73,17 @@ namespace Tests
         }
 
         [Fact]
+        public void ASaveThatCannotBeReadAtStartIsNotOverwritten()
+        {
+            GameHost host = Boot(save: "unlock=first_blood\n");
+            string path = SavePath(host);
+            using (File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) host = Boot(host.DataDir);
+            ModAchievements.UnlockLocal("round_winner");
+            host.Step(5);
+            Assert.Equal("unlock=first_blood\n", File.ReadAllText(path));
+        }
+
+        [Fact]
         public void J49_MenuButtonsOpenTheChangelogEggAndTheAchievementsWindowWhichEquipsTheBadge()
         {
             GameHost host = Boot();
