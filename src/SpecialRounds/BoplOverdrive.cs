@@ -681,7 +681,7 @@ namespace BoplAnimePack.SpecialRounds
                     float r = Mathf.Sqrt(dx * dx + dy * dy);
                     // Alpha is 0 for r up to 0.36 and 0.9 from 0.86 outward. Example: r = 0.61
                     // gives 0.45.
-                    float a = Mathf.SmoothStep(0.36f, 0.86f, r) * 0.90f;
+                    float a = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.36f, 0.86f, r)) * 0.90f;
                     tex2.SetPixel(x, y, new Color(0.02f, 0.01f, 0.04f, a));
                 }
             }
