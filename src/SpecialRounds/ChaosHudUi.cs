@@ -94,6 +94,8 @@ namespace BoplAnimePack.SpecialRounds
             fillRt.offsetMin = Vector2.zero;
             fillRt.offsetMax = Vector2.zero;
             _timerFill = fillGo.AddComponent<Image>();
+            var whiteTex = Texture2D.whiteTexture;
+            _timerFill.sprite = Sprite.Create(whiteTex, new Rect(0f, 0f, whiteTex.width, whiteTex.height), new Vector2(0.5f, 0.5f));
             _timerFill.color = new Color(1f, 0.2f, 0.72f, 1f);
             _timerFill.type = Image.Type.Filled;
             _timerFill.fillMethod = Image.FillMethod.Horizontal;
@@ -139,7 +141,7 @@ namespace BoplAnimePack.SpecialRounds
                     float r = Mathf.Sqrt(dx * dx + dy * dy);
                     // Alpha is 0 for r below 0.32 and reaches its full 0.96 at r of 0.68 or more.
                     // For example, the clear centre eases into near-black well before the edges.
-                    float vignette = Mathf.SmoothStep(0.32f, 0.68f, r);
+                    float vignette = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.32f, 0.68f, r));
                     px[y * size + x] = new Color(0.01f, 0.01f, 0.02f, vignette * 0.96f);
                 }
             }
