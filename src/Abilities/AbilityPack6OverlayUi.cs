@@ -229,7 +229,7 @@ namespace BoplAnimePack.Abilities
                     float dist = Mathf.Sqrt(dx * dx + dy * dy);
                     // Clear inside distance 0.32, fully opaque beyond 0.92, so the corners
                     // (distance about 1.41) are solid.
-                    float a = Mathf.SmoothStep(0.32f, 0.92f, dist);
+                    float a = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.32f, 0.92f, dist));
                     tex.SetPixel(x, y, new Color(1f, 1f, 1f, a));
                 }
             tex.Apply();

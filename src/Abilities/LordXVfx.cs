@@ -473,7 +473,7 @@ namespace BoplAnimePack.Abilities
                 // 0.34 s life, and holds there afterwards.
                 float snap = Mathf.Sin(Mathf.Min(1f, p * 2.2f) * (Mathf.PI * 0.5f));
                 // The arms pinch from a spread of 1.2 to 0.14 between 15% and 78% of life.
-                float spread = Mathf.Lerp(1.2f, 0.14f, Mathf.SmoothStep(0.15f, 0.78f, p));
+                float spread = Mathf.Lerp(1.2f, 0.14f, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.15f, 0.78f, p)));
                 // Fully opaque until 55% of life, then linear down to zero.
                 float alpha = p > 0.55f ? Mathf.Clamp01((1f - p) / 0.45f) : 1f;
 
