@@ -217,7 +217,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Issue9_EffectsOfAPlayerInD4CAreHiddenFromTheLocalPlayerUntilHeReturns()
+        public void EffectsOfAPlayerInD4CAreHiddenFromTheLocalPlayerUntilHeReturns()
         {
             var host = Match(A("Dash"), A("Infinity", "D4C"));
             P(2).IsLocalPlayer = false;
@@ -232,7 +232,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Issue3_WaterLevelComesFromTheKillZoneInRangeElseTheSceneBounds()
+        public void WaterLevelComesFromTheKillZoneInRangeElseTheSceneBounds()
         {
             var host = Match(A("Dash"), A("Dash"));
             KillZone.instance.WaterHeight = -20f;
@@ -243,7 +243,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Issue3_DeathInWaterIsADrowningOrADeathBelowTheWaterLine()
+        public void DeathInWaterIsADrowningOrADeathBelowTheWaterLine()
         {
             var host = Match(A("Dash"), A("Dash"));
             PlayerCollision col = P(2).Slime.playerCollision;
