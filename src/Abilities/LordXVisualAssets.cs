@@ -138,34 +138,33 @@ namespace BoplAnimePack.Abilities
                     // The shadow reaches full opacity 0.24 inside the outline.
                     float edge = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((head - r) / 0.24f));
                     var col = new Color(0.03f, 0.01f, 0.05f, 0.88f * edge);
-                    float lx = nx, ly = ny;
-                    float eyeL = Mathf.Sqrt((lx + 0.28f) * (lx + 0.28f) * 1.4f + (ly - 0.22f) * (ly - 0.22f) * 0.85f);
-                    float eyeR = Mathf.Sqrt((lx - 0.28f) * (lx - 0.28f) * 1.4f + (ly - 0.22f) * (ly - 0.22f) * 0.85f);
+                    float eyeL = Mathf.Sqrt((nx + 0.28f) * (nx + 0.28f) * 1.4f + (ny - 0.22f) * (ny - 0.22f) * 0.85f);
+                    float eyeR = Mathf.Sqrt((nx - 0.28f) * (nx - 0.28f) * 1.4f + (ny - 0.22f) * (ny - 0.22f) * 0.85f);
                     float eye = Mathf.Min(eyeL, eyeR);
                     // Later features overwrite earlier ones: eyes, then brows, then mouth, so
                     // order matters.
                     if (eye < 0.22f)
                     {
                         col = new Color(0.01f, 0f, 0.02f, 0.98f);
-                        float pupil = Mathf.Min(Vector2.Distance(new Vector2(lx, ly), new Vector2(-0.26f, 0.2f)), Vector2.Distance(new Vector2(lx, ly), new Vector2(0.26f, 0.2f)));
+                        float pupil = Mathf.Min(Vector2.Distance(new Vector2(nx, ny), new Vector2(-0.26f, 0.2f)), Vector2.Distance(new Vector2(nx, ny), new Vector2(0.26f, 0.2f)));
                         // A white pupil within 0.035, inside a red ring that reaches 0.095.
                         if (pupil < 0.095f) col = pupil < 0.035f ? Color.white : new Color(1f, 0.08f, 0.12f, 1f);
                     }
-                    bool brow1 = Mathf.Abs(lx + 0.28f) < 0.045f && ly < 0.1f && ly > -0.22f;
-                    bool brow2 = Mathf.Abs(lx - 0.28f) < 0.045f && ly < 0.1f && ly > -0.26f;
+                    bool brow1 = Mathf.Abs(nx + 0.28f) < 0.045f && ny < 0.1f && ny > -0.22f;
+                    bool brow2 = Mathf.Abs(nx - 0.28f) < 0.045f && ny < 0.1f && ny > -0.26f;
                     // Brows are not drawn over the eye core (eye below 0.2).
                     if ((brow1 || brow2) && eye >= 0.2f)
                         col = new Color(0.75f, 0.04f, 0.08f, 0.9f);
                     // The mouth follows an upward parabola, thickest in the middle and narrowing
                     // to zero at |x| = 0.58.
-                    float mouth = -0.34f + (lx * lx) * 0.62f;
-                    float hw = Mathf.Max(0f, (0.58f - Mathf.Abs(lx)) * 0.28f);
-                    if (Mathf.Abs(lx) < 0.56f && Mathf.Abs(ly - mouth) < hw)
+                    float mouth = -0.34f + (nx * nx) * 0.62f;
+                    float hw = Mathf.Max(0f, (0.58f - Mathf.Abs(nx)) * 0.28f);
+                    if (Mathf.Abs(nx) < 0.56f && Mathf.Abs(ny - mouth) < hw)
                     {
                         // Dark gaps fall where the sine is small, separating the teeth, and a dark
                         // lip line runs along the mouth centre.
-                        bool tooth = Mathf.Abs(Mathf.Sin(lx * 24f)) < 0.22f;
-                        bool lip = Mathf.Abs(ly - mouth) < 0.016f;
+                        bool tooth = Mathf.Abs(Mathf.Sin(nx * 24f)) < 0.22f;
+                        bool lip = Mathf.Abs(ny - mouth) < 0.016f;
                         col = tooth || lip ? new Color(0.05f, 0f, 0.02f, 0.98f) : new Color(0.95f, 0.9f, 0.82f, 0.95f);
                     }
                     tex.SetPixel(x, y, col);

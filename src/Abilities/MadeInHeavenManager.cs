@@ -206,12 +206,11 @@ namespace BoplAnimePack.Abilities
             {
                 _cachedWorldBodies = UnityEngine.Object.FindObjectsOfType<BoplBody>();
             }
-            BoplBody[] all = _cachedWorldBodies;
-            if (all == null) return;
+            if (_cachedWorldBodies == null) return;
 
-            for (int i = 0; i < all.Length; i++)
+            for (int i = 0; i < _cachedWorldBodies.Length; i++)
             {
-                BoplBody body = all[i];
+                BoplBody body = _cachedWorldBodies[i];
                 if (body == null || body.IsDestroyed || !body.gameObject.activeInHierarchy) continue;
                 // Bodies carrying any of these components are never pushed.
                 if (body.GetComponent<PlayerBody>() != null || body.GetComponent<SlimeController>() != null) continue;
