@@ -229,8 +229,8 @@ namespace BoplAnimePack.Abilities
                     (Fix)(Mathf.Cos(angle) * dist),
                     (Fix)(Mathf.Sin(angle) * dist * 0.72f));
                 Vector3 sparkVel = new Vector3(-Mathf.Cos(angle) * 1.3f, UnityEngine.Random.Range(2.8f, 5.8f), 0f);
-                Color sc = ready ? new Color(1f, 0.36f, 0.08f, 0.96f) : new Color(1f, 0.08f, 0.06f, 0.92f);
-                SpawnDot(sparkPos, sparkVel, UnityEngine.Random.Range(0.55f, 1f), 0.12f, sc,
+                Color sparkCol = ready ? new Color(1f, 0.36f, 0.08f, 0.96f) : new Color(1f, 0.08f, 0.06f, 0.92f);
+                SpawnDot(sparkPos, sparkVel, UnityEngine.Random.Range(0.55f, 1f), 0.12f, sparkCol,
                     new Color(0.45f, 0.02f, 0.02f, 0f), 0.34f, 0.95f, 31);
             }
 
@@ -827,18 +827,17 @@ namespace BoplAnimePack.Abilities
                 new Vector3(-0.14f, -0.34f, 0.24f), new Vector3(0.36f, -0.26f, 0.16f),
                 new Vector3(0.04f, 0.46f, 0.14f)
             };
-            // px is the row, so it is used as the y coordinate.
-            for (int px = 0; px < H; px++)
+            for (int y = 0; y < H; y++)
             {
                 for (int x = 0; x < W; x++)
                 {
                     // Pixel coordinates are mapped to -1..1 around the centre.
-                    float ux = (x - cx) / cx, uy = (px - cy) / cy;
+                    float ux = (x - cx) / cx, uy = (y - cy) / cy;
                     float dist = Mathf.Sqrt(ux * ux + uy * uy);
                     float ang = Mathf.Atan2(uy, ux);
                     // The outline radius wobbles around 0.90 by at most about 0.057.
                     float r = 0.90f + 0.035f * Mathf.Sin(ang * 7f) + 0.022f * Mathf.Cos(ang * 11f + 0.8f);
-                    if (dist > r + 0.03f) { tex.SetPixel(x, px, Color.clear); continue; }
+                    if (dist > r + 0.03f) { tex.SetPixel(x, y, Color.clear); continue; }
                     // Alpha fades from 1 at 0.01 inside the outline to 0 at 0.03 outside it.
                     float aa = Mathf.Clamp01((r + 0.03f - dist) / 0.04f);
                     float light = Mathf.Clamp01(0.62f - ux * 0.24f + uy * 0.28f - dist * 0.24f);
@@ -880,7 +879,7 @@ namespace BoplAnimePack.Abilities
                     if (dist > r - 0.03f) c = Color.Lerp(c, new Color(0.10f, 0.03f, 0.02f, aa), 0.72f);
                     // Alpha is reset after the colour blends, so the edge softening always holds.
                     c.a = aa;
-                    tex.SetPixel(x, px, c);
+                    tex.SetPixel(x, y, c);
                 }
             }
             // HideAndDontSave keeps Unity from unloading the cached texture and sprite as unused.
