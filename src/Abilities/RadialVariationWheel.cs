@@ -68,13 +68,13 @@ namespace BoplAnimePack.Abilities
             Vec2 aim  = Vec2.NormalizedSafe(aimDir);
             int  best = fallback;
             // This is below any dot product of two unit vectors, so index 0 always replaces it.
-            Fix  dot  = (Fix)(-999.0);
+            Fix  bestDot = (Fix)(-999.0);
 
             for (int i = 0; i < count; i++)
             {
-                Vec2 d  = GetOptionDirection(i, count);
-                Fix  ss = aim.x * d.x + aim.y * d.y;
-                if (ss > dot) { dot = ss; best = i; }
+                Vec2 d   = GetOptionDirection(i, count);
+                Fix  dot = aim.x * d.x + aim.y * d.y;
+                if (dot > bestDot) { bestDot = dot; best = i; }
             }
             return best;
         }
@@ -412,17 +412,17 @@ namespace BoplAnimePack.Abilities
             {
                 // Rows run along the arrow's axis with the tip toward the top. Columns give the
                 // distance from the centre line.
-                float nx = (y - Mid) / Mid;
+                float along = (y - Mid) / Mid;
                 for (int x = 0; x < 64; x++)
                 {
-                    float ny     = Mathf.Abs((x - Mid) / Mid);
+                    float side   = Mathf.Abs((x - Mid) / Mid);
                     // A pixel is inside when it lies below the tip at 0.88, above a base that
                     // starts at -0.6 and rises by half the side distance (forming a notch), and
                     // between sides that narrow toward the tip.
-                    bool inside  = nx <= Tip && nx >= Base + ny * Half && ny <= (Tip - nx) * 0.56f;
+                    bool inside  = along <= Tip && along >= Base + side * Half && side <= (Tip - along) * 0.56f;
                     if (!inside) { tex.SetPixel(x, y, Color.clear); continue; }
                     // Pixels near the sides or the base form a navy outline around a white fill.
-                    bool edge    = ny > (Tip - nx) * 0.42f || nx < -0.46f + ny * Half;
+                    bool edge    = side > (Tip - along) * 0.42f || along < -0.46f + side * Half;
                     tex.SetPixel(x, y, edge ? ModUiStyle.BoplNavy : Color.white);
                 }
             }
