@@ -306,11 +306,11 @@ namespace BoplAnimePack.Abilities
             if (_needsRoundSync && _roundTick >= 4)
             {
                 _needsRoundSync = false;
-                int sync = GetLocalPlayerId();
-                if (sync >= 0)
+                int localId = GetLocalPlayerId();
+                if (localId >= 0)
                 {
-                    ApplyModeChange(sync, _desiredLocalMode, false);
-                    BroadcastModeNetwork(sync, _desiredLocalMode);
+                    ApplyModeChange(localId, _desiredLocalMode, false);
+                    BroadcastModeNetwork(localId, _desiredLocalMode);
                 }
             }
 
@@ -767,7 +767,7 @@ namespace BoplAnimePack.Abilities
         // the one with the most clearance, pulled in before the first platform hit.
         private static Vec2 PickClearArrowSpawn(Vec2 targetPos, Vec2 preferredOffset)
         {
-            DetPhysics qp = DetPhysics.Get();
+            DetPhysics phys = DetPhysics.Get();
             Vec2[] cands = new Vec2[]
             {
                 preferredOffset,
@@ -778,7 +778,7 @@ namespace BoplAnimePack.Abilities
                 new Vec2((BoplFixedMath.Fix)(-8.5), BoplFixedMath.Fix.Zero),
                 new Vec2((BoplFixedMath.Fix)8.5, BoplFixedMath.Fix.Zero)
             };
-            if (qp == null)
+            if (phys == null)
                 return targetPos + preferredOffset;
 
             Vec2 best = targetPos + preferredOffset;
@@ -790,7 +790,7 @@ namespace BoplAnimePack.Abilities
                 if (dist < 1f)
                     continue;
                 Vec2 dir = new Vec2((BoplFixedMath.Fix)((float)off.x / dist), (BoplFixedMath.Fix)((float)off.y / dist));
-                RaycastInformation hit = qp.RaycastToClosestRoundedRect(targetPos, dir, (BoplFixedMath.Fix)dist);
+                RaycastInformation hit = phys.RaycastToClosestRoundedRect(targetPos, dir, (BoplFixedMath.Fix)dist);
                 if (!hit.HitSomething())
                     return targetPos + off;
                 float stopAt = SafeDist(targetPos, hit.nearPos);
@@ -885,12 +885,12 @@ namespace BoplAnimePack.Abilities
             }
             if (best == null) return false;
 
-            Vec2 hp = new Vec2((BoplFixedMath.Fix)best.transform.position.x, (BoplFixedMath.Fix)best.transform.position.y);
+            Vec2 platPos = new Vec2((BoplFixedMath.Fix)best.transform.position.x, (BoplFixedMath.Fix)best.transform.position.y);
             SpriteRenderer sr = best.GetSpriteRenderer();
             float sz = sr != null ? Mathf.Max(sr.bounds.size.x, sr.bounds.size.y) : 8f;
 
             try { best.DropAllAttachedPlayers(wouOwnerId, (BoplFixedMath.Fix)15d); } catch { }
-            SecretModesVfx.EnsureInstance().PlayPlatformVanish(hp, sz);
+            SecretModesVfx.EnsureInstance().PlayPlatformVanish(platPos, sz);
 
             List<SlimeController> all = VfxHelper.GetAliveSlimes();
             for (int i = 0; i < all.Count; i++)
@@ -912,7 +912,7 @@ namespace BoplAnimePack.Abilities
         {
             if (_skyWaves.Count == 0)
                 return;
-            DetPhysics qp = DetPhysics.Get();
+            DetPhysics phys = DetPhysics.Get();
             List<SlimeController> slimes = VfxHelper.GetAliveSlimes();
 
             for (int i = _skyWaves.Count - 1; i >= 0; i--)
@@ -945,9 +945,9 @@ namespace BoplAnimePack.Abilities
                     }
                 }
 
-                if (!hit && qp != null && stepLen > BoplFixedMath.Fix.Zero)
+                if (!hit && phys != null && stepLen > BoplFixedMath.Fix.Zero)
                 {
-                    RaycastInformation r2 = qp.RaycastToClosestRoundedRect(w.Pos, new Vec2(BoplFixedMath.Fix.Zero, -BoplFixedMath.Fix.One), stepLen + (BoplFixedMath.Fix)0.8);
+                    RaycastInformation r2 = phys.RaycastToClosestRoundedRect(w.Pos, new Vec2(BoplFixedMath.Fix.Zero, -BoplFixedMath.Fix.One), stepLen + (BoplFixedMath.Fix)0.8);
                     if (r2.HitSomething())
                     {
                         wantTo = r2.nearPos;
@@ -988,7 +988,7 @@ namespace BoplAnimePack.Abilities
         {
             if (_customArrows.Count == 0)
                 return;
-            DetPhysics qp = DetPhysics.Get();
+            DetPhysics phys = DetPhysics.Get();
             List<SlimeController> slimes = VfxHelper.GetAliveSlimes();
 
             for (int i = _customArrows.Count - 1; i >= 0; i--)
@@ -1028,9 +1028,9 @@ namespace BoplAnimePack.Abilities
                     }
                 }
 
-                if (!destroy && a.Life >= (BoplFixedMath.Fix)0.08 && qp != null && stepLen > BoplFixedMath.Fix.Zero)
+                if (!destroy && a.Life >= (BoplFixedMath.Fix)0.08 && phys != null && stepLen > BoplFixedMath.Fix.Zero)
                 {
-                    RaycastInformation r2 = qp.RaycastToClosestRoundedRect(a.Pos, a.Dir, stepLen + (BoplFixedMath.Fix)0.35);
+                    RaycastInformation r2 = phys.RaycastToClosestRoundedRect(a.Pos, a.Dir, stepLen + (BoplFixedMath.Fix)0.35);
                     if (r2.HitSomething())
                     {
                         wantTo = r2.nearPos;
