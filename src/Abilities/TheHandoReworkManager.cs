@@ -545,7 +545,7 @@ namespace BoplAnimePack.Abilities
             // Starts as the acceptance limit, not a squared value: SafeDist returns a plain
             // distance, so a slime must be under 3.15 + 0.55 = 3.70 units from the erase center.
             // The nearest such slime wins.
-            float bestDistSq = zr + 0.55f;
+            float bestDist = zr + 0.55f;
 
             List<SlimeController> slimes = VfxHelper.GetAliveSlimes();
             for (int i = 0; i < slimes.Count; i++)
@@ -556,8 +556,8 @@ namespace BoplAnimePack.Abilities
                 if (pid == casterId || IsTargetUnavailable(casterId, pid)) continue;
 
                 float d = SafeDist(eraseCenter, VfxHelper.GetSlimePosition(sc));
-                if (d >= bestDistSq) continue;
-                bestDistSq = d;
+                if (d >= bestDist) continue;
+                bestDist = d;
                 best = sc;
             }
 

@@ -151,10 +151,10 @@ namespace BoplAnimePack.Abilities
             Vector3 center = new Vector3((float)eraseCenter.x, (float)eraseCenter.y, -1.06f);
             Vector3 caster = new Vector3((float)origin.x, (float)origin.y, -1.06f);
             float angle = Mathf.Atan2((float)dir.y, (float)dir.x) * Mathf.Rad2Deg;
-            float hOuter = isCharging ? 0.88f : 0.36f;
+            float outerAlpha = isCharging ? 0.88f : 0.36f;
             Color outerCol = hasLethalTarget
                 ? new Color(0.32f, 1.0f, 0.8f, isCharging ? 0.98f : 0.78f)
-                : new Color(0.08f, 0.86f, 1.0f, hOuter);
+                : new Color(0.08f, 0.86f, 1.0f, outerAlpha);
             Color fillCol = hasLethalTarget
                 ? new Color(0.18f, 1.0f, 0.72f, isCharging ? 0.34f : 0.22f)
                 : new Color(0.04f, 0.7f, 1.0f, isCharging ? 0.2f : 0.08f);
@@ -338,11 +338,11 @@ namespace BoplAnimePack.Abilities
             Vector3 target = new Vector3((float)newPos.x, (float)newPos.y, -1.2f);
             // A hazard gets an orange ring at the destination instead of green. The origin always
             // shows the blue portal.
-            Color lifeCol = isHazard ? new Color(1f, 0.65f, 0.18f, 0.95f) : new Color(0.18f, 1f, 0.78f, 0.95f);
+            Color targetCol = isHazard ? new Color(1f, 0.65f, 0.18f, 0.95f) : new Color(0.18f, 1f, 0.78f, 0.95f);
             Color portalCol = new Color(0.06f, 0.78f, 1f, 0.95f);
             AddTransient(VfxHelper.GetCircleSprite(), origin, Vector3.zero, 3.2f, 0.15f, new Color(0.02f, 0.05f, 0.14f, 0.88f), new Color(0.02f, 0.05f, 0.14f, 0f), 0.26f, 282, 0f);
             AddTransient(VfxHelper.GetRingSprite(), origin, Vector3.zero, 4.0f, 0.25f, portalCol, new Color(portalCol.r, portalCol.g, portalCol.b, 0f), 0.26f, 283, 120f);
-            AddTransient(VfxHelper.GetRingSprite(), target, Vector3.zero, 0.7f, 3.8f, lifeCol, new Color(lifeCol.r, lifeCol.g, lifeCol.b, 0f), 0.24f, 284, -120f);
+            AddTransient(VfxHelper.GetRingSprite(), target, Vector3.zero, 0.7f, 3.8f, targetCol, new Color(targetCol.r, targetCol.g, targetCol.b, 0f), 0.24f, 284, -120f);
             Vector3 delta = target - origin;
             float dist = delta.magnitude;
             // Streaks are drawn only for pulls longer than 1.2 units, which also keeps the
@@ -357,8 +357,8 @@ namespace BoplAnimePack.Abilities
                     // along the normal. Each is 30% of the distance, capped at 3.4: a 10-unit pull
                     // gives 3-unit streaks, a 20-unit pull 3.4.
                     float t = 0.22f + i * 0.26f;
-                    float sign = i == 1 ? 0f : (i == 0 ? 0.75f : -0.75f);
-                    Vector3 start = Vector3.Lerp(origin, target, t) + normal * sign;
+                    float sideOffset = i == 1 ? 0f : (i == 0 ? 0.75f : -0.75f);
+                    Vector3 start = Vector3.Lerp(origin, target, t) + normal * sideOffset;
                     Vector3 end = start + nd * Mathf.Min(3.4f, dist * 0.30f);
                     var lr = VfxHelper.CreateLineVisual("HandoVacuumStreak", 0.24f, new Color(0.28f, 1.0f, 0.84f, 0.82f), 283, 2);
                     lr.transform.SetParent(_root.transform, true);
