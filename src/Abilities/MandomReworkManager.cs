@@ -592,11 +592,11 @@ namespace BoplAnimePack.Abilities
                 var sr = sc.GetPlayerSprite();
                 if (sr != null && p.Color != null) sr.material = p.Color;
 
-                bool used = _cachedLoadouts.TryGetValue(p.Id, out var sl);
+                bool hasLoadout = _cachedLoadouts.TryGetValue(p.Id, out var loadout);
                 // The loadout cached while alive is preferred over p.Abilities. Icons are chosen
                 // the same way.
-                var prefabs = (used && sl.Prefabs.Count > 0) ? sl.Prefabs : p.Abilities;
-                var icons = (used && sl.Icons.Count > 0) ? sl.Icons : p.AbilityIcons;
+                var prefabs = (hasLoadout && loadout.Prefabs.Count > 0) ? loadout.Prefabs : p.Abilities;
+                var icons = (hasLoadout && loadout.Icons.Count > 0) ? loadout.Icons : p.AbilityIcons;
 
                 var absBehaviors = new List<AbilityMonoBehaviour>(3);
                 var revIndicatorPrefabs = ReviveIndicatorsField?.GetValue(revive) as GameObject[];
