@@ -364,7 +364,7 @@ namespace BoplAnimePack.Abilities
             int length = Mathf.RoundToInt(44100 * 7.6f);
             float[] d = new float[length];
             double phase = 0;
-            double lastTickSec = -1;
+            double lastTickIndex = -1;
             float tikPulse = 0f;
             float tikFreq = 1400f;
             for (int i = 0; i < length; i++)
@@ -376,9 +376,9 @@ namespace BoplAnimePack.Abilities
                 double speedN = 2.5 + 27.5 * (u * u);
                 phase += speedN / 44100.0;
                 double floorPhase = Math.Floor(phase);
-                if (floorPhase > lastTickSec)
+                if (floorPhase > lastTickIndex)
                 {
-                    lastTickSec = floorPhase;
+                    lastTickIndex = floorPhase;
                     tikPulse = 1f;
                     // The tick pitch alternates between 1680 Hz and 1240 Hz.
                     tikFreq = ((int)floorPhase) % 2 == 0 ? 1680f : 1240f;

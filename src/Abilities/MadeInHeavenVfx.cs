@@ -274,7 +274,7 @@ namespace BoplAnimePack.Abilities
             _worldRoot = new GameObject("BoplAnimePack_MIH_WorldRoot");
             _bgSortLayerId = 0;
 
-            int defaultOrder = 0;
+            int lowestOrder = 0;
             bool found = false;
             StickyRoundedRectangle[] all = FindObjectsOfType<StickyRoundedRectangle>();
             for (int i = 0; i < all.Length; i++)
@@ -294,23 +294,23 @@ namespace BoplAnimePack.Abilities
                 if (!found)
                 {
                     _bgSortLayerId = sr.sortingLayerID;
-                    defaultOrder = sr.sortingOrder;
+                    lowestOrder = sr.sortingOrder;
                     found = true;
                     continue;
                 }
 
                 // Only renderers on the same sorting layer as the first one found can lower the
                 // base order.
-                if (sr.sortingLayerID == _bgSortLayerId && sr.sortingOrder < defaultOrder)
+                if (sr.sortingLayerID == _bgSortLayerId && sr.sortingOrder < lowestOrder)
                 {
-                    defaultOrder = sr.sortingOrder;
+                    lowestOrder = sr.sortingOrder;
                 }
             }
 
             // Background pieces go at least one order below the lowest StickyRoundedRectangle
             // renderer on the first layer found. If none is found, the layer id and the base order
             // are 0 and -1.
-            _bgBaseOrder = defaultOrder - 1;
+            _bgBaseOrder = lowestOrder - 1;
 
             // Offsets from the base keep the stacking fixed: tint at -6, trails and stars at -5,
             // glows at -4, sun and moon bodies at -3.
