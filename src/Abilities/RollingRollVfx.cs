@@ -295,8 +295,8 @@ namespace BoplAnimePack.Abilities
                 foreach (var kv in _spins)
                 {
                     var s = kv.Value;
-                    var g = VfxHelper.FindSlimeByPlayerId(kv.Key);
-                    if (s == null || s.Root == null || !VfxHelper.IsSlimeValidAndAlive(g))
+                    var slime = VfxHelper.FindSlimeByPlayerId(kv.Key);
+                    if (s == null || s.Root == null || !VfxHelper.IsSlimeValidAndAlive(slime))
                     {
                         (remove ?? (remove = new List<int>())).Add(kv.Key);
                         continue;
@@ -314,7 +314,7 @@ namespace BoplAnimePack.Abilities
 
                     s.Elapsed += dt;
                     float spinT = Mathf.Clamp01(s.Elapsed / s.Duration);
-                    var p = VfxHelper.GetSlimePosition(g);
+                    var p = VfxHelper.GetSlimePosition(slime);
                     // The reel bobs ±0.14 units at 14 rad/s, around 2.65 units above the caster.
                     Vector3 newPos = new Vector3((float)p.x, (float)p.y + 2.65f + Mathf.Sin(s.Elapsed * 14f) * 0.14f, -1.26f);
                     s.Root.transform.position = newPos;
@@ -343,12 +343,12 @@ namespace BoplAnimePack.Abilities
                     s.Ring.color = Color.Lerp(colN, Color.white, 0.45f);
 
                     // 6 color gems orbiting the card like betting chips.
-                    float orbitSpeed = s.Elapsed * Mathf.Lerp(10.5f, 3.8f, spinT);
+                    float orbitAngle = s.Elapsed * Mathf.Lerp(10.5f, 3.8f, spinT);
                     for (int i = 0; i < s.OrbitGems.Length; i++)
                     {
                         // The six gems sit 60° apart on a 1.48-unit radius, and their orbit angle
                         // slows along with the reel.
-                        float a = orbitSpeed + i * (Mathf.PI * 2f / s.OrbitGems.Length);
+                        float a = orbitAngle + i * (Mathf.PI * 2f / s.OrbitGems.Length);
                         s.OrbitGems[i].transform.localPosition =
                             new Vector3(Mathf.Cos(a) * 1.48f, Mathf.Sin(a) * 1.48f, -0.01f);
                     }
