@@ -317,7 +317,7 @@ namespace BoplAnimePack.Abilities
 
             // (6) 冻结流光 + 悬浮光点：运动逐渐减速至静止，前 0.22s 内淡入
             float frozenMul = Mathf.Pow(1f - Mathf.Clamp01(_elapsed / 0.55f), 2.6f);
-            float exitRelease = Mathf.Clamp01(_elapsed / 0.22f);
+            float fadeIn = Mathf.Clamp01(_elapsed / 0.22f);
             for (int i = 0; i < _ribbons.Count; i++)
             {
                 var r = _ribbons[i];
@@ -325,7 +325,7 @@ namespace BoplAnimePack.Abilities
                 r.Phase += r.DriftSpeed * frozenMul * dt;
                 r.Center.x += r.DriftSpeed * 0.55f * frozenMul * dt;
                 UpdateRibbonGeometry(r);
-                SetRibbonAlpha(r.Lr, r.BaseAlpha * exitRelease);
+                SetRibbonAlpha(r.Lr, r.BaseAlpha * fadeIn);
             }
             for (int i = 0; i < _motes.Count; i++)
             {
@@ -334,7 +334,7 @@ namespace BoplAnimePack.Abilities
                 mo.Pos += mo.Vel * frozenMul * dt;
                 mo.Sr.transform.position = mo.Pos;
                 float twinkle = 0.72f + Mathf.Sin(_elapsed * 4.5f + mo.Phase) * 0.22f;
-                mo.Sr.color = new Color(0.92f, 0.96f, 1f, twinkle * exitRelease);
+                mo.Sr.color = new Color(0.92f, 0.96f, 1f, twinkle * fadeIn);
             }
 
             // (7) 音乐冻结：平滑过渡
