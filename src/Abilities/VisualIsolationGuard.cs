@@ -317,11 +317,11 @@ namespace BoplAnimePack.Abilities
         static bool TryExtractSuffixPlayerId(string name, out int pid)
         {
             pid = -1;
-            int us = name.LastIndexOf('_');
-            if (us < 0 || us >= name.Length - 1) return false;
+            int underscore = name.LastIndexOf('_');
+            if (underscore < 0 || underscore >= name.Length - 1) return false;
             // Only ids 0 to 7 are accepted. A trailing underscore or a suffix like "_12" falls
             // through to proximity.
-            return int.TryParse(name.Substring(us + 1), out pid) && pid >= 0 && pid <= 7;
+            return int.TryParse(name.Substring(underscore + 1), out pid) && pid >= 0 && pid <= 7;
         }
 
         void RestoreAll()
