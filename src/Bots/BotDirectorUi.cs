@@ -426,9 +426,7 @@ namespace BoplAnimePack.Bots
             }
 
             bool inLobby = BotManager.IsInLocalLobby();
-            bool battleArena = false;
-            GameSessionHandler sessionArena;
-            battleArena = SpecialRoundHelpers.IsInActiveBattleArena(out sessionArena);
+            bool battleArena = SpecialRoundHelpers.IsInActiveBattleArena(out _);
             bool inDirectorMode = inLobby || battleArena;
 
             // Outside both the lobby and an active arena, the panel is forced closed.
@@ -531,9 +529,7 @@ namespace BoplAnimePack.Bots
             // SelectedBotSlot directly, so that value must already be a valid index.
             int slot = Mathf.Clamp(BotManager.SelectedBotSlot, 0, 2);
             var cfg = BotManager.Configs[slot];
-            bool battleArena = false;
-            GameSessionHandler sessionArena;
-            battleArena = SpecialRoundHelpers.IsInActiveBattleArena(out sessionArena);
+            bool battleArena = SpecialRoundHelpers.IsInActiveBattleArena(out _);
 
             // The lobby and battle blocks are mutually exclusive. They are only recomputed when
             // RefreshUi runs; Update does not call it when the arena state changes while the panel

@@ -738,13 +738,12 @@ namespace BoplAnimePack.Bots
                     return true;
                 }
             }
-            var holesArr = _cachedHoles;
-            if (holesArr != null)
+            if (_cachedHoles != null)
             {
-                for (int i = 0; i < holesArr.Length; i++)
+                for (int i = 0; i < _cachedHoles.Length; i++)
                 {
-                    if (holesArr[i] == null || holesArr[i].IsDestroyed || !holesArr[i].gameObject.activeInHierarchy) continue;
-                    var hPos = new Vec2((Fix)holesArr[i].transform.position.x, (Fix)holesArr[i].transform.position.y);
+                    if (_cachedHoles[i] == null || _cachedHoles[i].IsDestroyed || !_cachedHoles[i].gameObject.activeInHierarchy) continue;
+                    var hPos = new Vec2((Fix)_cachedHoles[i].transform.position.x, (Fix)_cachedHoles[i].transform.position.y);
                     // Any live hole within 9.5 units makes the bot move away horizontally; it
                     // jumps only if grounded and off cooldown.
                     if (Vec2.Distance(pos, hPos) < (Fix)9.5)
@@ -788,13 +787,12 @@ namespace BoplAnimePack.Bots
 
         private static Vec2 FindNearestSafePlatformPoint(Vec2 pos, Fix waterY, bool isSpace)
         {
-            var platsArr = _cachedPlatforms;
             Vec2 best = new Vec2(Fix.Zero, waterY + (Fix)8.0);
             Fix minDist = (Fix)9999.0;
-            if (platsArr == null) return best;
-            for (int i = 0; i < platsArr.Length; i++)
+            if (_cachedPlatforms == null) return best;
+            for (int i = 0; i < _cachedPlatforms.Length; i++)
             {
-                StickyRoundedRectangle rect = platsArr[i];
+                StickyRoundedRectangle rect = _cachedPlatforms[i];
                 if (rect == null || rect.IsDestroyed || !rect.gameObject.activeInHierarchy) continue;
                 Vec2 tp = new Vec2((Fix)rect.transform.position.x, (Fix)rect.transform.position.y + (Fix)2.5);
                 // The stand point is 2.5 above a platform's centre. Outside space, points within
@@ -810,10 +808,10 @@ namespace BoplAnimePack.Bots
         {
             if (bot.ActiveCastSlot >= 0) return;
             int parrySlot = FindSlotByKeyword(sc, "parry"); if (parrySlot < 0 || !IsSlotReady(sc, parrySlot)) return;
-            var bodyArr = _cachedBodies; if (bodyArr == null) return;
-            for (int i = 0; i < bodyArr.Length; i++)
+            if (_cachedBodies == null) return;
+            for (int i = 0; i < _cachedBodies.Length; i++)
             {
-                BoplBody body = bodyArr[i]; if (body == null || body.IsDestroyed || !body.gameObject.activeInHierarchy) continue;
+                BoplBody body = _cachedBodies[i]; if (body == null || body.IsDestroyed || !body.gameObject.activeInHierarchy) continue;
                 // Platforms and player bodies are ignored, so only other moving bodies can trigger
                 // a parry.
                 if (body.GetComponent<StickyRoundedRectangle>() != null || body.GetComponent<PlayerBody>() != null) continue;

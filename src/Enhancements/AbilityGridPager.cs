@@ -236,12 +236,11 @@ namespace BoplAnimePack.Enhancements
                 float w0 = Mathf.Abs(rt.rect.width) > 1f ? rt.rect.width : 100f;
                 float h0 = Mathf.Abs(rt.rect.height) > 1f ? rt.rect.height : 100f;
 
-                float rectPad = nonSelScale;
                 // Scales by the entry's native size so every portrait draws at nonSelScale *
                 // rectSide, e.g. 0.88 * 86 / 100 = 0.757 for a 100-unit entry.
                 rt.localScale = new Vector3(
-                    rectPad * rectSide / w0,
-                    rectPad * rectSide / h0,
+                    nonSelScale * rectSide / w0,
+                    nonSelScale * rectSide / h0,
                     1f);
             }
         }
@@ -410,9 +409,8 @@ namespace BoplAnimePack.Enhancements
                 return;
             }
 
-            var isActiveField = GridIsActiveField;
             // Nothing below runs unless the grid's private isActive flag reads true.
-            if (!(isActiveField != null && (bool)isActiveField.GetValue(_grid)))
+            if (!(GridIsActiveField != null && (bool)GridIsActiveField.GetValue(_grid)))
             {
                 return;
             }
@@ -582,7 +580,6 @@ namespace BoplAnimePack.Enhancements
             const int arrowTexSize = 64;
             Texture2D t = new Texture2D(arrowTexSize, arrowTexSize, TextureFormat.RGBA32, false);
             t.filterMode = FilterMode.Bilinear;
-            Texture2D tt = t;
             float center = (arrowTexSize - 1) * 0.5f;
             for (int y = 0; y < arrowTexSize; y++)
             {
@@ -595,15 +592,15 @@ namespace BoplAnimePack.Enhancements
                     // Fills a left-pointing arrow: the tip reaches nx = -0.68 at the centre line
                     // and narrows toward the top and bottom.
                     bool filled = body > 0.5f && nx >= tip && Mathf.Abs(ny) <= 0.84f;
-                    tt.SetPixel(x, y, filled ? Color.white : Color.clear);
+                    t.SetPixel(x, y, filled ? Color.white : Color.clear);
                 }
             }
             // HideAndDontSave keeps the shared texture out of the hierarchy and stops Unity
             // unloading it between scenes.
-            tt.hideFlags = HideFlags.HideAndDontSave;
+            t.hideFlags = HideFlags.HideAndDontSave;
             // Apply uploads the pixels written by SetPixel; it has to run after the fill loop.
-            tt.Apply();
-            _fallbackArrowSprite = Sprite.Create(tt, new Rect(0f, 0f, arrowTexSize, arrowTexSize), new Vector2(0.5f, 0.5f), arrowTexSize);
+            t.Apply();
+            _fallbackArrowSprite = Sprite.Create(t, new Rect(0f, 0f, arrowTexSize, arrowTexSize), new Vector2(0.5f, 0.5f), arrowTexSize);
             _fallbackArrowSprite.hideFlags = HideFlags.HideAndDontSave;
             return _fallbackArrowSprite;
         }

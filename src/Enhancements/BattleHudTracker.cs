@@ -338,8 +338,7 @@ namespace BoplAnimePack.Enhancements
 
             try
             {
-                Steamworks.SteamId sid = player.steamId;
-                string steamIdStr = sid.ToString();
+                string steamIdStr = player.steamId.ToString();
                 // A zero or empty id has no connection to match, so the ping is unknown.
                 if (string.IsNullOrEmpty(steamIdStr) || steamIdStr == "0")
                     return -1;

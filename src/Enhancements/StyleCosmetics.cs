@@ -197,12 +197,11 @@ namespace BoplAnimePack.Enhancements
                 // inside the 520 px card.
                 int col = i % 3; int row = i / 3;
                 float x = 16f + col * 214f; float y = -52f - row * 74f;
-                SlimeColorDef captured = def;
                 // The leading spaces leave room on the left of the label for the swatch added
                 // below.
                 BoplPillButton pb = ModUiStyle.CreateBoplButton(colorsCard, "Col_" + def.Id, "     " + def.Name,
                     new Vector2(x, y), new Vector2(202f, 62f), new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(0f, 1f), 15,
-                    () => { StyleCatalogAndConfig.LocalColorId = captured.Id; StyleCatalogAndConfig.Save(); StyleCatalogAndConfig.BroadcastLocalStyle(); RefreshUi(); },
+                    () => { StyleCatalogAndConfig.LocalColorId = def.Id; StyleCatalogAndConfig.Save(); StyleCatalogAndConfig.BroadcastLocalStyle(); RefreshUi(); },
                     out _, ModUiStyle.BoplBlueLight, ModUiStyle.BoplOrange, ModUiStyle.BoplNavy, Color.white, true, 2.5f);
 
                 GameObject swHolder = new GameObject("Swatch");
@@ -281,11 +280,10 @@ namespace BoplAnimePack.Enhancements
                 // starts at y = -278 and ends at -344, inside the 366 px card.
                 int col = i % 2; int row = i / 2;
                 float x = 16f + col * 242f; float y = -50f - row * 76f;
-                TrailDef captured = def;
                 Text lab;
                 BoplPillButton pb = ModUiStyle.CreateBoplButton(trailsCard, "Trl_" + def.Id.ToString(), def.Name,
                     new Vector2(x, y), new Vector2(232f, 66f), new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(0f, 1f), 14,
-                    () => { if (!StyleCatalogAndConfig.IsTrailUnlocked(captured.Id)) return; StyleCatalogAndConfig.LocalTrail = captured.Id; StyleCatalogAndConfig.Save(); StyleCatalogAndConfig.BroadcastLocalStyle(); RefreshUi(); },
+                    () => { if (!StyleCatalogAndConfig.IsTrailUnlocked(def.Id)) return; StyleCatalogAndConfig.LocalTrail = def.Id; StyleCatalogAndConfig.Save(); StyleCatalogAndConfig.BroadcastLocalStyle(); RefreshUi(); },
                     out lab, ModUiStyle.BoplBlueLight, ModUiStyle.BoplOrange, ModUiStyle.BoplNavy, Color.white, true, 2.5f);
 
                 GameObject dotHolder = new GameObject("TDot");
