@@ -404,8 +404,8 @@ namespace BoplAnimePack.Bots
 
         public static void CycleSelectedBotInMatch()
         {
-            var list = new List<int>(3);
-            for (int i = 0; i < 3; i++) if (Configs[i].Enabled) list.Add(i);
+            var list = new List<int>(MaxBots);
+            for (int i = 0; i < MaxBots; i++) if (Configs[i].Enabled) list.Add(i);
             if (list.Count == 0) return;
             // If the current slot is not enabled, IndexOf gives -1 and the choice wraps to the
             // first enabled slot.
