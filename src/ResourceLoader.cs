@@ -533,7 +533,6 @@ namespace BoplAnimePack
                 normalized.SetData(s, 0);
                 normalized.hideFlags = HideFlags.HideAndDontSave;
                 UnityEngine.Object.Destroy(clip);
-                UnityEngine.Object.Destroy(clip);
                 return normalized;
             }
             catch
@@ -864,7 +863,6 @@ namespace BoplAnimePack
             // AudioCache still holds it.
             clip.hideFlags = HideFlags.HideAndDontSave;
 
-            status = string.Format("OK (WAV, {0}, {1:F2}s, {2}Hz, {3}bit)", source, clip.length, sampleRate, bits);
             status = string.Format("OK (WAV, {0}, {1:F2}s, {2}Hz, {3}bit)", source, clip.length, sampleRate, bits);
             return clip;
         }
