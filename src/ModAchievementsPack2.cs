@@ -676,15 +676,15 @@ namespace BoplAnimePack
             int collidingId = _activeCollidingGoId != 0 ? _activeCollidingGoId : ModAchievements.ActiveArrowInstanceId;
             // The hazard must have been pulled within 210 ticks of this death. If the victim is
             // the puller it is a self-kill, otherwise the puller gets the kill credit.
-            if (collidingId != 0 && HandoPulledHazards.TryGetValue(collidingId, out var arrowData) && tick - arrowData.tick <= 210)
+            if (collidingId != 0 && HandoPulledHazards.TryGetValue(collidingId, out var hazardPull) && tick - hazardPull.tick <= 210)
             {
-                if (victimId == arrowData.casterId)
+                if (victimId == hazardPull.casterId)
                 {
                     ModAchievements.TryUnlockForPlayer(victimId, "justified_iq");
                 }
                 else
                 {
-                    ModAchievements.TryUnlockForPlayer(arrowData.casterId, "return_to_sender");
+                    ModAchievements.TryUnlockForPlayer(hazardPull.casterId, "return_to_sender");
                 }
             }
             else if (!inWater && HandoLastHazardPullTick.TryGetValue(victimId, out int lastPull))

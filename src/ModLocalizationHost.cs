@@ -43,7 +43,7 @@ namespace BoplAnimePack
                 return;
             }
 
-            string GetOriginal(string newValue)
+            string RememberOriginal(string newValue)
             {
                 bool had = Originals.TryGetValue(target, out string old);
                 // Remove comes first because ConditionalWeakTable.Add throws when the key already
@@ -59,7 +59,7 @@ namespace BoplAnimePack
 
             if (ModLoc.HasCyrillic(value))
             {
-                GetOriginal(value);
+                RememberOriginal(value);
                 if (!ModLoc.IsRussian)
                 {
                     value = ModLoc.Translate(value);

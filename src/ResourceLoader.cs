@@ -719,8 +719,8 @@ namespace BoplAnimePack
 
             // Reports up to the first 12 bytes as dash-separated hex, showing what the file
             // actually starts with.
-            string head10 = BitConverter.ToString(bytes, 0, Math.Min(12, bytes.Length));
-            onComplete?.Invoke(null, "FAILED (" + source + ", bytes=" + head10 + ", err=" + lastError + ")");
+            string headHex = BitConverter.ToString(bytes, 0, Math.Min(12, bytes.Length));
+            onComplete?.Invoke(null, "FAILED (" + source + ", bytes=" + headHex + ", err=" + lastError + ")");
         }
 
         private static bool LooksLikeMp3(byte[] data)

@@ -798,8 +798,8 @@ namespace BoplAnimePack.Bots
                 // The stand point is 2.5 above a platform's centre. Outside space, points within
                 // 2.5 of the water are skipped. If none qualifies, the result is (0, waterY + 8).
                 if (!isSpace && tp.y < waterY + (Fix)2.5) continue;
-                Fix dx = Vec2.Distance(pos, tp);
-                if (dx < minDist) { minDist = dx; best = tp; }
+                Fix dist = Vec2.Distance(pos, tp);
+                if (dist < minDist) { minDist = dist; best = tp; }
             }
             return best;
         }

@@ -141,9 +141,9 @@ namespace BoplAnimePack.Enhancements
             _iconStep = gapStep;
             float rectSide = gapStep * 1.05f;
 
-            const float colSelPad = 0.88f;  // floor for nonSelectedScale
-            const float colSelInPad = 1.12f;
-            float nonSelScale = colSelPad;
+            const float nonSelScaleFloor = 0.88f;  // floor for nonSelectedScale
+            const float selScaleFloor = 1.12f;
+            float nonSelScale = nonSelScaleFloor;
             try
             {
                 if (GridNonSelScaleField != null)
@@ -151,15 +151,15 @@ namespace BoplAnimePack.Enhancements
                     // The grid's scale is raised to the floor and written back, so the game's own
                     // scaling uses the same value as the layout below.
                     nonSelScale = (float)GridNonSelScaleField.GetValue(_grid);
-                    nonSelScale = Mathf.Max(nonSelScale, colSelPad);
+                    nonSelScale = Mathf.Max(nonSelScale, nonSelScaleFloor);
                     GridNonSelScaleField.SetValue(_grid, nonSelScale);
                 }
 
                 if (GridSelScaleField != null)
                 {
-                    float px = (float)GridSelScaleField.GetValue(_grid);
-                    px = Mathf.Max(px, colSelInPad);
-                    GridSelScaleField.SetValue(_grid, px);
+                    float selScale = (float)GridSelScaleField.GetValue(_grid);
+                    selScale = Mathf.Max(selScale, selScaleFloor);
+                    GridSelScaleField.SetValue(_grid, selScale);
                 }
             }
             catch { }
@@ -185,8 +185,8 @@ namespace BoplAnimePack.Enhancements
                 RectTransform circ = GridSelCircleField.GetValue(_grid) as RectTransform;
                 if (circ != null)
                 {
-                    float rr = rectSide / entrySizeOrig;
-                    circ.sizeDelta = circ.sizeDelta * rr;
+                    float ratio = rectSide / entrySizeOrig;
+                    circ.sizeDelta = circ.sizeDelta * ratio;
                 }
             }
 
@@ -195,12 +195,12 @@ namespace BoplAnimePack.Enhancements
             float contentCenterY = (botFooterBand - topInset) * 0.5f;
             // Centre Y of the bottom row, three and a half rows below the block centre: -3.5 *
             // 81.9 + 4.2 = -282.45.
-            float block4x8MinX = -3.5f * rowStep + contentCenterY;
+            float bottomRowY = -3.5f * rowStep + contentCenterY;
             float panelBottomEdge = -panelH * 0.5f;
             // Footer sits halfway between just under the bottom row and just above the panel edge:
             // midway between -328.3 and -393.1 gives about -360.7.
             _footerY = Mathf.Lerp(
-                block4x8MinX - gapStep * 0.56f,
+                bottomRowY - gapStep * 0.56f,
                 panelBottomEdge + panelH * 0.032f,
                 0.5f);
 

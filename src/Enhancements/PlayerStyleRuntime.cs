@@ -100,11 +100,11 @@ namespace BoplAnimePack.Enhancements
                 {
                     var c = peers[i];
                     if (c == null) continue;
-                    float sec = c.Ping;
-                    if (sec <= 0f || float.IsNaN(sec) || float.IsInfinity(sec)) continue;
+                    float ping = c.Ping;
+                    if (ping <= 0f || float.IsNaN(ping) || float.IsInfinity(ping)) continue;
                     // Values under 3 are read as seconds and values of 3 or more as milliseconds.
                     // For example 0.08 becomes 80 ms, while 120 stays 120 ms.
-                    int ms = sec < 3f ? Mathf.RoundToInt(sec * 1000f) : Mathf.RoundToInt(sec);
+                    int ms = ping < 3f ? Mathf.RoundToInt(ping * 1000f) : Mathf.RoundToInt(ping);
                     if (ms > max) max = ms;
                 }
             }
@@ -403,10 +403,10 @@ namespace BoplAnimePack.Enhancements
             if (mat.HasProperty("_Color"))
             {
                 Color c = mat.GetColor("_Color");
-                bool med = c.r > 0.96f && c.g > 0.96f && c.b > 0.96f;
-                if (!med || !any)
+                bool nearWhite = c.r > 0.96f && c.g > 0.96f && c.b > 0.96f;
+                if (!nearWhite || !any)
                 {
-                    if (!med)
+                    if (!nearWhite)
                         primary.Add("_Color");
                 }
             }

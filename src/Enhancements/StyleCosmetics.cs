@@ -291,10 +291,10 @@ namespace BoplAnimePack.Enhancements
                 RectTransform dart = dotHolder.AddComponent<RectTransform>();
                 dart.anchorMin = new Vector2(0f, 0.5f); dart.anchorMax = new Vector2(0f, 0.5f);
                 dart.anchoredPosition = new Vector2(18f, 0f); dart.sizeDelta = new Vector2(18f, 18f);
-                UnityEngine.UI.Image dt = dotHolder.AddComponent<UnityEngine.UI.Image>();
-                dt.sprite = blobSprite; dt.color = def.PreviewColor; dt.raycastTarget = false;
+                UnityEngine.UI.Image dotImg = dotHolder.AddComponent<UnityEngine.UI.Image>();
+                dotImg.sprite = blobSprite; dotImg.color = def.PreviewColor; dotImg.raycastTarget = false;
 
-                _trailBtns.Add(new TrailBtnUi { Def = def, Btn = pb, Label = lab, Dot = dt });
+                _trailBtns.Add(new TrailBtnUi { Def = def, Btn = pb, Label = lab, Dot = dotImg });
             }
 
             // CARD 4: NETWORK LOCKSTEP BUFFER & PING
