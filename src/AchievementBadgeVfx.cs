@@ -196,7 +196,7 @@ namespace BoplAnimePack
                     {
                         Rt = bsRt,
                         Img = bsImg,
-                        BaseAngle = (float)i * Mathf.PI * 2f / 8f,
+                        BaseAngle = (float)i * Mathf.PI * 2f / frameStarCount,
                         Radius = i % 2 == 0 ? 7f : 12f,
                         Speed = 1.35f,
                         Size = i % 2 == 0 ? 24f : 17f,
