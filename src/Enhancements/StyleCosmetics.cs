@@ -288,9 +288,9 @@ namespace BoplAnimePack.Enhancements
 
                 GameObject dotHolder = new GameObject("TDot");
                 dotHolder.transform.SetParent(pb.transform, false);
-                RectTransform dart = dotHolder.AddComponent<RectTransform>();
-                dart.anchorMin = new Vector2(0f, 0.5f); dart.anchorMax = new Vector2(0f, 0.5f);
-                dart.anchoredPosition = new Vector2(18f, 0f); dart.sizeDelta = new Vector2(18f, 18f);
+                RectTransform dotRt = dotHolder.AddComponent<RectTransform>();
+                dotRt.anchorMin = new Vector2(0f, 0.5f); dotRt.anchorMax = new Vector2(0f, 0.5f);
+                dotRt.anchoredPosition = new Vector2(18f, 0f); dotRt.sizeDelta = new Vector2(18f, 18f);
                 UnityEngine.UI.Image dotImg = dotHolder.AddComponent<UnityEngine.UI.Image>();
                 dotImg.sprite = blobSprite; dotImg.color = def.PreviewColor; dotImg.raycastTarget = false;
 
