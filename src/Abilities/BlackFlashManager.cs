@@ -236,7 +236,7 @@ namespace BoplAnimePack.Abilities
 
             ModAssets.PlaySound(
                 BlackFlashAudio.Clip,
-                new Vector3((float)(float)impactMid.x, (float)(float)impactMid.y, 0f),
+                new Vector3((float)impactMid.x, (float)impactMid.y, 0f),
                 1f);
         }
 

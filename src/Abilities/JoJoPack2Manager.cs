@@ -1224,7 +1224,7 @@ namespace BoplAnimePack.Abilities
                 }
 
                 Vec2 currentObjPos = mine.FixTrans != null && !mine.FixTrans.IsDestroyed
-                    ? (Vec2)mine.FixTrans.position
+                    ? mine.FixTrans.position
                     : new Vec2((Fix)mine.MinedObject.transform.position.x, (Fix)mine.MinedObject.transform.position.y);
 
                 // Вычисляем близлежащего нового носителя метки по порядку ID
@@ -1402,7 +1402,7 @@ namespace BoplAnimePack.Abilities
                     if (mine.MinedObject == null) return;
 
                     explosionPos = mine.FixTrans != null && !mine.FixTrans.IsDestroyed
-                        ? (Vec2)mine.FixTrans.position
+                        ? mine.FixTrans.position
                         : new Vec2((Fix)mine.MinedObject.transform.position.x, (Fix)mine.MinedObject.transform.position.y);
 
                     Updater.DestroyFix(mine.MinedObject);
@@ -1419,7 +1419,7 @@ namespace BoplAnimePack.Abilities
                 if (bomb == null || bomb.Pickup == null) return;
 
                 Vec2 pos = bomb.FixTrans != null && !bomb.FixTrans.IsDestroyed
-                    ? (Vec2)bomb.FixTrans.position
+                    ? bomb.FixTrans.position
                     : new Vec2(
                         (Fix)bomb.Pickup.transform.position.x,
                         (Fix)bomb.Pickup.transform.position.y);

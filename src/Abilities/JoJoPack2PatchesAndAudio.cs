@@ -238,7 +238,7 @@ namespace BoplAnimePack.Abilities
                 float tone  = Mathf.Sin((float)p1) * 0.45f + Mathf.Sin((float)p2) * 0.55f;
                 float wob   = 0.7f + 0.3f * Mathf.Sin(t * 28f);
                 float env   = Mathf.Clamp01(u / 0.05f) * Mathf.Pow(1f - u, 1.15f);
-                return (float)Math.Tanh((double)(tone * 2.1f)) * wob * env;
+                return (float)Math.Tanh(tone * 2.1f) * wob * env;
             });
         }
 
