@@ -1424,8 +1424,7 @@ namespace BoplAnimePack.Abilities
                         (Fix)bomb.Pickup.transform.position.x,
                         (Fix)bomb.Pickup.transform.position.y);
 
-                DynamicAbilityPickup localPickup = bomb.Pickup;
-                Updater.DestroyFix(localPickup.gameObject);
+                Updater.DestroyFix(bomb.Pickup.gameObject);
 
                 ModAchievements.NotifyKillerQueenDetonate(ownerId);
                 ModAchievementsPack2.NotifyKqDetonate(ownerId);

@@ -431,8 +431,7 @@ namespace BoplAnimePack.Abilities
                 object self = SessionSelfRefField.GetValue(null);
                 if (self != null)
                 {
-                    object arrObj = SessionSlimesField.GetValue(self);
-                    SlimeController[] arr = arrObj as SlimeController[];
+                    SlimeController[] arr = SessionSlimesField.GetValue(self) as SlimeController[];
                     if (arr != null && arr.Length > 0) return arr;
                 }
             }
@@ -478,8 +477,7 @@ namespace BoplAnimePack.Abilities
         {
             if (sc == null) return;
             UnhideHierarchyRenderers(sc.gameObject, bucketA, bucketB);
-            object indObj = SlimeIndicatorsField?.GetValue(sc);
-            AbilityReadyIndicator[] indicators = indObj as AbilityReadyIndicator[];
+            AbilityReadyIndicator[] indicators = SlimeIndicatorsField?.GetValue(sc) as AbilityReadyIndicator[];
             if (indicators != null)
             {
                 for (int i = 0; i < indicators.Length; i++)
@@ -487,8 +485,7 @@ namespace BoplAnimePack.Abilities
                     if (indicators[i] != null) UnhideHierarchyRenderers(indicators[i].gameObject, bucketA, bucketB);
                 }
             }
-            object absObj = SlimeAbilitiesField?.GetValue(sc);
-            IList abilities = absObj as IList;
+            IList abilities = SlimeAbilitiesField?.GetValue(sc) as IList;
             if (abilities != null)
             {
                 for (int i = 0; i < abilities.Count; i++)
@@ -664,8 +661,7 @@ namespace BoplAnimePack.Abilities
         private void HideSlimeRenderers(SlimeController sc, HashSet<Renderer> bucket)
         {
             HideHierarchyRenderers(sc.gameObject, bucket);
-            object indObj = SlimeIndicatorsField?.GetValue(sc);
-            AbilityReadyIndicator[] indicators = indObj as AbilityReadyIndicator[];
+            AbilityReadyIndicator[] indicators = SlimeIndicatorsField?.GetValue(sc) as AbilityReadyIndicator[];
             if (indicators != null)
             {
                 for (int i = 0; i < indicators.Length; i++)
@@ -674,8 +670,7 @@ namespace BoplAnimePack.Abilities
                     HideHierarchyRenderers(indicators[i].gameObject, bucket);
                 }
             }
-            object absObj = SlimeAbilitiesField?.GetValue(sc);
-            IList abilities = absObj as IList;
+            IList abilities = SlimeAbilitiesField?.GetValue(sc) as IList;
             if (abilities != null)
             {
                 for (int i = 0; i < abilities.Count; i++)
@@ -1353,8 +1348,7 @@ namespace BoplAnimePack.Abilities
         private static int FindAbilitySlot<T>(SlimeController sc) where T : class
         {
             if (sc == null || SlimeAbilitiesField == null) return -1;
-            object absObj = SlimeAbilitiesField.GetValue(sc);
-            IList abilities = absObj as IList;
+            IList abilities = SlimeAbilitiesField.GetValue(sc) as IList;
             if (abilities == null) return -1;
             for (int i = 0; i < abilities.Count; i++)
             {
