@@ -2473,7 +2473,7 @@ namespace BoplAnimePack.Abilities
             }
             tex.SetPixels32(pixels);
             tex.Apply(false, false);
-            _cmoonCycleArrowsSprite = Sprite.Create(tex, new Rect(0f, 0f, size, size), new Vector2(0.5f, 0.5f), 256f);
+            _cmoonCycleArrowsSprite = Sprite.Create(tex, new Rect(0f, 0f, size, size), new Vector2(0.5f, 0.5f), size);
             return _cmoonCycleArrowsSprite;
         }
 
