@@ -125,7 +125,7 @@ namespace BoplAnimePack.Abilities
 
             Vec2 casterPos = VfxHelper.GetSlimePosition(caster);
 
-            bool vanillaRollClose = _recentVanillaDash.TryGetValue(casterId, out BoplFixedMath.Fix vanillaLeft)
+            bool vanillaDashRecent = _recentVanillaDash.TryGetValue(casterId, out BoplFixedMath.Fix vanillaLeft)
                                     && vanillaLeft > BoplFixedMath.Fix.Zero;
 
             BoplFixedMath.Fix strongDashTravel = BoplFixedMath.Fix.Zero;
@@ -141,7 +141,7 @@ namespace BoplAnimePack.Abilities
                 directDashContact
                 && strongDashTravel >= (BoplFixedMath.Fix)2.0;
 
-            if (!vanillaRollClose && !strongDashContact)
+            if (!vanillaDashRecent && !strongDashContact)
                 return;
 
             // Charge 0 gives radius 4.8 and launch speed 74. Charge 1 gives 6.6 and 138. Charge
@@ -169,9 +169,9 @@ namespace BoplAnimePack.Abilities
                 // A victim qualifies inside the circle centred 2.35 ahead along aimDir, or within
                 // 3.6 of the caster.
                 bool inFrontBox = Vec2.Distance(legacyHitbox, p) <= hitRadius;
-                bool inDashPret = Vec2.Distance(casterPos, p) <= (BoplFixedMath.Fix)3.6;
+                bool nearCaster = Vec2.Distance(casterPos, p) <= (BoplFixedMath.Fix)3.6;
 
-                if (inFrontBox || inDashPret)
+                if (inFrontBox || nearCaster)
                     victims.Add(s);
             }
 
@@ -180,7 +180,7 @@ namespace BoplAnimePack.Abilities
 
             // The dash window is spent only once a victim is found, so a whiff leaves it open for
             // another contact.
-            if (vanillaRollClose)
+            if (vanillaDashRecent)
                 _recentVanillaDash.Remove(casterId);
 
             BoplFixedMath.Fix launchSpeed =
@@ -195,7 +195,7 @@ namespace BoplAnimePack.Abilities
 
             // The impact effect and sound sit midway to the first victim only, even when several
             // are hit.
-            Vec2 any = VfxHelper.GetSlimePosition(victims[0]);
+            Vec2 firstVictimPos = VfxHelper.GetSlimePosition(victims[0]);
 
             for (int k = 0; k < victims.Count; k++)
             {
@@ -231,7 +231,7 @@ namespace BoplAnimePack.Abilities
             GrantInTheZoneBuff(caster, casterId, (BoplFixedMath.Fix)5.0);
             ModAchievements.TryUnlockForPlayer(casterId, "od_black_flash");
 
-            Vec2 impactMid = (casterPos + any) * (BoplFixedMath.Fix)0.5;
+            Vec2 impactMid = (casterPos + firstVictimPos) * (BoplFixedMath.Fix)0.5;
             BlackFlashVfx.EnsureInstance().PlayBlackFlashImpact(casterId, impactMid, aimDir, t);
 
             ModAssets.PlaySound(
@@ -372,7 +372,7 @@ namespace BoplAnimePack.Abilities
                 }
             }
 
-            DetPhysics slam = DetPhysics.Get();
+            DetPhysics physics = DetPhysics.Get();
 
             for (int si = _slamTracks.Count - 1; si >= 0; si--)
             {
@@ -402,10 +402,10 @@ namespace BoplAnimePack.Abilities
 
                 // First test: if the last speed was at least 42, a ray of length 1.85 along the
                 // last direction checks for a surface just ahead.
-                if (last >= (BoplFixedMath.Fix)42.0 && slam != null)
+                if (last >= (BoplFixedMath.Fix)42.0 && physics != null)
                 {
                     Vec2 dir = Vec2.NormalizedSafe(s.LastVel);
-                    if (slam.RaycastToClosestRoundedRect(pos, dir, (BoplFixedMath.Fix)1.85).HitSomething())
+                    if (physics.RaycastToClosestRoundedRect(pos, dir, (BoplFixedMath.Fix)1.85).HitSomething())
                         wallHit = true;
                 }
 
@@ -456,12 +456,12 @@ namespace BoplAnimePack.Abilities
                     if (!AbilityHoldController.IsPlayerHolding(pid))
                     {
                         BoplFixedMath.Fix[] cd = SlimeCooldownTimersField?.GetValue(sc) as BoplFixedMath.Fix[];
-                        var abs = SlimeAbilitiesField?.GetValue(sc) as List<AbilityMonoBehaviour>;
+                        var abilities = SlimeAbilitiesField?.GetValue(sc) as List<AbilityMonoBehaviour>;
                         if (cd != null)
                         {
                             // Only slots present in both the timer array and the ability list are
                             // touched.
-                            int maxI = abs != null ? Math.Min(cd.Length, abs.Count) : cd.Length;
+                            int maxI = abilities != null ? Math.Min(cd.Length, abilities.Count) : cd.Length;
                             for (int s = 0; s < maxI; s++)
                             {
                                 if (AbilityHoldController.IsSlotLatched(pid, s))
