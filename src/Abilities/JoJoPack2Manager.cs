@@ -132,26 +132,26 @@ namespace BoplAnimePack.Abilities
             if (phys != null && phys.IsGrounded())
                 phys.UnGround(true, false);
 
-            Vec2 fix = sc.body.position;
+            Vec2 bouncePos = sc.body.position;
             // The slime is lifted to 0.85 above the water, beyond the 0.7 trigger band, so its
             // position alone will not retrigger.
-            if (fix.y < waterLevel + (Fix)0.85)
-                fix.y = waterLevel + (Fix)0.85;
+            if (bouncePos.y < waterLevel + (Fix)0.85)
+                bouncePos.y = waterLevel + (Fix)0.85;
 
             // Horizontal velocity is kept. Upward speed is forced to 22 self-imposed plus 13
             // external.
             Vec2 selfV = new Vec2(sc.body.selfImposedVelocity.x, (Fix)22.0);
             Vec2 extV = new Vec2(sc.body.externalVelocity.x, (Fix)13.0);
-            VfxHelper.TeleportSlime(sc, fix, selfV, extV);
+            VfxHelper.TeleportSlime(sc, bouncePos, selfV, extV);
 
             // The ring and the splash run only on the caster's own client. A failing splash call
             // is swallowed so the bounce still counts.
             if (st.IsLocalCaster)
             {
-                JoJoPack2Vfx.EnsureInstance().SpawnKcPhaseRing(fix);
+                JoJoPack2Vfx.EnsureInstance().SpawnKcPhaseRing(bouncePos);
                 if (kz != null && KillZoneSplashMethod != null)
                 {
-                    try { KillZoneSplashMethod.Invoke(kz, new object[] { new Vector2((float)fix.x, (float)waterLevel) }); } catch { }
+                    try { KillZoneSplashMethod.Invoke(kz, new object[] { new Vector2((float)bouncePos.x, (float)waterLevel) }); } catch { }
                 }
             }
         }
@@ -1605,11 +1605,11 @@ namespace BoplAnimePack.Abilities
         private static Vec2 ClampVelocity(Vec2 v, Fix maxSpeed)
         {
             float x = (float)v.x, y = (float)v.y;
-            float di = Mathf.Sqrt(x * x + y * y);
-            float md = (float)maxSpeed;
-            if (di > md && di > 0.001f)
+            float length = Mathf.Sqrt(x * x + y * y);
+            float limit = (float)maxSpeed;
+            if (length > limit && length > 0.001f)
             {
-                float k = md / di;
+                float k = limit / length;
                 return new Vec2((Fix)(x * k), (Fix)(y * k));
             }
             return v;
