@@ -2106,15 +2106,15 @@ namespace BoplAnimePack.Abilities
                     // Dissolving stretches the body to 1.55× wide and 0.65× tall, tints it red and
                     // fades it over DissolveDuration, with jitter growing as it goes.
                     d.DissolveAge += dt;
-                    float dt2 = Mathf.Clamp01(d.DissolveAge / KcDecoy.DissolveDuration);
-                    float keep = 1f - dt2;
+                    float dissolveT = Mathf.Clamp01(d.DissolveAge / KcDecoy.DissolveDuration);
+                    float keep = 1f - dissolveT;
 
                     Quaternion bodyRot = Quaternion.Euler(0f, 0f, d.BodyRotationDeg);
 
                     if (d.BaseRing != null)
                     {
                         d.BaseRing.transform.position = new Vector3(d.Origin.x, d.Origin.y, -1.18f);
-                        float s = Mathf.Lerp(2.5f, 0.15f, dt2);
+                        float s = Mathf.Lerp(2.5f, 0.15f, dissolveT);
                         d.BaseRing.transform.localScale = new Vector3(s, s, 1f);
                         d.BaseRing.color = new Color(1f, 0.18f, 0.30f, 0.65f * keep);
                     }
@@ -2129,7 +2129,7 @@ namespace BoplAnimePack.Abilities
                         ind.FakeSr.transform.localScale = ind.BaseScale * keep;
                     }
 
-                    float jitterX = UnityEngine.Random.Range(-0.35f, 0.35f) * dt2;
+                    float jitterX = UnityEngine.Random.Range(-0.35f, 0.35f) * dissolveT;
                     for (int i = 0; i < d.Parts.Count; i++)
                     {
                         KcDecoyPart part = d.Parts[i];
@@ -2138,21 +2138,21 @@ namespace BoplAnimePack.Abilities
                         {
                             part.Main.transform.position = origin + new Vector3(jitterX, 0f, 0f);
                             part.Main.transform.localScale = new Vector3(
-                                part.BaseScale.x * (1f + 0.55f * dt2),
-                                part.BaseScale.y * (1f - 0.35f * dt2),
+                                part.BaseScale.x * (1f + 0.55f * dissolveT),
+                                part.BaseScale.y * (1f - 0.35f * dissolveT),
                                 part.BaseScale.z);
-                            Color pc = Color.Lerp(part.BaseColor, new Color(1f, 0.22f, 0.34f, 1f), dt2);
+                            Color pc = Color.Lerp(part.BaseColor, new Color(1f, 0.22f, 0.34f, 1f), dissolveT);
                             pc.a = keep;
                             part.Main.color = pc;
                         }
                         if (part.GlitchA != null)
                         {
-                            part.GlitchA.transform.position = origin + new Vector3(dt2 * 1.9f, 0.08f, 0.01f);
+                            part.GlitchA.transform.position = origin + new Vector3(dissolveT * 1.9f, 0.08f, 0.01f);
                             part.GlitchA.color = new Color(1f, 0.10f, 0.25f, 0.70f * keep);
                         }
                         if (part.GlitchB != null)
                         {
-                            part.GlitchB.transform.position = origin + new Vector3(-dt2 * 1.9f, -0.08f, 0.01f);
+                            part.GlitchB.transform.position = origin + new Vector3(-dissolveT * 1.9f, -0.08f, 0.01f);
                             part.GlitchB.color = new Color(1f, 0.82f, 0.88f, 0.60f * keep);
                         }
                     }
