@@ -546,8 +546,8 @@ namespace BoplAnimePack.Abilities
                 {
                     if (explosions[i] == null) continue;
                     int ownerId = DimensionIsolation.TryGetEntityOwnerPlayerId(explosions[i].gameObject);
-                    if (ownerId >= 0 && _d4cActive.TryGetValue(ownerId, out D4CState st2))
-                        HideHierarchyRenderers(explosions[i].gameObject, st2.HiddenCasterRenderers);
+                    if (ownerId >= 0 && _d4cActive.TryGetValue(ownerId, out D4CState st))
+                        HideHierarchyRenderers(explosions[i].gameObject, st.HiddenCasterRenderers);
                 }
                 if (scanWorld)
                 {
@@ -560,16 +560,16 @@ namespace BoplAnimePack.Abilities
                         // hidden here. Infinity skips them too.
                         if (ob.GetComponent<StickyRoundedRectangle>() != null || ob.GetComponent<DPhysicsRoundedRect>() != null) continue;
                         int ownerId = DimensionIsolation.TryGetEntityOwnerPlayerId(ob.gameObject);
-                        if (ownerId >= 0 && _d4cActive.TryGetValue(ownerId, out D4CState stBody))
-                            HideHierarchyRenderers(ob.gameObject, stBody.HiddenCasterRenderers);
+                        if (ownerId >= 0 && _d4cActive.TryGetValue(ownerId, out D4CState st))
+                            HideHierarchyRenderers(ob.gameObject, st.HiddenCasterRenderers);
                     }
                     FlammableSmoke[] smokes = UnityEngine.Object.FindObjectsOfType<FlammableSmoke>();
                     for (int i = 0; i < smokes.Length; i++)
                     {
                         if (smokes[i] == null) continue;
                         int ownerId = DimensionIsolation.TryGetEntityOwnerPlayerId(smokes[i].gameObject);
-                        if (ownerId >= 0 && _d4cActive.TryGetValue(ownerId, out D4CState st3))
-                            HideHierarchyRenderers(smokes[i].gameObject, st3.HiddenCasterRenderers);
+                        if (ownerId >= 0 && _d4cActive.TryGetValue(ownerId, out D4CState st))
+                            HideHierarchyRenderers(smokes[i].gameObject, st.HiddenCasterRenderers);
                     }
                 }
                 return;
