@@ -721,8 +721,8 @@ namespace BoplAnimePack.Abilities
         {
             int casterId = info.playerId;
             {
-                SlimeController cast = VfxHelper.FindSlimeByPlayerId(casterId);
-                if (!VfxHelper.IsSlimeValidAndAlive(cast)) return;
+                SlimeController caster = VfxHelper.FindSlimeByPlayerId(casterId);
+                if (!VfxHelper.IsSlimeValidAndAlive(caster)) return;
                 // A recast overwrites the state, restarting the 3 s timer and the set of counted
                 // bodies.
                 _infinityActive[casterId] = new InfinityState
@@ -732,7 +732,7 @@ namespace BoplAnimePack.Abilities
                     BodyRefreshTicks = 0,
                     CachedBodies = UnityEngine.Object.FindObjectsOfType<BoplBody>()
                 };
-                Vec2 castPos = cast.body.position;
+                Vec2 castPos = caster.body.position;
                 JoJoPack3Vfx.EnsureInstance().StartInfinity(casterId, castPos, 3.0f, 5.8f);
                 ModAssets.PlaySound(JoJoPack3Audio.InfinityCast,
                     new Vector3((float)castPos.x, (float)castPos.y, 0f), 1.0f);
@@ -803,8 +803,8 @@ namespace BoplAnimePack.Abilities
             {
                 int casterId = ids[i];
                 InfinityState st = _infinityActive[casterId];
-                SlimeController cast = VfxHelper.FindSlimeByPlayerId(casterId);
-                if (!VfxHelper.IsSlimeValidAndAlive(cast))
+                SlimeController caster = VfxHelper.FindSlimeByPlayerId(casterId);
+                if (!VfxHelper.IsSlimeValidAndAlive(caster))
                 {
                     _infinityActive.Remove(casterId);
                     JoJoPack3Vfx.EnsureInstance().EndInfinity(casterId);
@@ -819,7 +819,7 @@ namespace BoplAnimePack.Abilities
                 }
 
                 st.RippleTick++;
-                Vec2 castPos = cast.body.position;
+                Vec2 castPos = caster.body.position;
                 List<SlimeController> slimes = VfxHelper.GetAliveSlimes();
                 for (int s = 0; s < slimes.Count; s++)
                 {
