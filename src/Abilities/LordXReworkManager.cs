@@ -355,8 +355,8 @@ namespace BoplAnimePack.Abilities
             caster.body.externalVelocity = dir * (BoplFixedMath.Fix)5.0;
 
             Color gCol = LordXVisualAssets.GetGuardianColor(hunt.Guardian);
-            float angle = isAmbush ? 5.2f : 4.2f;
-            LordXVfx.EnsureInstance().PlayVoidClawSlash(casterId, origin, dir, angle, gCol);
+            float reach = isAmbush ? 5.2f : 4.2f;
+            LordXVfx.EnsureInstance().PlayVoidClawSlash(casterId, origin, dir, reach, gCol);
             ModAssets.PlaySound(AbilityPack6Audio.LordXLunge, new Vector3((float)origin.x, (float)origin.y, 0f), 1f);
 
             BoplFixedMath.Fix coneRange = isAmbush ? (BoplFixedMath.Fix)4.9 : (BoplFixedMath.Fix)3.9;
@@ -741,14 +741,14 @@ namespace BoplAnimePack.Abilities
                 {
                     SlimeController caster = VfxHelper.FindSlimeByPlayerId(h.CasterId);
                     SlimeController vessel = VfxHelper.FindSlimeByPlayerId(h.VesselId);
-                    float threat = VfxHelper.IsSlimeValidAndAlive(caster) && VfxHelper.IsSlimeValidAndAlive(vessel)
+                    float distance = VfxHelper.IsSlimeValidAndAlive(caster) && VfxHelper.IsSlimeValidAndAlive(vessel)
                         ? (float)Vec2.Distance(VfxHelper.GetSlimePosition(caster), VfxHelper.GetSlimePosition(vessel))
                         : 10f;
                     // Threat is 1 at 3.5m and falls to 0 at 21.5m; at 12.5m it is 0.5. When either
                     // slime is gone the fixed 10m gives about 0.64.
-                    float tMul = Mathf.Clamp01(1f - (threat - 3.5f) / 18f);
+                    float threat = Mathf.Clamp01(1f - (distance - 3.5f) / 18f);
                     float progress = Mathf.Clamp01((float)(h.Elapsed / h.Duration));
-                    LordXHorrorUi.SetVesselHuntState(true, tMul, progress);
+                    LordXHorrorUi.SetVesselHuntState(true, threat, progress);
                     return;
                 }
             }
@@ -841,12 +841,12 @@ namespace BoplAnimePack.Abilities
         private void ReapplyPassiveSoulSpeed(int casterId)
         {
             if (IsInBlackSunAsVictim(casterId)) return; // no soul speed while a Black Sun victim
-            int sc = GetSoulCount(casterId);
-            if (sc >= 1)
+            int souls = GetSoulCount(casterId);
+            if (souls >= 1)
             {
                 SlimeController caster = VfxHelper.FindSlimeByPlayerId(casterId);
                 if (VfxHelper.IsSlimeValidAndAlive(caster))
-                    ApplySpeedModifier(caster, casterId, (BoplFixedMath.Fix)(1.0 + sc * 0.05), (BoplFixedMath.Fix)999.0);
+                    ApplySpeedModifier(caster, casterId, (BoplFixedMath.Fix)(1.0 + souls * 0.05), (BoplFixedMath.Fix)999.0);
             }
             else RemoveSpeedModifier(casterId);
         }
