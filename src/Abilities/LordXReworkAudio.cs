@@ -28,23 +28,23 @@ namespace BoplAnimePack.Abilities
             // A fixed seed makes the hiss identical on every build.
             var rnd = new System.Random(20112026);
             double growl = 0.0;
-            double baseDet = 0.0;
+            double beatPhase = 0.0;
             for (int i = 0; i < total; i++)
             {
                 float t = i / (float)rate;
                 float intensity = Mathf.Clamp01(t / 8.2f);
                 // The beat rate rises from 2.2 to 5.4 per second as intensity goes from 0 to 1.
                 double noteHz = 2.2 + 3.2 * (intensity * intensity);
-                baseDet += noteHz / rate;
+                beatPhase += noteHz / rate;
                 // pos is the phase within the current beat (0..1), and the kick decays and drops
                 // in pitch across it.
-                float pos = (float)(baseDet - System.Math.Floor(baseDet));
+                float pos = (float)(beatPhase - System.Math.Floor(beatPhase));
                 float kick = Mathf.Exp(-pos * 16f) * Mathf.Sin(pos * Mathf.PI * 2f * Mathf.Lerp(95f, 38f, pos));
                 // The whole-beat count cycles through four bass pitches.
                 float baseFreq =
-                    (int)(System.Math.Floor(baseDet) % 4) == 0 ? 55f :
-                    (int)(System.Math.Floor(baseDet) % 4) == 1 ? 58.27f :
-                    (int)(System.Math.Floor(baseDet) % 4) == 2 ? 51.91f : 65.41f;
+                    (int)(System.Math.Floor(beatPhase) % 4) == 0 ? 55f :
+                    (int)(System.Math.Floor(beatPhase) % 4) == 1 ? 58.27f :
+                    (int)(System.Math.Floor(beatPhase) % 4) == 2 ? 51.91f : 65.41f;
                 // Accumulating phase, instead of computing sin(f*t), avoids clicks when the pitch
                 // changes.
                 growl += 2.0 * Math.PI * baseFreq / rate;
