@@ -117,11 +117,11 @@ namespace BoplAnimePack.Abilities
             _bgSortLayerId = 0;
             int minOrder = 0;
             bool found = false;
-            var srArr = UnityEngine.Object.FindObjectsOfType<StickyRoundedRectangle>();
-            for (int i = 0; i < srArr.Length; i++)
+            var platforms = UnityEngine.Object.FindObjectsOfType<StickyRoundedRectangle>();
+            for (int i = 0; i < platforms.Length; i++)
             {
-                if (srArr[i] == null) continue;
-                var sr = srArr[i].GetComponent<SpriteRenderer>();
+                if (platforms[i] == null) continue;
+                var sr = platforms[i].GetComponent<SpriteRenderer>();
                 if (sr == null) continue;
                 if (!found)
                 {
