@@ -407,10 +407,10 @@ namespace BoplAnimePack.Abilities
                 // dir is not normalized here, so spark speed scales with its length. Sparks fly
                 // backward at 4 to 9 times that length, with up to ±2.2 of jitter on each axis.
                 Vector3 backV = new Vector3(-(float)dir.x, -(float)dir.y, 0f) * UnityEngine.Random.Range(4f, 9f);
-                Vector3 conspray = new Vector3(
+                Vector3 jitter = new Vector3(
                     UnityEngine.Random.Range(-2.2f, 2.2f),
                     UnityEngine.Random.Range(-2.2f, 2.2f), 0f);
-                SpawnParticle(GetEmberSprite(), pos, backV + conspray,
+                SpawnParticle(GetEmberSprite(), pos, backV + jitter,
                     s0: 0.72f + charge01 * 0.35f, s1: 0.08f,
                     c0: new Color(1f, 0.95f, 0.48f, 1f), c1: new Color(1f, 0.16f, 0.01f, 0f),
                     dur: 0.30f, gravity: -6f, drag: 0.93f, spin: UnityEngine.Random.Range(-520f, 520f), sortOrder: 271);
