@@ -645,8 +645,7 @@ namespace BoplAnimePack.Abilities
                 // lift.
                 Vec2 dir = SafeDirWithLift(cPos, sPos, aimDir, 0.3f);
                 Vec2 push = dir * forceMag;
-                PlayerBody pb = VfxHelper.GetActivePlayerBody(s);
-                PlayerBody targetBody = pb;
+                PlayerBody targetBody = VfxHelper.GetActivePlayerBody(s);
                 if (targetBody != null)
                 {
                     PlayerPhysics pph = targetBody.GetComponent<PlayerPhysics>();

@@ -784,7 +784,6 @@ namespace BoplAnimePack.Abilities
 
         private void UpdateSoftAndWet(Fix dt)
         {
-            Fix bubbleStep = IceBubbleMaxTime;
             DetPhysics world = DetPhysics.Get();
             List<SlimeController> alives = VfxHelper.GetAliveSlimes();
             // Sort by player id so the first player found within the hit radius does not depend on
@@ -913,7 +912,7 @@ namespace BoplAnimePack.Abilities
 
                 // Ending is checked before Pos is written, so a popped bubble is removed at the
                 // wall point and never synced there.
-                if (ended || b.LifeTime >= bubbleStep)
+                if (ended || b.LifeTime >= IceBubbleMaxTime)
                 {
                     AbilityPack5Vfx.EnsureInstance().RemoveSoftWetBubble(b.BubbleId, candidate);
                     ModAssets.PlaySound(AbilityPack5Audio.SoftWetPop, new Vector3((float)candidate.x, (float)candidate.y, 0f), 0.85f);
@@ -1105,7 +1104,6 @@ namespace BoplAnimePack.Abilities
             if (best == null)
                 return;
 
-            Fix dur = IceDuration;
             // Re-icing a platform that is already iced only resets its timer. It keeps the colour
             // saved the first time, so the pulsing ice tint is never stored as the original and
             // restored later.
@@ -1113,7 +1111,7 @@ namespace BoplAnimePack.Abilities
             {
                 if (_icedPlatforms[i].Plat == best)
                 {
-                    _icedPlatforms[i].Remaining = dur;
+                    _icedPlatforms[i].Remaining = IceDuration;
                     return;
                 }
             }
@@ -1122,7 +1120,7 @@ namespace BoplAnimePack.Abilities
             _icedPlatforms.Add(new IcedPlatform
             {
                 Plat = best,
-                Remaining = dur,
+                Remaining = IceDuration,
                 OrigColor = rend != null ? rend.color : Color.white,
                 ColorSaved = rend != null
             });
