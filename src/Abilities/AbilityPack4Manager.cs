@@ -1181,7 +1181,7 @@ namespace BoplAnimePack.Abilities
         private void StartBlackSunMusic()
         {
             // Wycisz zapętloną muzykę AudioManager na czas Black Sun.
-            Component audioSelf = (object)AudioManager.Get() as Component;
+            Component audioSelf = AudioManager.Get() as Component;
             if ((object)audioSelf != null)
             {
                 AudioSource[] sources = audioSelf.GetComponentsInChildren<AudioSource>(true);
