@@ -489,9 +489,9 @@ namespace BoplAnimePack.Abilities
                     PlayerBody dashBody = VfxHelper.GetActivePlayerBody(caster);
                     if (dashBody != null)
                     {
-                        PlayerPhysics dphPh = dashBody.GetComponent<PlayerPhysics>();
-                        if (dphPh != null && dphPh.IsGrounded())
-                            dphPh.UnGround(true, false);
+                        PlayerPhysics dashPhys = dashBody.GetComponent<PlayerPhysics>();
+                        if (dashPhys != null && dashPhys.IsGrounded())
+                            dashPhys.UnGround(true, false);
                         Fix dashSpeed = Fix.Lerp((Fix)36.0, (Fix)58.0, st.ChargedRatio);
                         dashBody.selfImposedVelocity = Vec2.zero;
                         dashBody.externalVelocity = st.AimDir * dashSpeed;
@@ -504,10 +504,10 @@ namespace BoplAnimePack.Abilities
                     // The dash stops when any same-dimension player is within 3.1 of a point 1.6
                     // ahead of the caster.
                     Vec2 dashHead = sPos + st.AimDir * (Fix)1.6;
-                    List<SlimeController> slimesH = VfxHelper.GetAliveSlimes();
-                    for (int s = 0; s < slimesH.Count; s++)
+                    List<SlimeController> aliveSlimes = VfxHelper.GetAliveSlimes();
+                    for (int s = 0; s < aliveSlimes.Count; s++)
                     {
-                        SlimeController oc = slimesH[s];
+                        SlimeController oc = aliveSlimes[s];
                         if (oc == null) continue;
                         int vid = oc.GetPlayerId();
                         if (vid == st.CasterId) continue;
@@ -585,9 +585,9 @@ namespace BoplAnimePack.Abilities
                     PlayerBody dashBody = VfxHelper.GetActivePlayerBody(caster);
                     if (dashBody != null)
                     {
-                        PlayerPhysics dphPh = dashBody.GetComponent<PlayerPhysics>();
-                        if (dphPh != null && dphPh.IsGrounded())
-                            dphPh.UnGround(true, false);
+                        PlayerPhysics dashPhys = dashBody.GetComponent<PlayerPhysics>();
+                        if (dashPhys != null && dashPhys.IsGrounded())
+                            dashPhys.UnGround(true, false);
                         Fix dashSpeed = Fix.Lerp((Fix)36.0, (Fix)58.0, ratio);
                         dashBody.selfImposedVelocity = Vec2.zero;
                         dashBody.externalVelocity = st.AimDir * dashSpeed;
@@ -904,7 +904,7 @@ namespace BoplAnimePack.Abilities
             // Local if EITHER participant is the local player. CastBlackSun runs on all clients,
             // so caster-only checks left the victim's client non-local: victim-side grace was skipped
             // and BS audio stayed silent for the victim too.
-            bool localCaster = DimensionIsolation.IsPlayerLocalReliable(casterId)
+            bool localInDimension = DimensionIsolation.IsPlayerLocalReliable(casterId)
                 || DimensionIsolation.IsPlayerLocalReliable(victimId);
 
             BlackSunDimensionState state = new BlackSunDimensionState
@@ -916,7 +916,7 @@ namespace BoplAnimePack.Abilities
                 Elapsed = Fix.Zero,
                 BiteCooldown = Fix.Zero,
                 PrevButtonDown = true,
-                LocalInDimension = localCaster,
+                LocalInDimension = localInDimension,
                 OrigScale = casterPlayer != null ? casterPlayer.Scale : Fix.One
             };
             if (casterPlayer != null)
@@ -951,9 +951,9 @@ namespace BoplAnimePack.Abilities
             AbilityPack6Manager.EnsureInstance().OnEnterBlackSunWithVictim(casterId, victimId, victim);
 
             Vec2 casterPos = caster.body.position;
-            AbilityPack4Vfx.EnsureInstance().StartBlackSunDimension(casterId, casterPos, localCaster);
+            AbilityPack4Vfx.EnsureInstance().StartBlackSunDimension(casterId, casterPos, localInDimension);
             // Audio tylko lokalnie.
-            if (localCaster)
+            if (localInDimension)
             {
                 ModAssets.PlaySound(AbilityPack4Audio.BlackSunEnter,
                     new UnityEngine.Vector3((float)casterPos.x, (float)casterPos.y, 0f), 1f);
@@ -1459,11 +1459,11 @@ namespace BoplAnimePack.Abilities
         {
             if (sc == null || sc.body == null) return false;
             Vec2 p = sc.body.position;
-            Fix ld = GetCurrentWaterLevel();
+            Fix waterLevel = GetCurrentWaterLevel();
             // Within 0.75 of the water, outside scene bounds, or within a black hole's pull. Pull
             // is max(3.6, size × 1.45 + 1.8), e.g. 4.7 for size 2, or 4.2 when size cannot be
             // read.
-            if (p.y <= ld + (Fix)0.75) return true;
+            if (p.y <= waterLevel + (Fix)0.75) return true;
             if (SceneBoundsInBoundsMethod != null)
             {
                 try { if (!(bool)SceneBoundsInBoundsMethod.Invoke(null, new object[] { p })) return true; }
