@@ -117,26 +117,26 @@ namespace BoplAnimePack.Abilities
             float burstLife = Mathf.Clamp(len / burstSpeed, 0.06f, 0.34f);
 
             // Core burst
-            float a1 = baseAngle + UnityEngine.Random.Range(-0.06f, 0.06f);
-            Vector3 v1 = new Vector3(Mathf.Cos(a1) * burstSpeed, Mathf.Sin(a1) * burstSpeed, 0f);
-            AddTransient(VfxHelper.GetSoftGlowSprite(), baseWorld, v1, 0.72f, 1.45f,
+            float coreAngle = baseAngle + UnityEngine.Random.Range(-0.06f, 0.06f);
+            Vector3 coreVel = new Vector3(Mathf.Cos(coreAngle) * burstSpeed, Mathf.Sin(coreAngle) * burstSpeed, 0f);
+            AddTransient(VfxHelper.GetSoftGlowSprite(), baseWorld, coreVel, 0.72f, 1.45f,
                 new Color(1f, 0.98f, 0.72f, 0.98f), new Color(1f, 0.48f, 0.04f, 0.0f), burstLife, 280, 0f);
 
             float speed = UnityEngine.Random.Range(21f, 27f);
             // Same rule at the slower random speed. For example, a length of 10 at 25 u/s gives
             // 0.4 s.
             float life = Mathf.Clamp(len / speed, 0.08f, 0.42f);
-            float a2 = baseAngle + UnityEngine.Random.Range(-0.14f, 0.14f);
-            Vector3 v2 = new Vector3(Mathf.Cos(a2) * speed, Mathf.Sin(a2) * speed, 0f);
-            AddTransient(VfxHelper.GetSoftGlowSprite(), baseWorld + new Vector3(Mathf.Cos(baseAngle) * 0.3f, Mathf.Sin(baseAngle) * 0.3f, 0.01f), v2, 1.05f, 2.35f,
+            float flameAngle = baseAngle + UnityEngine.Random.Range(-0.14f, 0.14f);
+            Vector3 flameVel = new Vector3(Mathf.Cos(flameAngle) * speed, Mathf.Sin(flameAngle) * speed, 0f);
+            AddTransient(VfxHelper.GetSoftGlowSprite(), baseWorld + new Vector3(Mathf.Cos(baseAngle) * 0.3f, Mathf.Sin(baseAngle) * 0.3f, 0.01f), flameVel, 1.05f, 2.35f,
                 new Color(1f, 0.62f, 0.08f, 0.9f), new Color(0.92f, 0.1f, 0.01f, 0.0f), life, 278, 0f);
 
             if (UnityEngine.Random.value < 0.55f)
             {
-                float a3 = baseAngle + UnityEngine.Random.Range(-0.26f, 0.26f);
-                float speed3 = UnityEngine.Random.Range(14f, 24f);
+                float sparkAngle = baseAngle + UnityEngine.Random.Range(-0.26f, 0.26f);
+                float sparkSpeed = UnityEngine.Random.Range(14f, 24f);
                 // The extra +1.4 on the y velocity makes these sparks rise as they fly.
-                AddTransient(VfxHelper.GetCircleSprite(), baseWorld, new Vector3(Mathf.Cos(a3) * speed3, Mathf.Sin(a3) * speed3 + 1.4f, 0f),
+                AddTransient(VfxHelper.GetCircleSprite(), baseWorld, new Vector3(Mathf.Cos(sparkAngle) * sparkSpeed, Mathf.Sin(sparkAngle) * sparkSpeed + 1.4f, 0f),
                     0.26f, 0.05f, new Color(1f, 0.92f, 0.36f, 1f), new Color(1f, 0.20f, 0.02f, 0f), Mathf.Min(0.3f, life * 0.9f), 281, 0f);
             }
 
@@ -144,8 +144,8 @@ namespace BoplAnimePack.Abilities
             {
                 // The puff lands len units along dir only when dir has unit length.
                 Vector3 imp = baseWorld + new Vector3((float)dir.x * len, (float)dir.y * len, -0.02f);
-                Vector3 v4 = new Vector3(UnityEngine.Random.Range(-3.2f, 3.2f), UnityEngine.Random.Range(1.2f, 4.4f), 0f);
-                AddTransient(VfxHelper.GetSoftGlowSprite(), imp, v4, 1.15f, 0.2f,
+                Vector3 puffVel = new Vector3(UnityEngine.Random.Range(-3.2f, 3.2f), UnityEngine.Random.Range(1.2f, 4.4f), 0f);
+                AddTransient(VfxHelper.GetSoftGlowSprite(), imp, puffVel, 1.15f, 0.2f,
                     new Color(1f, 0.78f, 0.18f, 0.92f), new Color(1f, 0.14f, 0.02f, 0f), 0.22f, 279, 0f);
             }
         }
@@ -820,18 +820,18 @@ namespace BoplAnimePack.Abilities
                     vis.CrimsonRing.transform.localScale = new Vector3(s, s, 1f);
                     vis.CrimsonRing.color = new Color(1f, 0.22f + Mathf.Sin(vis.Age * 12f) * 0.12f, 0.04f, 0.78f);
                 }
-                float ed = 0.34f * size;
-                float eh = 0.22f * size;
-                float es = (0.48f + Mathf.Sin(vis.Age * 24f) * 0.08f) * size;
+                float eyeOffsetX = 0.34f * size;
+                float eyeOffsetY = 0.22f * size;
+                float eyeSize = (0.48f + Mathf.Sin(vis.Age * 24f) * 0.08f) * size;
                 if (vis.EyeLeft != null)
                 {
-                    vis.EyeLeft.transform.position = wp + new Vector3(-ed, eh, -0.06f);
-                    vis.EyeLeft.transform.localScale = new Vector3(es, es * 0.72f, 1f);
+                    vis.EyeLeft.transform.position = wp + new Vector3(-eyeOffsetX, eyeOffsetY, -0.06f);
+                    vis.EyeLeft.transform.localScale = new Vector3(eyeSize, eyeSize * 0.72f, 1f);
                 }
                 if (vis.EyeRight != null)
                 {
-                    vis.EyeRight.transform.position = wp + new Vector3(ed, eh, -0.06f);
-                    vis.EyeRight.transform.localScale = new Vector3(es, es * 0.72f, 1f);
+                    vis.EyeRight.transform.position = wp + new Vector3(eyeOffsetX, eyeOffsetY, -0.06f);
+                    vis.EyeRight.transform.localScale = new Vector3(eyeSize, eyeSize * 0.72f, 1f);
                 }
 
                 vis.ParticleTimer -= dt;
