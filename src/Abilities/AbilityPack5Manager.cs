@@ -434,19 +434,19 @@ namespace BoplAnimePack.Abilities
 
                 if (homingTarget != null)
                 {
-                    Vec2 hr = SafeDir(n.Pos, VfxHelper.GetSlimePosition(homingTarget));
+                    Vec2 toTarget = SafeDir(n.Pos, VfxHelper.GetSlimePosition(homingTarget));
                     // The steer factor is dt × 6.2, about 0.103 per tick at dt 1/60. The nail
                     // turns gradually rather than snapping.
-                    Vec2 steer = Vec2.Lerp(n.Dir, hr, dt * (Fix)6.2);
+                    Vec2 steer = Vec2.Lerp(n.Dir, toTarget, dt * (Fix)6.2);
                     if (Vec2.SqrMagnitude(steer) > (Fix)0.001)
                         n.Dir = Vec2.NormalizedSafe(steer);
                 }
 
                 // The nail moves at 30 units per second, 0.5 per tick at 1/60. With a 2.6 s life
                 // it covers at most 78 units.
-                Vec2 nextPos = n.Dir * (nailSpeed * dt);
-                Fix moveDist = Vec2.Magnitude(nextPos);
-                Vec2 candidate = n.Pos + nextPos;
+                Vec2 nextDelta = n.Dir * (nailSpeed * dt);
+                Fix moveDist = Vec2.Magnitude(nextDelta);
+                Vec2 candidate = n.Pos + nextDelta;
 
                 // The flag keeps the achievement and flash to one per nail. The nail is not slowed
                 // inside the field.

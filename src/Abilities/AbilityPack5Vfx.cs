@@ -231,10 +231,10 @@ namespace BoplAnimePack.Abilities
 
             // X and Y swing in opposite phase between 2.11 and 2.39, giving a squash-and-stretch.
             // The id offsets the phase so bubbles don't wobble in step.
-            float wobble = 2.25f + Mathf.Sin(Time.time * 9f + bubbleId) * 0.14f;
+            float wobbleX = 2.25f + Mathf.Sin(Time.time * 9f + bubbleId) * 0.14f;
             float wobbleY = 2.25f - Mathf.Sin(Time.time * 9f + bubbleId) * 0.14f;
             sr.transform.position = new Vector3((float)pos.x, (float)pos.y, -1.2f);
-            sr.transform.localScale = new Vector3(wobble, wobbleY, 1f);
+            sr.transform.localScale = new Vector3(wobbleX, wobbleY, 1f);
         }
 
         public void RemoveSoftWetBubble(int bubbleId, Vec2 pos)
