@@ -40,14 +40,14 @@ namespace BoplAnimePack.Abilities
 
         private static AudioClip BuildRoyalCast()
         {
-            float const1 = 2f * Mathf.PI * 293.66f;
-            float const2 = 2f * Mathf.PI * 440f;
-            float const3 = 2f * Mathf.PI * 587.33f;
+            float omegaD4 = 2f * Mathf.PI * 293.66f;
+            float omegaA4 = 2f * Mathf.PI * 440f;
+            float omegaD5 = 2f * Mathf.PI * 587.33f;
             return MakeClip("Royal_Cast_Synth", 0.65f, (t, u) =>
             {
-                float tone = Mathf.Sin(const1 * t) * 0.45f
-                             + Mathf.Sin(const2 * t) * 0.35f
-                             + Mathf.Sin(const3 * t) * 0.25f;
+                float tone = Mathf.Sin(omegaD4 * t) * 0.45f
+                             + Mathf.Sin(omegaA4 * t) * 0.35f
+                             + Mathf.Sin(omegaD5 * t) * 0.25f;
                 // Attack over the first 5% (about 33 ms here), then a power-curve decay to zero at
                 // the end.
                 float a = Mathf.Clamp01(u / 0.05f) * Mathf.Pow(1f - u, 1.4f);

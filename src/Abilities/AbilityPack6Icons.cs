@@ -36,10 +36,10 @@ namespace BoplAnimePack.Abilities
                     bool band = Mathf.Abs(u) < 0.52f && v > -0.36f && v < -0.1f;
                     // Three triangular peaks above the band's top edge at v = -0.1. The centre one
                     // reaches v = 0.34 at u = 0, and the side ones reach v = 0.26 at u = ±0.34.
-                    float ySideL = -0.1f + Mathf.Max(0f, 0.44f - Mathf.Abs(u) * 0.95f);
-                    float ySpikes = -0.1f + Mathf.Max(0f, 0.36f - Mathf.Abs(u + 0.34f) * 1.6f);
+                    float ySpikeC = -0.1f + Mathf.Max(0f, 0.44f - Mathf.Abs(u) * 0.95f);
+                    float ySpikeL = -0.1f + Mathf.Max(0f, 0.36f - Mathf.Abs(u + 0.34f) * 1.6f);
                     float ySpikeR = -0.1f + Mathf.Max(0f, 0.36f - Mathf.Abs(u - 0.34f) * 1.6f);
-                    float ySummit = Mathf.Max(ySideL, Mathf.Max(ySpikes, ySpikeR));
+                    float ySummit = Mathf.Max(ySpikeC, Mathf.Max(ySpikeL, ySpikeR));
                     if (band || (Mathf.Abs(u) < 0.52f && v >= -0.1f && v <= ySummit))
                         core = new Color(1f, 0.84f, 0.18f, 1f);
                     tex.SetPixel(x, y, core);
@@ -77,10 +77,10 @@ namespace BoplAnimePack.Abilities
                     // v is scaled by 1.35, so each eye is an ellipse wider than tall, with a
                     // vertical radius of about 0.16.
                     float le = Vector2.Distance(new Vector2(u, v * 1.35f), new Vector2(-0.30f, 0.10f));
-                    float rie = Vector2.Distance(new Vector2(u, v * 1.35f), new Vector2(0.30f, 0.10f));
-                    if (le < 0.22f || rie < 0.22f) core = new Color(0.95f, 0.10f, 0.14f, 1f);
+                    float re = Vector2.Distance(new Vector2(u, v * 1.35f), new Vector2(0.30f, 0.10f));
+                    if (le < 0.22f || re < 0.22f) core = new Color(0.95f, 0.10f, 0.14f, 1f);
                     // Checked after the red iris so the pale pupil overrides it.
-                    if (le < 0.09f || rie < 0.09f) core = new Color(1f, 0.96f, 0.92f, 1f);
+                    if (le < 0.09f || re < 0.09f) core = new Color(1f, 0.96f, 0.92f, 1f);
                     // Parabolic grin. The centre is at v = -0.34, rising to about -0.25 at u =
                     // ±0.46.
                     float mouthY = -0.34f + u * u * 0.42f;

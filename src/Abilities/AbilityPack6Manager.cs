@@ -295,10 +295,10 @@ namespace BoplAnimePack.Abilities
             for (int i = 0; i < candidates.Count; i++)
             {
                 SlimeController sc = candidates[i];
-                Vec2 toT = VfxHelper.GetSlimePosition(sc) - origin;
-                FP dist = Vec2.Magnitude(toT);
+                Vec2 toTarget = VfxHelper.GetSlimePosition(sc) - origin;
+                FP dist = Vec2.Magnitude(toTarget);
                 // A target within 0.01 of the origin counts as lying exactly along the aim.
-                Vec2 dir = dist > (FP)0.01 ? toT / dist : aimDir;
+                Vec2 dir = dist > (FP)0.01 ? toTarget / dist : aimDir;
                 FP dot = Vec2.Dot(aimDir, dir);
                 // A target more than about 75 degrees off the aim direction (dot below 0.25) is
                 // never picked.
@@ -363,8 +363,8 @@ namespace BoplAnimePack.Abilities
                 {
                     hd.SelectedRing.gameObject.SetActive(true);
                     hd.SelectedRing.transform.position = tp3;
-                    float s2 = 3.05f * (1f + 0.12f * Mathf.Sin((float)s.Elapsed * 16f));
-                    hd.SelectedRing.transform.localScale = new Vector3(s2, s2, 1f);
+                    float ringSize = 3.05f * (1f + 0.12f * Mathf.Sin((float)s.Elapsed * 16f));
+                    hd.SelectedRing.transform.localScale = new Vector3(ringSize, ringSize, 1f);
                 }
                 if (hd.AimLine != null)
                 {
@@ -590,9 +590,9 @@ namespace BoplAnimePack.Abilities
             // The decoys run in opposite directions. The first runs away from the aim side and
             // first jumps after 0.25 s; the second runs toward it and first jumps after 0.55 s. An
             // aim x of exactly zero counts as right.
-            float leftSign = (float)aimFallback.x >= 0f ? 1f : -1f;
-            SpawnShadowDecoy(state, casterPos, -leftSign, (FP)0.25, csr?.sprite);
-            SpawnShadowDecoy(state, casterPos, leftSign, (FP)0.55, csr?.sprite);
+            float aimSideSign = (float)aimFallback.x >= 0f ? 1f : -1f;
+            SpawnShadowDecoy(state, casterPos, -aimSideSign, (FP)0.25, csr?.sprite);
+            SpawnShadowDecoy(state, casterPos, aimSideSign, (FP)0.55, csr?.sprite);
             _lordXShadows[casterId] = state;
             if (!DimensionIsolation.IsPlayerLocalReliable(casterId))
                 AbilityPack6OverlayUi.TriggerEnemyHorror(2.5f);
