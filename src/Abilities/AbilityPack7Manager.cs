@@ -521,16 +521,16 @@ namespace BoplAnimePack.Abilities
             // This runs from 0 at cast to 1 at expiry. With 0.19 of 0.38 s left it is 0.5, giving
             // a shield scale of lerp(2.4, 3.6, 0.5) = 3.0.
             float lifeProgress = 1f - Mathf.Clamp01((float)(pw.Remaining / pw.TotalDuration));
-            Vector3 v0 = new Vector3((float)origin.x, (float)origin.y, -1.2f);
+            Vector3 originV3 = new Vector3((float)origin.x, (float)origin.y, -1.2f);
             Vector3 aim = new Vector3((float)pw.AimDir.x, (float)pw.AimDir.y, 0f);
             // This is the aim rotated 90° counterclockwise. The guard line spans 2.9 units across
             // the aim, 1.75 ahead of the caster.
-            Vector3 right = new Vector3(-aim.y, aim.x, 0f);
+            Vector3 side = new Vector3(-aim.y, aim.x, 0f);
 
             if (pw.ShieldArc != null)
             {
                 pw.ShieldArc.enabled = !hide;
-                pw.ShieldArc.transform.position = v0 + aim * 0.45f;
+                pw.ShieldArc.transform.position = originV3 + aim * 0.45f;
                 float scale = Mathf.Lerp(2.4f, 3.6f, lifeProgress);
                 pw.ShieldArc.transform.localScale = new Vector3(scale, scale, 1f);
                 pw.ShieldArc.color = new Color(0.28f, 0.94f, 1.0f, (1f - lifeProgress * 0.55f) * 0.95f);
@@ -539,7 +539,7 @@ namespace BoplAnimePack.Abilities
             if (pw.InnerGlow != null)
             {
                 pw.InnerGlow.enabled = !hide;
-                pw.InnerGlow.transform.position = v0 + aim * 0.85f;
+                pw.InnerGlow.transform.position = originV3 + aim * 0.85f;
                 float scale = Mathf.Lerp(2.1f, 3.2f, lifeProgress);
                 pw.InnerGlow.transform.localScale = new Vector3(scale, scale, 1f);
                 pw.InnerGlow.color = new Color(1.0f, 0.92f, 0.35f, (1f - lifeProgress * 0.6f) * 0.48f);
@@ -548,9 +548,9 @@ namespace BoplAnimePack.Abilities
             if (pw.GuardLine != null)
             {
                 pw.GuardLine.enabled = !hide;
-                Vector3 hilt = v0 + aim * 1.75f;
-                pw.GuardLine.SetPosition(0, hilt - right * 1.45f);
-                pw.GuardLine.SetPosition(1, hilt + right * 1.45f);
+                Vector3 hilt = originV3 + aim * 1.75f;
+                pw.GuardLine.SetPosition(0, hilt - side * 1.45f);
+                pw.GuardLine.SetPosition(1, hilt + side * 1.45f);
                 Color col = new Color(1f, 0.96f, 0.52f, 1f - lifeProgress * 0.5f);
                 pw.GuardLine.startColor = col;
                 pw.GuardLine.endColor = col;
@@ -849,9 +849,9 @@ namespace BoplAnimePack.Abilities
             // are 72° apart, so there are only 5 distinct points, and the loop gives up after 12
             // tries.
             float baseAngle = Mathf.Atan2((float)aimDir.y, (float)aimDir.x) + 0.45f;
-            for (int rLay = 0; anchors.Count < 4 && rLay < 12; rLay++)
+            for (int attempt = 0; anchors.Count < 4 && attempt < 12; attempt++)
             {
-                float ang = baseAngle + rLay * (Mathf.PI / 2.5f);
+                float ang = baseAngle + attempt * (Mathf.PI / 2.5f);
                 Vec2 p = origin + new Vec2((Fix)(Mathf.Cos(ang) * 8.2f), (Fix)(Mathf.Sin(ang) * 6.8f));
                 AddAnchor(p);
             }
@@ -1080,7 +1080,7 @@ namespace BoplAnimePack.Abilities
                     syncPointsB.Add(web.Strands[i].PointB);
                 }
 
-                float widthRevealProt = Mathf.Clamp01((float)(web.Elapsed / (Fix)0.20));
+                float deploy01 = Mathf.Clamp01((float)(web.Elapsed / (Fix)0.20));
                 float trigFlare = web.Triggered ? Mathf.Clamp01(1f - (float)(web.TriggerCountdown / (Fix)0.22)) : 0f;
                 
                 HierophantVfx.EnsureInstance().SyncWeb(
@@ -1089,7 +1089,7 @@ namespace BoplAnimePack.Abilities
                     syncPointsA,
                     syncPointsB,
                     web.OriginPos,
-                    widthRevealProt,
+                    deploy01,
                     web.Triggered,
                     trigFlare,
                     web.LastVictimPos
