@@ -146,7 +146,7 @@ namespace BoplAnimePack.Abilities
                 }
             }
 
-            var handleSearch = VfxHelper.GetAliveSlimes();
+            var aliveSlimes = VfxHelper.GetAliveSlimes();
             float now = Time.time;
 
             // Vanilla smoke handling
@@ -168,9 +168,9 @@ namespace BoplAnimePack.Abilities
                     var trans = smoke.GetComponent<FixTransform>();
                     Vec2 pos = trans != null ? trans.position : (Vec2)smoke.transform.position;
 
-                    for (int i = 0; i < handleSearch.Count; i++)
+                    for (int i = 0; i < aliveSlimes.Count; i++)
                     {
-                        var s = handleSearch[i];
+                        var s = aliveSlimes[i];
                         if (DimensionIsolation.IsInAlternateDimension(s.GetPlayerId())) continue;
                         // Entering range resets the timer to 5.0 rather than adding to it. Only
                         // this vanilla smoke check skips players in the alternate dimension.
@@ -199,9 +199,9 @@ namespace BoplAnimePack.Abilities
                 float t = Mathf.Clamp01((float)entry.Remaining / 2.2f);
                 TintConfusionSmoke(entry.Smoke, new Color(0.76f, 0.28f, 1f, 0.94f * t));
                 var pos = entry.FixTrans.position;
-                for (int k = 0; k < handleSearch.Count; k++)
+                for (int k = 0; k < aliveSlimes.Count; k++)
                 {
-                    var s = handleSearch[k];
+                    var s = aliveSlimes[k];
                     if (Vec2.Distance(pos, s.body.position) <= (Fix)2.45) _confusedTimers[s.GetPlayerId()] = (Fix)5.0;
                 }
             }
@@ -239,9 +239,9 @@ namespace BoplAnimePack.Abilities
                     c.Inner.color = new Color(0.85f, 0.35f, 1f, 0.35f * alpha);
                 }
 
-                for (int j = 0; j < handleSearch.Count; j++)
+                for (int j = 0; j < aliveSlimes.Count; j++)
                 {
-                    var s = handleSearch[j];
+                    var s = aliveSlimes[j];
                     // A player touches a cloud within its radius plus 0.7. They push it by 15% of
                     // their combined self-imposed and external velocity.
                     if (Vec2.Distance(c.Pos, s.body.position) <= c.Radius + (Fix)0.7)
@@ -292,8 +292,8 @@ namespace BoplAnimePack.Abilities
                     {
                         // Three orbs sit 120° apart on an ellipse 1.15 wide and 0.42 tall, centred
                         // 1.65 above the body.
-                        float a2 = viz.Angle + k * (2f * Mathf.PI / 3f);
-                        viz.Orbs[k].transform.position = baseP + new Vector3(Mathf.Cos(a2) * 1.15f, Mathf.Sin(a2) * 0.42f, 0f);
+                        float orbAngle = viz.Angle + k * (2f * Mathf.PI / 3f);
+                        viz.Orbs[k].transform.position = baseP + new Vector3(Mathf.Cos(orbAngle) * 1.15f, Mathf.Sin(orbAngle) * 0.42f, 0f);
                     }
                 }
             }
@@ -446,7 +446,7 @@ namespace BoplAnimePack.Abilities
             }
 
             Vec2 startPos = VfxHelper.GetSlimePosition(slime);
-            Fix shortThreshold = Fix.Max((Fix)(0.95), (Fix)2.0);
+            Fix maxHoldDuration = Fix.Max((Fix)(0.95), (Fix)2.0);
 
             var hd = new ZaWarudoHoldData
             {
@@ -456,7 +456,7 @@ namespace BoplAnimePack.Abilities
             };
 
             AbilityHoldController.EnsureInstance().BeginHold(
-                info, ability, (Fix)20.0, shortThreshold, hd,
+                info, ability, (Fix)20.0, maxHoldDuration, hd,
                 OnZaWarudoHoldTick,
                 OnZaWarudoHoldRelease,
                 s => CleanupZaWarudoHold(s.CasterId, (ZaWarudoHoldData)s.UserData)

@@ -299,9 +299,9 @@ namespace BoplAnimePack.Abilities
                 float normFloat = (float)normalized;
                 // This value runs from 16 to 38 and is also the launch speed below. At half charge
                 // it is 27.
-                Fix radius = Fix.Lerp((Fix)16, (Fix)38, normalized);
+                Fix launchSpeed = Fix.Lerp((Fix)16, (Fix)38, normalized);
                 Vec2 casterPos = VfxHelper.GetSlimePosition(caster);
-                FugaVfx.EnsureInstance().SyncCharge(charge.CasterId, casterPos, charge.AimDir, normFloat, (float)radius, (float)Gravity);
+                FugaVfx.EnsureInstance().SyncCharge(charge.CasterId, casterPos, charge.AimDir, normFloat, (float)launchSpeed, (float)Gravity);
                 VfxHelper.IgniteSmokeInRadius(casterPos, (Fix)3.8);
 
                 bool releaseByPlayer = !player.AbilityButtonIsDown(charge.ButtonIndex);
@@ -322,7 +322,7 @@ namespace BoplAnimePack.Abilities
                         CasterId = charge.CasterId,
                         Pos = spawnPos,
                         Dir = charge.AimDir,
-                        Vel = charge.AimDir * radius,
+                        Vel = charge.AimDir * launchSpeed,
                         BlastRadius = blast,
                         LifeTime = Fix.Zero
                     };

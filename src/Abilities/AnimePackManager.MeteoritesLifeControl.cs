@@ -95,16 +95,16 @@ namespace BoplAnimePack.Abilities
                 // Embers spawn only on every second tick.
                 if (meteorCast.ParticleTick % 2 == 0)
                 {
-                    var ember = Random.Range(0f, Mathf.PI * 2f);
+                    var emberAngle = Random.Range(0f, Mathf.PI * 2f);
                     var radius = Random.Range(0.7f, 2.3f);
                     // The vertical offset is scaled by 0.75, so embers form a flattened ellipse.
                     // Radius 2 gives up to 2 sideways and 1.5 vertically.
                     var spawnPos = meteorCast.AnchorPos + new Vec2(
-                        (BoplFixedMath.Fix)(Mathf.Cos(ember) * radius),
-                        (BoplFixedMath.Fix)(Mathf.Sin(ember) * radius * 0.75f));
+                        (BoplFixedMath.Fix)(Mathf.Cos(emberAngle) * radius),
+                        (BoplFixedMath.Fix)(Mathf.Sin(emberAngle) * radius * 0.75f));
                     // The horizontal velocity is opposite to the offset direction, so embers drift
                     // back toward the anchor while rising.
-                    var vel = new Vector3(-Mathf.Cos(ember) * 1.4f,
+                    var vel = new Vector3(-Mathf.Cos(emberAngle) * 1.4f,
                         Random.Range(2.8f, 6.2f), 0f);
                     var c0 = isReady
                         ? new Color(1f, 0.34f, 0.08f, 0.96f)
@@ -293,18 +293,18 @@ namespace BoplAnimePack.Abilities
 
                 // Two half-steps per update halve the distance moved between collision checks. At
                 // the 62 speed cap each half-step covers at most 31·dt.
-                var subDlt = dt / (BoplFixedMath.Fix)2L;
+                var halfDt = dt / (BoplFixedMath.Fix)2L;
                 for (var iteration = 0; iteration < 2; iteration++)
                 {
                     // Gravity is 38 per unit time, applied per half-step.
-                    meteor.Vel.y -= (BoplFixedMath.Fix)38.0 * subDlt;
+                    meteor.Vel.y -= (BoplFixedMath.Fix)38.0 * halfDt;
                     var speed = Vec2.Magnitude(meteor.Vel);
                     if (speed > (BoplFixedMath.Fix)62.0)
                     {
                         meteor.Vel = meteor.Vel / speed * (BoplFixedMath.Fix)62.0;
                     }
 
-                    meteor.Pos += meteor.Vel * subDlt;
+                    meteor.Pos += meteor.Vel * halfDt;
 
                     if (worldPhysics != null)
                     {
