@@ -97,14 +97,14 @@ namespace BoplAnimePack.Abilities
             }
 
             // Detect whether the caster is on a platform (tilt bonus for the target).
-            bool casterOnGround = false;
+            bool casterOnTiltedSurface = false;
             StickyRoundedRectangle casterFloor = null;
             Vec2 casterSurfaceNormal = Vec2.up;
             // Any failure while probing platforms falls back to the plain velocity swap below.
             try
             {
-                PlayerPhysics cPhs = caster.GetComponent<PlayerPhysics>();
-                if (cPhs != null && cPhs.IsGrounded())
+                PlayerPhysics casterPhys = caster.GetComponent<PlayerPhysics>();
+                if (casterPhys != null && casterPhys.IsGrounded())
                 {
                     StickyRoundedRectangle[] plats = UnityEngine.Object.FindObjectsOfType<StickyRoundedRectangle>();
                     // Only platforms within 2.4 units are considered; the nearest of them wins.
@@ -113,8 +113,8 @@ namespace BoplAnimePack.Abilities
                     {
                         StickyRoundedRectangle p = plats[i];
                         if (p == null || p.IsDestroyed || !p.gameObject.activeInHierarchy) continue;
-                        Vec2 cl = p.GetClosestPoint(originPos);
-                        Vec2 d = originPos - cl;
+                        Vec2 closest = p.GetClosestPoint(originPos);
+                        Vec2 d = originPos - closest;
                         // A closest point within about 0.14 units gives no usable direction to
                         // normalize, so that platform is skipped.
                         if (Vec2.SqrMagnitude(d) <= (Fix)0.02) continue;
@@ -129,16 +129,16 @@ namespace BoplAnimePack.Abilities
                     // The flag is set only when the nearest surface's direction to the caster has
                     // y below 0.25, so walls, steep slopes and undersides count while flat floors,
                     // whose direction is near straight up, leave it false.
-                    if (casterFloor != null && casterSurfaceNormal.y < (Fix)0.25) casterOnGround = true;
+                    if (casterFloor != null && casterSurfaceNormal.y < (Fix)0.25) casterOnTiltedSurface = true;
                 }
             }
-            catch { casterOnGround = false; }
+            catch { casterOnTiltedSurface = false; }
 
             // Positional swap + reversed relative speed.
             VfxHelper.TeleportSlime(caster, slimeTargetPos, Vec2.zero, targetVel);
             if (targetSlime != null)
             {
-                if (casterOnGround)
+                if (casterOnTiltedSurface)
                 {
                     // The negated surface direction points from the caster back into the platform,
                     // so the target is driven into that surface at speed 9.5 and then attached to
@@ -297,9 +297,9 @@ namespace BoplAnimePack.Abilities
                 // Launch: push in the aim direction, stronger as the charge grows.
                 if (sc.body != null)
                 {
-                    PlayerPhysics kPhs = sc.GetComponent<PlayerPhysics>();
+                    PlayerPhysics casterPhys = sc.GetComponent<PlayerPhysics>();
                     // Leaves the ground only when aiming clearly upward (y above 0.25).
-                    if (kPhs != null && kPhs.IsGrounded() && st.AimDir.y > (Fix)0.25) kPhs.UnGround(true, false);
+                    if (casterPhys != null && casterPhys.IsGrounded() && st.AimDir.y > (Fix)0.25) casterPhys.UnGround(true, false);
                     // Push speed grows from 11 to 26; at charge 0.4 it is 17.
                     Fix aimSpeed = Fix.Lerp((Fix)11.0, (Fix)26.0, charge01);
                     Vec2 aimVelocity = st.AimDir * aimSpeed;

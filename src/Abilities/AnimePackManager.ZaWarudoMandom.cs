@@ -581,13 +581,13 @@ namespace BoplAnimePack.Abilities
 
                 // The hand starts pointing up and sweeps 2.1 turns counterclockwise over the
                 // effect.
-                float ha = Mathf.PI / 2f + t * Mathf.PI * 2f * 2.1f;
-                Vector3 hd = new Vector3(Mathf.Cos(ha), Mathf.Sin(ha), 0f);
-                Color hCol = new Color(1f, Mathf.Lerp(0.38f, 0.05f, t), 0.05f, alpha);
+                float handAngle = Mathf.PI / 2f + t * Mathf.PI * 2f * 2.1f;
+                Vector3 handDir = new Vector3(Mathf.Cos(handAngle), Mathf.Sin(handAngle), 0f);
+                Color handCol = new Color(1f, Mathf.Lerp(0.38f, 0.05f, t), 0.05f, alpha);
                 c.Hand.SetPosition(0, pos);
-                c.Hand.SetPosition(1, pos + hd * (r * 0.92f));
-                c.Hand.startColor = hCol;
-                c.Hand.endColor = hCol;
+                c.Hand.SetPosition(1, pos + handDir * (r * 0.92f));
+                c.Hand.startColor = handCol;
+                c.Hand.endColor = handCol;
 
                 if (c.RedFlashOverlay != null)
                 {

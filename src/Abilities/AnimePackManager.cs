@@ -486,21 +486,21 @@ namespace BoplAnimePack.Abilities
                 }
 
                 float a = Mathf.Clamp01((float)(vfx.Elapsed / vfx.Duration));
-                float allowed = (float)effectiveDt;
+                float dtF = (float)effectiveDt;
 
                 // Drag multiplies the velocity once per simulation step, not once per second, so
                 // the fade rate depends on the step rate. For example, 0.92 applied over 10 steps
                 // leaves about 0.43 of the speed. Both movement and drag are skipped while the
                 // visual is frozen.
-                if (vfx.Velocity.sqrMagnitude > 0.0001f && allowed > 0f)
+                if (vfx.Velocity.sqrMagnitude > 0.0001f && dtF > 0f)
                 {
-                    vfx.Go.transform.position += vfx.Velocity * allowed;
+                    vfx.Go.transform.position += vfx.Velocity * dtF;
                     if (vfx.Drag > 0f) vfx.Velocity *= vfx.Drag;
                 }
 
-                if (Mathf.Abs(vfx.SpinSpeed) > 0.01f && allowed > 0f)
+                if (Mathf.Abs(vfx.SpinSpeed) > 0.01f && dtF > 0f)
                 {
-                    vfx.Go.transform.Rotate(0f, 0f, vfx.SpinSpeed * allowed);
+                    vfx.Go.transform.Rotate(0f, 0f, vfx.SpinSpeed * dtF);
                 }
 
                 // For camera-fitted visuals the helper sets the size each step, so only the colour
@@ -577,10 +577,10 @@ namespace BoplAnimePack.Abilities
                 if (dt <= Fix.Zero) continue;
 
                 SlimeController caster = VfxHelper.FindSlimeByPlayerId(state.CasterId);
-                var casterObj = PlayerHandler.Get()?.GetPlayer(state.CasterId);
+                var casterPlayer = PlayerHandler.Get()?.GetPlayer(state.CasterId);
 
                 // If the caster's slime or player is gone, the charge is dropped without firing.
-                if (caster == null || casterObj == null)
+                if (caster == null || casterPlayer == null)
                 {
                     DestroySafe(state.AimOuter?.gameObject);
                     DestroySafe(state.AimCore?.gameObject);
@@ -591,7 +591,7 @@ namespace BoplAnimePack.Abilities
 
                 state.Elapsed += dt;
 
-                Vec2 newAim = casterObj.AimVector();
+                Vec2 newAim = casterPlayer.AimVector();
                 // An aim input shorter than 0.1 (squared 0.01) is treated as no input, and the
                 // last direction is kept instead of normalising a near-zero vector.
                 if (Vec2.SqrMagnitude(newAim) > (Fix)0.01)
@@ -631,7 +631,7 @@ namespace BoplAnimePack.Abilities
                     state.ChargeSlash.transform.localScale = new Vector3(size, size, 1f);
                 }
 
-                bool holdingBtn = casterObj.AbilityButtonIsDown(state.ButtonIndex);
+                bool holdingBtn = casterPlayer.AbilityButtonIsDown(state.ButtonIndex);
 
                 // Releasing the button fires only once 0.4 s of charge have passed. At 1.8 s the
                 // move fires even if the button is still held.
