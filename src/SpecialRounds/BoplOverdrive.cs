@@ -669,7 +669,6 @@ namespace BoplAnimePack.SpecialRounds
             const int size = 256;
             var tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
             tex.filterMode = UnityEngine.FilterMode.Bilinear;
-            Texture2D tex2 = tex;
             float c = (size - 1) * 0.5f;
             for (int y = 0; y < size; y++)
             {
@@ -683,12 +682,12 @@ namespace BoplAnimePack.SpecialRounds
                     // Alpha is 0 for r up to 0.36 and 0.9 from 0.86 outward. Example: r = 0.61
                     // gives 0.45.
                     float a = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.36f, 0.86f, r)) * 0.90f;
-                    tex2.SetPixel(x, y, new Color(0.02f, 0.01f, 0.04f, a));
+                    tex.SetPixel(x, y, new Color(0.02f, 0.01f, 0.04f, a));
                 }
             }
-            tex2.hideFlags = HideFlags.HideAndDontSave;
-            tex2.Apply();
-            _maskSprite = Sprite.Create(tex2, new Rect(0f, 0f, size, size), new Vector2(0.5f, 0.5f), 256f);
+            tex.hideFlags = HideFlags.HideAndDontSave;
+            tex.Apply();
+            _maskSprite = Sprite.Create(tex, new Rect(0f, 0f, size, size), new Vector2(0.5f, 0.5f), 256f);
             _maskSprite.hideFlags = HideFlags.HideAndDontSave;
             return _maskSprite;
         }
