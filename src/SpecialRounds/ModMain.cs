@@ -131,8 +131,8 @@ namespace BoplAnimePack.SpecialRounds
                 // Bobs ±0.12 around 1.85 above the boss at 6 rad/s. It uses render time, so it is
                 // purely visual.
                 _bossCrownGo.transform.position = new Vector3(
-                    (float)(float)bp.x,
-                    (float)(float)bp.y + 1.85f + 0.12f * Mathf.Sin(Time.time * 6f),
+                    (float)bp.x,
+                    (float)bp.y + 1.85f + 0.12f * Mathf.Sin(Time.time * 6f),
                     -1.25f);
             }
 
@@ -170,7 +170,7 @@ namespace BoplAnimePack.SpecialRounds
                 if (ok)
                 {
                     Vec2 p = VfxHelper.GetSlimePosition(s!);
-                    kv.Value.transform.position = new Vector3((float)(float)p.x, (float)(float)p.y, -0.6f);
+                    kv.Value.transform.position = new Vector3((float)p.x, (float)p.y, -0.6f);
                 }
             }
 
@@ -184,7 +184,7 @@ namespace BoplAnimePack.SpecialRounds
                 if (ok)
                 {
                     Vec2 p = VfxHelper.GetSlimePosition(s!);
-                    kv.Value.transform.position = new Vector3((float)(float)p.x, (float)(float)p.y + 1.90f, -1.2f);
+                    kv.Value.transform.position = new Vector3((float)p.x, (float)p.y + 1.90f, -1.2f);
                 }
             }
         }
@@ -207,7 +207,7 @@ namespace BoplAnimePack.SpecialRounds
                 // Crown above the boss.
                 Vec2 bp = VfxHelper.GetSlimePosition(boss!);
                 GameObject crown = new GameObject("KingOfBopls_Crown");
-                crown.transform.position = new Vector3((float)(float)bp.x, (float)(float)bp.y + 1.85f, -1.25f);
+                crown.transform.position = new Vector3((float)bp.x, (float)bp.y + 1.85f, -1.25f);
                 crown.transform.localScale = new Vector3(1.55f, 1.55f, 1f);
                 SpriteRenderer csr = crown.AddComponent<SpriteRenderer>();
                 csr.sprite = KingOfBoplsVisuals.GetCrownSprite();
@@ -372,7 +372,7 @@ namespace BoplAnimePack.SpecialRounds
             {
                 Vec2 p = VfxHelper.GetSlimePosition(s!);
                 GameObject skull = new GameObject("KingTraitorSkull");
-                skull.transform.position = new Vector3((float)(float)p.x, (float)(float)p.y + 1.90f, -1.2f);
+                skull.transform.position = new Vector3((float)p.x, (float)p.y + 1.90f, -1.2f);
                 skull.transform.localScale = new Vector3(1.1f, 1.1f, 1f);
                 SpriteRenderer sr = skull.AddComponent<SpriteRenderer>();
                 sr.sprite = KingOfBoplsVisuals.GetTraitorSkullSprite();
