@@ -84,12 +84,12 @@ namespace BoplAnimePack.SpecialRounds
             for (int i = 0; i < keys.Count; i++)
             {
                 var drop = keys[i];
-                bool active = drop != null && !((MonoUpdatable)drop).IsDestroyed && ((Component)drop).gameObject.activeInHierarchy;
+                bool active = drop != null && !drop.IsDestroyed && drop.gameObject.activeInHierarchy;
                 if (active)
                 {
                     // The last active position is kept so the drop can be matched to a nearby
                     // player after it is gone.
-                    _trackedDropPos[drop] = new Vec2((Fix)((Component)drop).transform.position.x, (Fix)((Component)drop).transform.position.y);
+                    _trackedDropPos[drop] = new Vec2((Fix)drop.transform.position.x, (Fix)drop.transform.position.y);
                 }
                 else
                 {
@@ -142,9 +142,9 @@ namespace BoplAnimePack.SpecialRounds
             var platforms = UnityEngine.Object.FindObjectsOfType<StickyRoundedRectangle>();
             for (int i = 0; i < platforms.Length; i++)
             {
-                if (platforms[i] == null || ((MonoUpdatable)platforms[i]).IsDestroyed || !((Component)platforms[i]).gameObject.activeInHierarchy)
+                if (platforms[i] == null || platforms[i].IsDestroyed || !platforms[i].gameObject.activeInHierarchy)
                     continue;
-                float py = ((Component)platforms[i]).transform.position.y;
+                float py = platforms[i].transform.position.y;
                 // The loop ends with the largest platform y above the starting value and below
                 // maxY - 4.
                 if (py > lowestPlatformTop && py < (float)maxY - 4f)
@@ -253,7 +253,7 @@ namespace BoplAnimePack.SpecialRounds
             {
                 // An object with no valid scene is a prefab asset rather than a scene instance, so
                 // it is preferred here.
-                if (prefabs[i] != null && !((Component)prefabs[i]).gameObject.scene.IsValid())
+                if (prefabs[i] != null && !prefabs[i].gameObject.scene.IsValid())
                     return prefabs[i];
             }
             return prefabs.Length > 0 ? prefabs[0] : null;
