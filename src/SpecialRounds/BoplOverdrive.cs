@@ -251,7 +251,7 @@ namespace BoplAnimePack.SpecialRounds
             IsActive = true;
             // The round seed is mixed with a fixed constant, so this mode's random stream differs
             // from one built on the bare seed but is still the same wherever the seed matches.
-            _rng = new DeterministicRng(unchecked(ctx.Seed ^ unchecked((int)0x53484144)));
+            _rng = new DeterministicRng(ctx.Seed ^ 0x53484144);
             _setupDone = false;
             ShadowsOverlayUi.EnsureInstance().SetActive(true);
         }

@@ -36,7 +36,7 @@ namespace BoplAnimePack.SpecialRounds
             IsActive = true;
             // XOR with a mode-specific constant so this mode's draws differ from any other use of
             // the same round seed.
-            _rng = new DeterministicRng(ctx.Seed ^ unchecked((int)0x48554E47));
+            _rng = new DeterministicRng(ctx.Seed ^ 0x48554E47);
             // The timer only counts down after initialization, so the first timed spawn comes 2.2
             // s after all players appear, then every 3.2 s.
             _spawnTimer = (Fix)2.2;
