@@ -252,7 +252,7 @@ namespace BoplAnimePack.SpecialRounds
                     // SetAllModes(true). Change them together.
                     SpecialRoundManager.Config.Enabled = true;
                     SpecialRoundManager.Config.ClassicGap = 10;
-                    SpecialRoundManager.Config.EnabledMask = 4095;
+                    SpecialRoundManager.Config.EnabledMask = SpecialRoundCatalog.AllSpecialModesMask;
                     SpecialRoundManager.SaveAndBroadcastConfig();
                     RefreshUi();
                 },
@@ -435,7 +435,7 @@ namespace BoplAnimePack.SpecialRounds
         private void SetAllModes(bool on)
         {
             if (!SpecialRoundManager.CanLocalEditConfig()) return;
-            SpecialRoundManager.Config.EnabledMask = on ? 4095 : 0;
+            SpecialRoundManager.Config.EnabledMask = on ? SpecialRoundCatalog.AllSpecialModesMask : 0;
             SpecialRoundManager.SaveAndBroadcastConfig();
             RefreshUi();
         }

@@ -338,7 +338,7 @@ namespace BoplAnimePack.SpecialRounds
             if (int.TryParse(p[1], out int gap))
                 Config.ClassicGap = Mathf.Clamp(gap, 0, 30);
             if (int.TryParse(p[2], out int mask))
-                Config.EnabledMask = mask & 4095;
+                Config.EnabledMask = mask & SpecialRoundCatalog.AllSpecialModesMask;
             if (int.TryParse(p[3], out int seed))
                 Config.MasterSeed = seed;
 
@@ -805,7 +805,7 @@ private static int GetBlockLength(SpecialRoundType mode, int playerCount)
                         break;
                     case "enabled_mask":
                         if (int.TryParse(val, out int mask))
-                            Config.EnabledMask = mask & 4095;
+                            Config.EnabledMask = mask & SpecialRoundCatalog.AllSpecialModesMask;
                         break;
                 }
                 }
