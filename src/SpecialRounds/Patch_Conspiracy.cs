@@ -196,12 +196,11 @@ namespace BoplAnimePack.SpecialRounds
                     _guardChainLine.enabled = (kingAlive && guardAlive);
                     if (kingAlive && guardAlive)
                     {
-                        // gPos is the king's position and dPos the guard's. Point 0 is at the
-                        // guard and point 1 at the king.
-                        Vec2 gPos = VfxHelper.GetSlimePosition(kingSlime);
-                        Vec2 dPos = VfxHelper.GetSlimePosition(guardSlime);
-                        _guardChainLine.SetPosition(0, new Vector3((float)dPos.x, (float)dPos.y, -0.80f));
-                        _guardChainLine.SetPosition(1, new Vector3((float)gPos.x, (float)gPos.y, -0.80f));
+                        // Point 0 is at the guard and point 1 at the king.
+                        Vec2 kingPos = VfxHelper.GetSlimePosition(kingSlime);
+                        Vec2 guardPos = VfxHelper.GetSlimePosition(guardSlime);
+                        _guardChainLine.SetPosition(0, new Vector3((float)guardPos.x, (float)guardPos.y, -0.80f));
+                        _guardChainLine.SetPosition(1, new Vector3((float)kingPos.x, (float)kingPos.y, -0.80f));
                     }
                 }
             }
