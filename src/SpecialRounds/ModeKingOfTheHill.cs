@@ -74,19 +74,19 @@ public sealed class ModeKingOfTheHill : ISpecialRoundMode
             RelocateZone(); 
         }
 
-        var bots = VfxHelper.GetAliveSlimes();
+        var slimes = VfxHelper.GetAliveSlimes();
         // Sorting by player id gives the same iteration order no matter how the alive list comes
         // back.
-        bots.Sort((a, b) => a.GetPlayerId().CompareTo(b.GetPlayerId()));
+        slimes.Sort((a, b) => a.GetPlayerId().CompareTo(b.GetPlayerId()));
 
         int insideCount = 0; 
         int occupant = -1;
-        for (int i = 0; i < bots.Count; i++)
+        for (int i = 0; i < slimes.Count; i++)
         {
-            if (Vec2.Distance(_zonePos, VfxHelper.GetSlimePosition(bots[i])) <= ZoneRadius) 
+            if (Vec2.Distance(_zonePos, VfxHelper.GetSlimePosition(slimes[i])) <= ZoneRadius) 
             {
                 insideCount++; 
-                occupant = bots[i].GetPlayerId();
+                occupant = slimes[i].GetPlayerId();
             }
         }
 
@@ -180,10 +180,10 @@ public sealed class ModeKingOfTheHill : ISpecialRoundMode
         _isZoneFinishKill = true; 
         try
         {
-            var bots = VfxHelper.GetAliveSlimes();
-            for (int i = 0; i < bots.Count; i++)
+            var slimes = VfxHelper.GetAliveSlimes();
+            for (int i = 0; i < slimes.Count; i++)
             {
-                var s = bots[i]; 
+                var s = slimes[i]; 
                 if (s == null) continue;
                 if (s.GetPlayerId() == winnerId) continue;
                 
