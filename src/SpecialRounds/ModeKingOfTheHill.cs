@@ -116,8 +116,8 @@ public sealed class ModeKingOfTheHill : ISpecialRoundMode
         }
         else
         {
-            GetLeader(out var ldr, out var lp);
-            status = (ldr >= 0 && lp > 1f) ? $"ЛИДЕР: {SpecialRoundHelpers.GetPlayerLabel(ldr)} ({lp:0}%)" : "ЗОНА СВОБОДНА — ЗАЙМИ ПЛАТФОРМУ!";
+            GetLeader(out var leader, out var leaderPct);
+            status = (leader >= 0 && leaderPct > 1f) ? $"ЛИДЕР: {SpecialRoundHelpers.GetPlayerLabel(leader)} ({leaderPct:0}%)" : "ЗОНА СВОБОДНА — ЗАЙМИ ПЛАТФОРМУ!";
         }
 
         UpdateZoneVisuals(col, insideCount);
