@@ -514,10 +514,10 @@ namespace BoplAnimePack.SpecialRounds
         private static void ComputeArenaBarrierBounds(bool isSpace)
         {
             float waterLevel = (float)ModStats.GetCurrentWaterLevel();
-            KillZone su = UnityEngine.Object.FindObjectOfType<KillZone>();
-            if (su != null && KillZoneWaterHeightCapitalField != null)
+            KillZone killZone = UnityEngine.Object.FindObjectOfType<KillZone>();
+            if (killZone != null && KillZoneWaterHeightCapitalField != null)
             {
-                try { waterLevel = (float)KillZoneWaterHeightCapitalField.GetValue(su); } catch { }
+                try { waterLevel = (float)KillZoneWaterHeightCapitalField.GetValue(killZone); } catch { }
             }
 
             float left = float.MaxValue;
