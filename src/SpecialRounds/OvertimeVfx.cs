@@ -1025,8 +1025,8 @@ namespace BoplAnimePack.SpecialRounds
                 {
                     // Volumes are recomputed each frame, so changes to the game or mod volume
                     // settings apply live.
-                    float tw = _phase == OvertimePhase.FinalDrop ? 0.50f : (_remainingSec <= 12f ? 0.38f : 0.28f);
-                    _rumbleSrc.volume = GetTargetSfxVolume(tw);
+                    float rumbleScale = _phase == OvertimePhase.FinalDrop ? 0.50f : (_remainingSec <= 12f ? 0.38f : 0.28f);
+                    _rumbleSrc.volume = GetTargetSfxVolume(rumbleScale);
                 }
                 if (_themeSrc != null)
                 {
@@ -1371,12 +1371,12 @@ namespace BoplAnimePack.SpecialRounds
                     Vector3 lp = new Vector3(camPos.x + halfW * 0.24f, camPos.y + halfH * 0.2f, 7.5f);
                     // Grows from 2.8 to 7.5 units as the round runs out.
                     float ls = Mathf.Lerp(2.8f, 7.5f, dangerK);
-                    float lp2 = 1f + 0.08f * Mathf.Sin(Time.unscaledTime * 9f);
+                    float glowPulse = 1f + 0.08f * Mathf.Sin(Time.unscaledTime * 9f);
                     _loomingMeteorRock.transform.position = lp;
                     _loomingMeteorRock.transform.localScale = new Vector3(ls, ls, 1f);
                     _loomingMeteorRock.transform.Rotate(0f, 0f, 18f * dt);
                     _loomingMeteorGlow.transform.position = lp + new Vector3(0f, 0f, 0.2f);
-                    _loomingMeteorGlow.transform.localScale = new Vector3(ls * 2.6f * lp2, ls * 2.6f * lp2, 1f);
+                    _loomingMeteorGlow.transform.localScale = new Vector3(ls * 2.6f * glowPulse, ls * 2.6f * glowPulse, 1f);
                     _loomingMeteorGlow.color = new Color(1f, 0.3f, 0.05f, Mathf.Lerp(0.38f, 0.8f, dangerK));
                 }
 
@@ -1649,9 +1649,9 @@ namespace BoplAnimePack.SpecialRounds
                     _lightnings.RemoveAt(i);
                     continue;
                 }
-                float kk = 1f - l.Age / l.Dur;
-                Color g = new Color(1f, 0.16f, 0.1f, 0.72f * kk);
-                Color c = new Color(1f, 0.92f, 0.82f, 0.95f * kk);
+                float fade = 1f - l.Age / l.Dur;
+                Color g = new Color(1f, 0.16f, 0.1f, 0.72f * fade);
+                Color c = new Color(1f, 0.92f, 0.82f, 0.95f * fade);
                 l.Glow.startColor = g;
                 l.Glow.endColor = g;
                 l.Core.startColor = c;
@@ -1980,17 +1980,17 @@ namespace BoplAnimePack.SpecialRounds
             if (_skyGradSprite != null) return _skyGradSprite;
             const int w = 128, h = 128;
             var tex = new Texture2D(w, h, TextureFormat.RGBA32, false) { filterMode = FilterMode.Bilinear };
-            var o = new Color(0.16f, 0.01f, 0.03f, 0.94f);
-            var H = new Color(0.68f, 0.04f, 0.04f, 0.86f);
-            var gw = new Color(1f, 0.28f, 0.06f, 0.78f);
+            var nearBlack = new Color(0.16f, 0.01f, 0.03f, 0.94f);
+            var red = new Color(0.68f, 0.04f, 0.04f, 0.86f);
+            var horizonGlow = new Color(1f, 0.28f, 0.06f, 0.78f);
             for (int y = 0; y < h; y++)
             {
                 // Texture rows start at the bottom: orange glow at the horizon, red by 42% of the
                 // height, near-black at the top.
                 float v = y / (float)(h - 1);
                 Color row = v < 0.42f
-                    ? Color.Lerp(gw, H, v / 0.42f)
-                    : Color.Lerp(H, o, (v - 0.42f) / 0.58f);
+                    ? Color.Lerp(horizonGlow, red, v / 0.42f)
+                    : Color.Lerp(red, nearBlack, (v - 0.42f) / 0.58f);
                 for (int x = 0; x < w; x++) tex.SetPixel(x, y, row);
             }
             return FinalizeSprite(tex, w, h, ref _skyGradSprite);
