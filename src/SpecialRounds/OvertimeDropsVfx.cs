@@ -128,9 +128,9 @@ namespace BoplAnimePack.SpecialRounds {
                 beacon.Root.transform.position = p;
 
                 // Pulse the aura and ring so the star reads as a shining meteor
-                float p01 = 1f + 0.14f * Mathf.Sin(unscaled * 10.0f + i);
-                beacon.Aura.transform.localScale = new Vector3(3.4f * p01, 3.4f * p01, 1f);
-                beacon.Ring.transform.localScale = new Vector3(2.35f * p01, 2.35f * p01, 1f);
+                float pulse = 1f + 0.14f * Mathf.Sin(unscaled * 10.0f + i);
+                beacon.Aura.transform.localScale = new Vector3(3.4f * pulse, 3.4f * pulse, 1f);
+                beacon.Ring.transform.localScale = new Vector3(2.35f * pulse, 2.35f * pulse, 1f);
                 beacon.Ring.transform.Rotate(0f, 0f, 110f * dt);
 
                 // Beacon beam fades out after about two seconds.
