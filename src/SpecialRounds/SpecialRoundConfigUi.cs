@@ -321,8 +321,8 @@ namespace BoplAnimePack.SpecialRounds
                 emblemImg.sprite = SpecialRoundBannerArt.GetEmblemSprite(type);
 
                 ModUiStyle.CreateText(card, "Name", meta.Title, font, 16, FontStyle.Bold, ModUiStyle.BoplNavy, TextAnchor.MiddleLeft, new Vector2(72f, -24f), new Vector2(268f, 24f), new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(0f, 0.5f));
-                string minMinText = string.Format("{0} раунд.  •  от {1} игр.  •  {2} мин", meta.DefaultRounds, meta.MinPlayers, meta.SuddenDeathSeconds / 60);
-                ModUiStyle.CreateText(card, "Info", minMinText, font, 13, FontStyle.Bold, new Color(0.24f, 0.42f, 0.62f, 1f), TextAnchor.MiddleLeft, new Vector2(72f, -48f), new Vector2(268f, 20f), new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(0f, 0.5f));
+                string infoText = string.Format("{0} раунд.  •  от {1} игр.  •  {2} мин", meta.DefaultRounds, meta.MinPlayers, meta.SuddenDeathSeconds / 60);
+                ModUiStyle.CreateText(card, "Info", infoText, font, 13, FontStyle.Bold, new Color(0.24f, 0.42f, 0.62f, 1f), TextAnchor.MiddleLeft, new Vector2(72f, -48f), new Vector2(268f, 20f), new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(0f, 0.5f));
                 ModUiStyle.CreateText(card, "Desc", meta.Subtitle, font, 13, FontStyle.Normal, new Color(0.14f, 0.22f, 0.34f, 1f), TextAnchor.UpperLeft, new Vector2(20f, -66f), new Vector2(318f, 54f), new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(0f, 1f));
 
                 // A separate local per iteration, so each card's handlers act on their own mode.
@@ -358,13 +358,13 @@ namespace BoplAnimePack.SpecialRounds
                     true,
                     2.5f);
 
-                Text txl;
+                Text previewTxt;
                 ModUiStyle.CreateBoplButton(
                     card, "Prev_" + type.ToString(), "ВИД",
                     new Vector2(-12f, 12f), new Vector2(78f, 38f),
                     new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(1f, 0f), 15,
                     delegate { SpecialRoundBannerUi.ShowRoundBanner(capturedType, 1, meta.DefaultRounds, true); },
-                    out txl,
+                    out previewTxt,
                     ModUiStyle.BoplBlue,
                     ModUiStyle.BoplOrange,
                     ModUiStyle.BoplNavy,
@@ -376,7 +376,7 @@ namespace BoplAnimePack.SpecialRounds
                 // remove the test buttons until a new instance is built.
                 if (ModAdminHost.IsAuthorizedAdmin())
                 {
-                    Text tTxt;
+                    Text testTxt;
                     ModUiStyle.CreateBoplButton(
                         card,
                         "Test_" + type.ToString(),
@@ -394,7 +394,7 @@ namespace BoplAnimePack.SpecialRounds
                             SpecialRoundManager.ForceNextMode(capturedType);
                             SpecialRoundBannerUi.ShowRoundBanner(capturedType, 1, meta.DefaultRounds, true);
                         },
-                        out tTxt,
+                        out testTxt,
                         ModUiStyle.BoplOrange,
                         ModUiStyle.BoplGreen,
                         Color.white,
