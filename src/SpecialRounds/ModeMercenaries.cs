@@ -114,9 +114,9 @@ internal sealed class MercenariesHudUi : MonoBehaviour
             var bg = cardRoot.AddComponent<Image>();
             bg.color = new Color(0.1f, 0.1f, 0.13f, 0.94f);
 
-            var sh = cardRoot.AddComponent<Outline>();
-            sh.effectColor = borderColors[i];
-            sh.effectDistance = new Vector2(3f, -3f);
+            var outline = cardRoot.AddComponent<Outline>();
+            outline.effectColor = borderColors[i];
+            outline.effectDistance = new Vector2(3f, -3f);
 
             var btn = cardRoot.AddComponent<Button>();
             // The callback is read at click time, so a later ShowChoices call retargets these
