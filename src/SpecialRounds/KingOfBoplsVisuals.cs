@@ -145,7 +145,7 @@ namespace BoplAnimePack.SpecialRounds
             float[] lead = { 440f, 523.25f, 587.33f, 659.25f, 587.33f, 523.25f, 493.88f, 440f };
             // Phase is accumulated in double per sample so note changes continue the waveform.
             // Computing sin(2*pi*f*t) directly would jump and click at each note boundary.
-            double pa = 0, pl = 0;
+            double bassPhase = 0, leadPhase = 0;
             for (int i = 0; i < n; i++)
             {
                 float t = i / (float)sampleRate;
@@ -154,13 +154,13 @@ namespace BoplAnimePack.SpecialRounds
                 int li = (int)(beat * 2f) % lead.Length;
                 float sub = beat - Mathf.Floor(beat);
 
-                pa += 2 * System.Math.PI * bass[bi] / sampleRate;
-                pl += 2 * System.Math.PI * lead[li] / sampleRate;
+                bassPhase += 2 * System.Math.PI * bass[bi] / sampleRate;
+                leadPhase += 2 * System.Math.PI * lead[li] / sampleRate;
 
                 // Tanh soft-clips the bass, which decays by up to 35% over each beat.
-                float bassSample = (float)System.Math.Tanh(System.Math.Sin(pa) * 2.4) * 0.36f * (1f - 0.35f * sub);
+                float bassSample = (float)System.Math.Tanh(System.Math.Sin(bassPhase) * 2.4) * 0.36f * (1f - 0.35f * sub);
                 float leadEnv = Mathf.Exp(-((beat * 2f) % 1f) * 3.5f);
-                float leadSample = (System.Math.Sin(pl) > 0 ? 1f : -1f) * 0.14f * leadEnv;
+                float leadSample = (System.Math.Sin(leadPhase) > 0 ? 1f : -1f) * 0.14f * leadEnv;
                 float kickEnv = Mathf.Exp(-sub * 14f);
                 float kickPhase = 2 * Mathf.PI * Mathf.Lerp(115f, 38f, Mathf.Min(1f, sub * 5f)) * sub;
                 float kick = Mathf.Sin(kickPhase) * kickEnv * 0.42f;
