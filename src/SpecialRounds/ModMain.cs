@@ -14,7 +14,7 @@ using UnityEngine.SceneManagement;
 namespace BoplAnimePack.SpecialRounds
 {
     /// <summary>
-    /// SPECIAL ROUND 55: KING OF BOPLS
+    /// SPECIAL ROUND: KING OF BOPLS
     /// One player is designated as King (Boss) at the start of the round.
     /// The King gains a gold crown and a larger body, has 3 HP, gets 1.8s of invulnerability after each hit,
     /// and is teleported to a safe platform if the hit came from water.
