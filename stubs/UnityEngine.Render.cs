@@ -39,16 +39,6 @@ namespace UnityEngine
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
         public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
 
-        private static Texture2D _white;
-        public static Texture2D whiteTexture
-        {
-            get
-            {
-                if (_white == null) { _white = new Texture2D(4, 4); Array.Fill(_white._pixels, new Color32(255, 255, 255, 255)); }
-                return _white;
-            }
-        }
-
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }

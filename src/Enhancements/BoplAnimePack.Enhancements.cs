@@ -307,7 +307,7 @@ public sealed class EnhancementsUi : MonoBehaviour
         // The fill sits 4 px inside the pill background on every side.
         fillRt.anchorMin = Vector2.zero; fillRt.anchorMax = Vector2.one; fillRt.offsetMin = new Vector2(4f, 4f); fillRt.offsetMax = new Vector2(-4f, -4f);
         Image fillImg = fillGo.AddComponent<Image>();
-        fillImg.sprite = Sprite.Create(Texture2D.whiteTexture, new Rect(0f, 0f, Texture2D.whiteTexture.width, Texture2D.whiteTexture.height), new Vector2(0.5f, 0.5f));
+        fillImg.sprite = VfxHelper.GetSquareSprite();
         fillImg.color = barCol; fillImg.type = Image.Type.Filled; fillImg.fillMethod = Image.FillMethod.Horizontal;
 
         Text val = ModUiStyle.CreateText(parent, "V_" + label, "100%", font, 17, FontStyle.Bold, ModUiStyle.BoplNavy, TextAnchor.MiddleCenter, new Vector2(600f, y), new Vector2(74f, 32f), new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(0f, 0.5f));

@@ -593,7 +593,7 @@ namespace BoplAnimePack.SpecialRounds
             fRt.anchorMin = Vector2.zero; fRt.anchorMax = Vector2.one;
             fRt.offsetMin = Vector2.zero; fRt.offsetMax = Vector2.zero;
             _barFill = fill.AddComponent<Image>();
-            _barFill.sprite = Sprite.Create(Texture2D.whiteTexture, new Rect(0f, 0f, Texture2D.whiteTexture.width, Texture2D.whiteTexture.height), new Vector2(0.5f, 0.5f));
+            _barFill.sprite = VfxHelper.GetSquareSprite();
             _barFill.color = new Color(1f, 0.46f, 0.10f, 1f);
             // A filled horizontal image lets fillAmount trim the bar's width without changing its
             // rect.

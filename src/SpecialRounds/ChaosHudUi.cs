@@ -94,8 +94,7 @@ namespace BoplAnimePack.SpecialRounds
             fillRt.offsetMin = Vector2.zero;
             fillRt.offsetMax = Vector2.zero;
             _timerFill = fillGo.AddComponent<Image>();
-            var whiteTex = Texture2D.whiteTexture;
-            _timerFill.sprite = Sprite.Create(whiteTex, new Rect(0f, 0f, whiteTex.width, whiteTex.height), new Vector2(0.5f, 0.5f));
+            _timerFill.sprite = BoplAnimePack.Abilities.VfxHelper.GetSquareSprite();
             _timerFill.color = new Color(1f, 0.2f, 0.72f, 1f);
             _timerFill.type = Image.Type.Filled;
             _timerFill.fillMethod = Image.FillMethod.Horizontal;

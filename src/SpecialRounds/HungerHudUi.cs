@@ -73,7 +73,7 @@ namespace BoplAnimePack.SpecialRounds
             fRt.offsetMin = Vector2.zero;
             fRt.offsetMax = Vector2.zero;
             _barFill = fill.AddComponent<Image>();
-            _barFill.sprite = Sprite.Create(Texture2D.whiteTexture, new Rect(0f, 0f, Texture2D.whiteTexture.width, Texture2D.whiteTexture.height), new Vector2(0.5f, 0.5f));
+            _barFill.sprite = BoplAnimePack.Abilities.VfxHelper.GetSquareSprite();
             _barFill.color = new Color(0.36f, 0.98f, 0.34f, 1f);
             _barFill.type = Image.Type.Filled;
             _barFill.fillMethod = Image.FillMethod.Horizontal;

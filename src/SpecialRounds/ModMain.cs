@@ -582,7 +582,7 @@ namespace BoplAnimePack.SpecialRounds
             fillRt.offsetMin = Vector2.zero;
             fillRt.offsetMax = Vector2.zero;
             _barFill = fillGo.AddComponent<Image>();
-            _barFill.sprite = Sprite.Create(Texture2D.whiteTexture, new Rect(0f, 0f, Texture2D.whiteTexture.width, Texture2D.whiteTexture.height), new Vector2(0.5f, 0.5f));
+            _barFill.sprite = VfxHelper.GetSquareSprite();
             _barFill.color = new Color(1f, 0.84f, 0.2f, 1f);
             // The filled type lets fillAmount drive the visible width.
             _barFill.type = Image.Type.Filled;

@@ -175,8 +175,7 @@ internal sealed class MercenariesHudUi : MonoBehaviour
         barFgRt.offsetMax = Vector2.zero;
         _activeBar = barFg.AddComponent<Image>();
         // Fill settings only take effect when the image has a sprite.
-        var whiteTex = Texture2D.whiteTexture;
-        _activeBar.sprite = Sprite.Create(whiteTex, new Rect(0f, 0f, whiteTex.width, whiteTex.height), new Vector2(0.5f, 0.5f));
+        _activeBar.sprite = VfxHelper.GetSquareSprite();
         _activeBar.color = new Color(0.96f, 0.18f, 0.22f, 1f);
         // A Filled image lets fillAmount set the visible width of the bar.
         _activeBar.type = Image.Type.Filled;
